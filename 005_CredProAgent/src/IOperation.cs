@@ -1,0 +1,5 @@
+public interface IOperation
+{
+    void Execute();
+    void Reset();
+}
