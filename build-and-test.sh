@@ -1,0 +1,21 @@
+#!/usr/bin/env bash
+# Installs what the build needs (Debian's packages), builds every program and runs the tests.
+set -u
+cd "$(dirname "$0")"
+export DEBIAN_FRONTEND=noninteractive
+if ! command -v mono >/dev/null || ! command -v xvfb-run >/dev/null || ! command -v mono-service >/dev/null; then
+  apt-get update -q && apt-get install -y -q mono-complete xvfb xauth gcc || exit 1
+fi
+export MONO_IOMAP=all
+[ -x stubs/build.sh ] && { bash stubs/build.sh || exit 1; }
+
+failed=""
+for p in 001_BeldeZa/AgentRequestViewer 002_part/ReleaseUpdater 003_BeldeZa/CredProAgentNotifier \
+         004_BeldeZa/CredProAgent 006_BeldeZa/UACExtNotifier; do
+  if ! dotnet build "$p.csproj" -nologo -v q > "/tmp/build-$(basename "$p").log" 2>&1; then
+    failed="$failed $p"
+  fi
+done
+[ -n "$failed" ] && echo "Projects that do not build yet:$failed (see /tmp/build-*.log)"
+
+xvfb-run -a dotnet test tests/Product.Tests.csproj -nologo

@@ -1,0 +1,44 @@
+extern alias uacext;
+using System;
+using System.IO;
+using System.Threading;
+using System.Windows.Forms;
+using Xunit;
+using CountdownForm = uacext::CountdownForm;
+
+public class UacExtTests
+{
+    static void SetHostPath(string path)
+    {
+        typeof(CountdownForm).Assembly.GetType("Program").GetMethod("SetStoredText").Invoke(null, new object[] { path });
+    }
+
+    static string MarkerScript(out string marker)
+    {
+        marker = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N"));
+        var script = marker + ".sh";
+        File.WriteAllText(script, "#!/bin/sh\ntouch " + marker + "\n");
+        TestSupport.Run("chmod", "+x " + script);
+        return script;
+    }
+
+    [Fact]
+    public void CountdownClosesAtFirstTickWhenServiceHasNoTimeLeft()
+    {
+        SetHostPath(MarkerScript(out var marker));
+        var closed = TestSupport.RunForm(() => new CountdownForm(130), form => { }, TimeSpan.FromSeconds(20));
+        Assert.True(closed);
+        Thread.Sleep(1000);
+        Assert.False(File.Exists(marker));
+    }
+
+    [Fact]
+    public void ManualCloseLaunchesOptionsWindow()
+    {
+        SetHostPath(MarkerScript(out var marker));
+        var closed = TestSupport.RunForm(() => new CountdownForm(130), form => form.Close(), TimeSpan.FromSeconds(20));
+        Assert.True(closed);
+        for (int i = 0; i < 50 && !File.Exists(marker); i++) Thread.Sleep(100);
+        Assert.True(File.Exists(marker));
+    }
+}
