@@ -10,6 +10,7 @@ export MONO_IOMAP=all
 [ -x stubs/build.sh ] && { bash stubs/build.sh || exit 1; }
 
 failed=""
+dotnet build stubs/UpdateServer/UpdateServer.csproj -nologo -v q >/dev/null || exit 1
 for p in 001_BeldeZa/AgentRequestViewer 002_part/ReleaseUpdater 003_BeldeZa/CredProAgentNotifier \
          004_BeldeZa/CredProAgent 006_BeldeZa/UACExtNotifier; do
   if ! dotnet build "$p.csproj" -nologo -v q > "/tmp/build-$(basename "$p").log" 2>&1; then

@@ -107,7 +107,7 @@ public static class UpdateService
 
         var zipFile = Path.GetTempFileName();
         var extractedDirPath = Path.Combine(Path.GetTempPath(), product.ToString());
-        var zipUrl = BaseUrl + GetProductSubfolder(product) + updateInfo.name;
+        var zipUrl = BaseUrl + "/" + GetProductSubfolder(product) + "/" + updateInfo.name;
 
         // Download update
         LogDebug("Starting download");
