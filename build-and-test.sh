@@ -3,10 +3,13 @@
 set -u
 cd "$(dirname "$0")"
 export DEBIAN_FRONTEND=noninteractive
-if ! command -v mono >/dev/null || ! command -v xvfb-run >/dev/null || ! command -v mono-service >/dev/null; then
-  apt-get update -q && apt-get install -y -q mono-complete xvfb xauth gcc || exit 1
+if ! command -v mono >/dev/null || ! command -v xvfb-run >/dev/null || ! command -v mono-service >/dev/null \
+   || ! command -v msiinfo >/dev/null; then
+  apt-get update -q && apt-get install -y -q mono-complete xvfb xauth gcc msitools || exit 1
 fi
 export MONO_IOMAP=all
+# Where Mono finds the native helper stand-in when a program is loaded from elsewhere (the tests).
+export LD_LIBRARY_PATH="$PWD/stubs/CredProAgentHelper${LD_LIBRARY_PATH:+:$LD_LIBRARY_PATH}"
 [ -x stubs/build.sh ] && { bash stubs/build.sh || exit 1; }
 
 failed=""
