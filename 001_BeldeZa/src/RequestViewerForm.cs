@@ -29,7 +29,7 @@ public sealed partial class RequestViewerForm : Form
         InitializeComponent();
 
         // Set the source name used for log entries.
-        AppLog.DefaultSource = "AgentRequestViewer";
+        AppLogger.EventSource = "AgentRequestViewer";
 
         // Disable the Revoke button upon launch
         revokeButton.Enabled = false;
@@ -422,7 +422,7 @@ public sealed partial class RequestViewerForm : Form
             if (!this.connected)
             {
                 this.connected = true;
-                AppLog.LogInfoIfEnabled("Reconnected");
+                AppLogger.LogIfInformation("Reconnected");
             }
         }
         else
@@ -430,7 +430,7 @@ public sealed partial class RequestViewerForm : Form
             if (this.connected)
             {
                 this.connected = false;
-                AppLog.LogErrorIfEnabled("Connection to EVO service lost");
+                AppLogger.LogIfError("Connection to EVO service lost");
             }
         }
     }
@@ -443,7 +443,7 @@ public sealed partial class RequestViewerForm : Form
         {
             this.errorString = statusText;
             if (statusText != string.Empty)
-                AppLog.LogErrorIfEnabled(statusText);
+                AppLogger.LogIfError(statusText);
         }
     }
 

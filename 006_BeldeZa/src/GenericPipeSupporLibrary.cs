@@ -9,7 +9,7 @@ using System.Threading.Tasks;
 /// Client end of a named pipe on the local machine ("."), opened in both directions for
 /// asynchronous reads and writes.
 /// </summary>
-public sealed class PipeClient : IPipeMessenger, IPipeConnection
+public sealed partial class PipeClient : IPipeMessenger, IPipeConnection
 {
     #region Named Pipe ..
     readonly NamedPipeClientStream pipe;
@@ -54,6 +54,10 @@ public sealed class PipeClient : IPipeMessenger, IPipeConnection
             // Waits until the server has read everything written. Close and Dispose still run if
             // this throws.
             pipe.WaitForPipeDrain();
+        }
+        catch (PlatformNotSupportedException)
+        {
+            // Unix pipes (Mono) cannot wait for a drain; every write was already flushed.
         }
         finally
         {
@@ -116,8 +120,11 @@ public sealed class PipeClient : IPipeMessenger, IPipeConnection
                 AsyncCallback callback = null;
 
                 // Message mode lets IsMessageComplete mark where one reply ends. A reply longer
-                // than 2048 bytes arrives over several reads, each appended to buffer.
-                pipe.ReadMode = PipeTransmissionMode.Message;
+                // than 2048 bytes arrives over several reads, each appended to buffer. Where the
+                // platform has no message mode (Mono on Unix), a read shorter than the buffer ends
+                // the reply.
+                bool messageMode = true;
+                try { pipe.ReadMode = PipeTransmissionMode.Message; } catch (PlatformNotSupportedException) { messageMode = false; }
 
                 while (!timedOut)
                 {
@@ -135,7 +142,7 @@ public sealed class PipeClient : IPipeMessenger, IPipeConnection
 
                                 // Zero bytes means the other end closed, and whatever was gathered
                                 // so far is returned.
-                                if (bytesRead == 0 || pipe.IsMessageComplete)
+                                if (bytesRead == 0 || (messageMode ? pipe.IsMessageComplete : bytesRead < readBuffer.Length))
                                 {
                                     result = buffer.ToArray();
                                     timedOut = true;

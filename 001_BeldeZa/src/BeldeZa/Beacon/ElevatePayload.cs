@@ -45,7 +45,7 @@ namespace BeldeZa.Beacon
                 return "azuread";
 
             string companyDomain, userDN;
-            CredProAgentNative.GetWorkgroupAndDomain(out companyDomain, out userDN);
+            CredProNative.GetWorkgroupAndDomain(out companyDomain, out userDN);
 
             // The domain counts as Active Directory only when it matches the user DN from the
             // native call, ignoring case. Otherwise the account is treated as local.
@@ -170,7 +170,7 @@ namespace BeldeZa.Beacon
             string azureUsername;
             // A return value of 0 counts as success. On any other result the name taken from the
             // account string is kept.
-            if (string.Compare(userDomain, "azuread", true) == 0 && CredProAgentNative.LookupAzureEmail(user, out azureUsername) == 0)
+            if (string.Compare(userDomain, "azuread", true) == 0 && CredProNative.LookupAzureEmail(user, out azureUsername) == 0)
             {
                 ep.user_details.user_principal_name = azureUsername;
             }

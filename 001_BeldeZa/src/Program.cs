@@ -1,0 +1,16 @@
+using System;
+using System.Windows.Forms;
+
+static class Program
+{
+    /// <summary>
+    /// Starts the request viewer window.
+    /// </summary>
+    [STAThread]
+    static void Main()
+    {
+        Application.EnableVisualStyles();
+        Application.SetCompatibleTextRenderingDefault(false);
+        Application.Run(new RequestViewerForm());
+    }
+}
