@@ -56,7 +56,7 @@ internal abstract class ApiClientBase
         }
         catch (Exception e)
         {
-            ErrorReporter.lb(GetServiceName() + StringTable.gv(849656702) + resource, e);
+            ErrorReporter.Report(GetServiceName() + StringTable.gv(849656702) + resource, e);
         }
 
         if (i_Task.Result.IsSuccessStatusCode)
@@ -76,7 +76,7 @@ internal abstract class ApiClientBase
         {
             if (i_Task.Exception != null)
             {
-                ErrorReporter.lb(GetServiceName() + StringTable.gv(849656702) + resource, i_Task.Exception);
+                ErrorReporter.Report(GetServiceName() + StringTable.gv(849656702) + resource, i_Task.Exception);
             }
             else if (i_Task.Result.Content != null)
             {

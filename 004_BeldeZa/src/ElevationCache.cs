@@ -96,7 +96,7 @@ internal sealed class ElevationCache
             if (cachedValue != null)
             {
                 strMessage = String.Format(StringTable.gv(849648634), ChosenSessionID, cachedValue.Reason);
-                Logger.gi(strMessage);
+                Logger.LogInfo(strMessage);
                 LogAudit(strMessage, BeldeZa.CredProAgent.AuditLog.Event.StatusType.Success);
                 _cache.Remove(ChosenSessionID);
             }
@@ -111,7 +111,7 @@ internal sealed class ElevationCache
             if (String.IsNullOrEmpty(strUserName))
             {
                 strError = String.Format(StringTable.gv(849648572), ChosenSessionID);
-                Logger.gg(strError);
+                Logger.LogError(strError);
             }
             else
             {
@@ -123,7 +123,7 @@ internal sealed class ElevationCache
                 GetRemainingSeconds(ChosenSessionID, out uiTimeLeft);
 
                 strMessage = String.Format(StringTable.gv(849648520), TimeInMinutes, ChosenSessionID, Reason);
-                Logger.gi(strMessage);
+                Logger.LogInfo(strMessage);
                 LogAudit(strMessage, BeldeZa.CredProAgent.AuditLog.Event.StatusType.Success);
                 // Replaces any existing grant, and the new expiry counts from now. For example, 10
                 // minutes left plus a 5-minute request gives an expiry 5 minutes from now.
@@ -208,7 +208,7 @@ internal sealed class ElevationCache
         {
             Response = StringTable.gv(849647665);
 
-            Logger.gg(Response);
+            Logger.LogError(Response);
             return false;
         }
 
@@ -216,14 +216,14 @@ internal sealed class ElevationCache
         if (!TryGetGrant(uiSessionId, out grant))
         {
             Response = StringTable.gv(849647616) + strPath + StringTable.gv(849647865);
-            Logger.gg(Response);
+            Logger.LogError(Response);
             return false;
         }
 
         string strAuditMessage = string.Format(StringTable.gv(849647836),
             uiSessionId, strPath, (grant != null) ? grant.Reason : null, strUser);
 
-        Logger.gi(strAuditMessage);
+        Logger.LogInfo(strAuditMessage);
         LogAudit(strAuditMessage, BeldeZa.CredProAgent.AuditLog.Event.StatusType.Success);
 
         return EndUserElevationManager.kf(token, strPath, out Response);

@@ -97,7 +97,7 @@ internal sealed partial class LocalAdminSync
             }
             catch (Exception e)
             {
-                Logger.gi(StringTable.gv(849650270) + e.Message);
+                Logger.LogInfo(StringTable.gv(849650270) + e.Message);
             }
         }
     }
@@ -190,24 +190,24 @@ internal sealed partial class LocalAdminSync
         {
             if (IsAdminSetTime())
             {
-                Logger.gk(StringTable.gv(849650208));
+                Logger.LogDebug(StringTable.gv(849650208));
 
                 Dictionary<string, LocalUser> newCachedAdmins;
                 AdminChanges adminChanges;
                 if (BuildChanges(out newCachedAdmins, out adminChanges))
                 {
-                    Logger.gk(StringTable.gv(849650190));
+                    Logger.LogDebug(StringTable.gv(849650190));
 
                     // The snapshot is replaced and saved only when ApplyChanges reports success.
                     // Otherwise the old cache stays and the same differences are rebuilt next
                     // time.
                     if (ApplyChanges(adminChanges, ref newCachedAdmins))
                     {
-                        Logger.gk(StringTable.gv(849650373));
+                        Logger.LogDebug(StringTable.gv(849650373));
 
                         ReplaceSnapshot(newCachedAdmins);
 
-                        Logger.gk(StringTable.gv(849650305));
+                        Logger.LogDebug(StringTable.gv(849650305));
                     }
                 }
             }
@@ -219,7 +219,7 @@ internal sealed partial class LocalAdminSync
         }
         catch (Exception e)
         {
-            Logger.gb(StringTable.gv(849650513), e, exceptionOccurred: false);
+            Logger.LogError(StringTable.gv(849650513), e, exceptionOccurred: false);
         }
         finally
         {
@@ -287,7 +287,7 @@ internal sealed partial class LocalAdminSync
                     if (!_log_removal)
                     {
                         _log_removal = true;
-                        Logger.gi(StringTable.gv(849650453));
+                        Logger.LogInfo(StringTable.gv(849650453));
                     }
                 }
                 catch (Exception e)
@@ -302,7 +302,7 @@ internal sealed partial class LocalAdminSync
 
                     if (_log_removal)
                     {
-                        Logger.gb(StringTable.gv(849650656), e, exceptionOccurred: false);
+                        Logger.LogError(StringTable.gv(849650656), e, exceptionOccurred: false);
                         _log_removal = false;
                     }
                 }
@@ -316,7 +316,7 @@ internal sealed partial class LocalAdminSync
                     if (!_log_adminset)
                     {
                         _log_adminset = true;
-                        Logger.gi(StringTable.gv(849650628));
+                        Logger.LogInfo(StringTable.gv(849650628));
                     }
                 }
                 catch (Exception e)
@@ -331,7 +331,7 @@ internal sealed partial class LocalAdminSync
 
                     if (_log_adminset)
                     {
-                        Logger.gb(StringTable.gv(849650600), e, exceptionOccurred: false);
+                        Logger.LogError(StringTable.gv(849650600), e, exceptionOccurred: false);
                         _log_adminset = false;
                     }
                 }
@@ -346,7 +346,7 @@ internal sealed partial class LocalAdminSync
                     if (!_log_modified)
                     {
                         _log_modified = true;
-                        Logger.gi(StringTable.gv(849650572));
+                        Logger.LogInfo(StringTable.gv(849650572));
                     }
                 }
                 catch (Exception e)
@@ -362,7 +362,7 @@ internal sealed partial class LocalAdminSync
 
                     if (_log_modified)
                     {
-                        Logger.gb(StringTable.gv(849649748), e, exceptionOccurred: false);
+                        Logger.LogError(StringTable.gv(849649748), e, exceptionOccurred: false);
                         _log_modified = false;
                     }
                 }
@@ -386,7 +386,7 @@ internal sealed partial class LocalAdminSync
 
                 if (!_log_comms)
                 {
-                    Logger.gi(StringTable.gv(849649736));
+                    Logger.LogInfo(StringTable.gv(849649736));
                 }
 
                 _isFirstRun = false;
@@ -397,7 +397,7 @@ internal sealed partial class LocalAdminSync
 
                 if (_log_comms)
                 {
-                    Logger.gb(StringTable.gv(849649681), e, exceptionOccurred: false);
+                    Logger.LogError(StringTable.gv(849649681), e, exceptionOccurred: false);
                     _log_comms = false;
                 }
                 cachedAdminSnapshot.Clear();
@@ -468,7 +468,7 @@ internal sealed partial class LocalAdminSync
         }
         catch (Exception ex)
         {
-            Logger.gb(StringTable.gv(849649906), ex, exceptionOccurred: false);
+            Logger.LogError(StringTable.gv(849649906), ex, exceptionOccurred: false);
         }
 
         return false;
@@ -532,7 +532,7 @@ internal sealed partial class LocalAdminSync
             catch (Exception e)
             {
                 UpdateRegistryKey(StringTable.gv(849650157));
-                Logger.gb(StringTable.gv(849650117), e, exceptionOccurred: false);
+                Logger.LogError(StringTable.gv(849650117), e, exceptionOccurred: false);
                 RestartTimerAfter60Seconds();
             }
         }
@@ -565,7 +565,7 @@ internal sealed partial class LocalAdminSync
             catch (Exception e)
             {
                 UpdateRegistryKey(StringTable.gv(849650157));
-                Logger.gb(StringTable.gv(849650066), e, exceptionOccurred: false);
+                Logger.LogError(StringTable.gv(849650066), e, exceptionOccurred: false);
                 RestartTimerAfter60Seconds();
             }
         }
@@ -587,7 +587,7 @@ internal sealed partial class LocalAdminSync
                 if (_log_actions)
                 {
                     _log_actions = false;
-                    Logger.gb(StringTable.gv(849657428), e, exceptionOccurred: false);
+                    Logger.LogError(StringTable.gv(849657428), e, exceptionOccurred: false);
                 }
                 return;
             }
@@ -595,7 +595,7 @@ internal sealed partial class LocalAdminSync
             if (!_log_actions)
             {
                 _log_actions = true;
-                Logger.gi(StringTable.gv(849657404));
+                Logger.LogInfo(StringTable.gv(849657404));
             }
 
             // Keep track of our loop for a nicer error telemetry (arguably stack trace is better)
@@ -612,7 +612,7 @@ internal sealed partial class LocalAdminSync
             }
             catch (Exception e)
             {
-                Logger.gb(BuildActionTelemetryMsg(StringTable.gv(849657374), lastAction), e, exceptionOccurred: false);
+                Logger.LogError(BuildActionTelemetryMsg(StringTable.gv(849657374), lastAction), e, exceptionOccurred: false);
             }
 
         }
@@ -621,7 +621,7 @@ internal sealed partial class LocalAdminSync
             if (_log_actions)
             {
                 _log_actions = false;
-                Logger.gb(StringTable.gv(849657596), e, exceptionOccurred: false);
+                Logger.LogError(StringTable.gv(849657596), e, exceptionOccurred: false);
             }
         }
     }
@@ -645,7 +645,7 @@ internal sealed partial class LocalAdminSync
         }
         catch (Exception e)
         {
-            Logger.gb(BuildActionTelemetryMsg(StringTable.gv(849657374), action), e, exceptionOccurred: false);
+            Logger.LogError(BuildActionTelemetryMsg(StringTable.gv(849657374), action), e, exceptionOccurred: false);
             AgentActionFailed(action, e.Message);
         }
     }
@@ -700,7 +700,7 @@ internal sealed partial class LocalAdminSync
         }
         catch (Exception e)
         {
-            Logger.gb(BuildActionTelemetryMsg(StringTable.gv(849657645), action), e, exceptionOccurred: false);
+            Logger.LogError(BuildActionTelemetryMsg(StringTable.gv(849657645), action), e, exceptionOccurred: false);
         }
     }
 
@@ -709,11 +709,11 @@ internal sealed partial class LocalAdminSync
         try
         {
             GetApi().ia(action.action_guid, StringTable.gv(849657845), string.Empty, 0);
-            Logger.gi(BuildActionTelemetryMsg(StringTable.gv(849657851), action));
+            Logger.LogInfo(BuildActionTelemetryMsg(StringTable.gv(849657851), action));
         }
         catch (Exception e)
         {
-            Logger.gb(BuildActionTelemetryMsg(StringTable.gv(849657645), action), e, exceptionOccurred: false);
+            Logger.LogError(BuildActionTelemetryMsg(StringTable.gv(849657645), action), e, exceptionOccurred: false);
         }
     }
 

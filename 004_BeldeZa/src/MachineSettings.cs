@@ -296,7 +296,7 @@ internal sealed class MachineSettings : IAgentSettings
             SetServer((string)serverUrl.GetValue(StringTable.Get(849649313), string.Empty));
             SetRegion((string)serverUrl.GetValue(StringTable.Get(849654584), string.Empty));
             // The fallback is the same default that NormalizeProviderUrl later passes to
-            // ValueNormalizer.
+            // PathNormalizer.NormalizePath.
             SetProviderUrl((string)serverUrl.GetValue(StringTable.Get(849649302), StringTable.Get(849651906)));
             NormalizeProviderUrl();
 
@@ -343,7 +343,7 @@ internal sealed class MachineSettings : IAgentSettings
             SetLicenseText(Encoding.ASCII.GetString(data));
             return;
         }
-        Logger.Warning(StringTable.Get(849649642));
+        Logger.LogWarning(StringTable.Get(849649642));
     }
 
     private static string TryToGetCredentialFile()
@@ -358,7 +358,7 @@ internal sealed class MachineSettings : IAgentSettings
 
     private void NormalizeProviderUrl()
     {
-        SetProviderUrl(ValueNormalizer.Normalize(GetProviderUrl(), StringTable.Get(849651906)));
+        SetProviderUrl(PathNormalizer.NormalizePath(GetProviderUrl(), StringTable.Get(849651906)));
     }
 
     /// <summary>
@@ -374,7 +374,7 @@ internal sealed class MachineSettings : IAgentSettings
         if(obj == null)
         {
             if(justInTime)
-                Logger.Info(StringTable.Get(849649536) + propName + StringTable.Get(849648748));
+                Logger.LogInfo(StringTable.Get(849649536) + propName + StringTable.Get(849648748));
 
             return value;
         }
@@ -386,7 +386,7 @@ internal sealed class MachineSettings : IAgentSettings
         else if(obj.GetType() == typeof(string))
         {
             if(justInTime)
-                Logger.Info(string.Format(StringTable.Get(849648716), propName, obj));
+                Logger.LogInfo(string.Format(StringTable.Get(849648716), propName, obj));
 
             string strValue = (string)obj;
             char[] remove = new char[] { '#', ' ' };
@@ -398,12 +398,12 @@ internal sealed class MachineSettings : IAgentSettings
             }
             else if(justInTime)
             {
-                Logger.Warn(StringTable.Get(849648665) + propName + StringTable.Get(849648853));
+                Logger.LogWarning(StringTable.Get(849648665) + propName + StringTable.Get(849648853));
             }
         }
         else if(justInTime)
         {
-            Logger.Warn(StringTable.Get(849648844) + propName + StringTable.Get(849648853));
+            Logger.LogWarning(StringTable.Get(849648844) + propName + StringTable.Get(849648853));
         }
 
         return value;
@@ -427,7 +427,7 @@ internal sealed class MachineSettings : IAgentSettings
         }
         catch(Exception e)
         {
-            Logger.Error(StringTable.Get(849648948) + name, e);
+            Logger.LogError(StringTable.Get(849648948) + name, e);
         }
     }
 
@@ -446,7 +446,7 @@ internal sealed class MachineSettings : IAgentSettings
         }
         catch(Exception e)
         {
-            Logger.Error(StringTable.Get(849648943) + name, e);
+            Logger.LogError(StringTable.Get(849648943) + name, e);
         }
     }
 
@@ -476,7 +476,7 @@ internal sealed class MachineSettings : IAgentSettings
             if(_isTaskEngineStopped)
             {
                 _isTaskEngineStopped = false;
-                Logger.Info(StringTable.Get(849648899));
+                Logger.LogInfo(StringTable.Get(849648899));
             }
 
             return hashChanged;
@@ -487,7 +487,7 @@ internal sealed class MachineSettings : IAgentSettings
             if(!_isTaskEngineStopped)
             {
                 _isTaskEngineStopped = true;
-                Logger.Error(StringTable.Get(849649097), e);
+                Logger.LogError(StringTable.Get(849649097), e);
             }
         }
 
@@ -530,7 +530,7 @@ internal sealed class MachineSettings : IAgentSettings
                 }
                 catch
                 {
-                    Logger.Info(StringTable.Get(849648221) + customId);
+                    Logger.LogInfo(StringTable.Get(849648221) + customId);
                 }
             }
 

@@ -59,7 +59,7 @@ internal sealed class PipeServer : PipeServerBase, IPipeServer
         }
         catch (Exception e)
         {
-            ErrorReporter2.Report(e);
+            ErrorReporter.Report(e);
             throw;
         }
     }
@@ -88,7 +88,7 @@ internal sealed class PipeServer : PipeServerBase, IPipeServer
                     }
                     catch (Exception e)
                     {
-                        ErrorReporter2.Report(e);
+                        ErrorReporter.Report(e);
                         throw;
                     }
                     finally
@@ -115,7 +115,7 @@ internal sealed class PipeServer : PipeServerBase, IPipeServer
         }
         catch (Exception e)
         {
-            ErrorReporter2.Report(e);
+            ErrorReporter.Report(e);
             throw;
         }
     }

@@ -1,0 +1,60 @@
+using System;
+using System.Security.Principal;
+
+/// <summary>
+/// Facts about this machine and the account the service runs as.
+/// </summary>
+internal static class DeviceInfo
+{
+    /// <summary>The SID of the account the service runs as, empty when it has none.</summary>
+    public static string GetSystemCurrentUserSid()
+    {
+        try
+        {
+            using (WindowsIdentity identity = WindowsIdentity.GetCurrent())
+                return identity.User?.Value ?? string.Empty;
+        }
+        catch
+        {
+            return string.Empty;
+        }
+    }
+
+    /// <summary>The Active Directory domain this machine is joined to, empty when none.</summary>
+    public static string GetAdDomain()
+    {
+        string workgroup, domain;
+        try
+        {
+            return NativeMethods.GetWorkgroupAndDomain(out workgroup, out domain) == 0 ? domain ?? string.Empty : string.Empty;
+        }
+        catch (DllNotFoundException)
+        {
+            return string.Empty;
+        }
+    }
+
+    /// <summary>The machine's workgroup or Azure AD tenant, from the native helper.</summary>
+    public static bool TryGetValue(out string value)
+    {
+        string domain;
+        value = null;
+        try
+        {
+            return NativeMethods.GetWorkgroupAndDomain(out value, out domain) == 0 && !string.IsNullOrEmpty(value);
+        }
+        catch (DllNotFoundException)
+        {
+            return false;
+        }
+    }
+}
+
+internal static class SystemTimer
+{
+    /// <summary>Milliseconds since the system started (wraps after 49.7 days).</summary>
+    public static ulong GetUptimeMilliseconds()
+    {
+        return unchecked((uint)Environment.TickCount);
+    }
+}
