@@ -1,0 +1,106 @@
+using System;
+using System.Globalization;
+using System.Text;
+
+/// <summary>
+/// Writes registry keys and values as nested JSON text: jx() opens the outer object, jy(name)
+/// opens a key, jx(name, value) writes a value, jz() separates siblings and jy() closes the
+/// innermost object. wd() gives the text as UTF-8.
+/// </summary>
+internal sealed class RegistrySerializer
+{
+	private readonly StringBuilder text = new StringBuilder();
+
+	public void jx()
+	{
+		this.text.Append('{');
+	}
+
+	public void jy(string name)
+	{
+		this.AppendString(name);
+		this.text.Append(":{");
+	}
+
+	public void jz()
+	{
+		this.text.Append(',');
+	}
+
+	/// <summary>
+	/// Numbers stay numbers, a multi-string becomes an array, binary data base64 text, and any
+	/// other value its text.
+	/// </summary>
+	public void jx(string name, object value)
+	{
+		this.AppendString(name);
+		this.text.Append(':');
+		if (value is int || value is long)
+		{
+			this.text.Append(Convert.ToString(value, CultureInfo.InvariantCulture));
+		}
+		else if (value is string[] strings)
+		{
+			this.text.Append('[');
+			for (int i = 0; i < strings.Length; i++)
+			{
+				if (i != 0)
+				{
+					this.text.Append(',');
+				}
+				this.AppendString(strings[i]);
+			}
+			this.text.Append(']');
+		}
+		else if (value is byte[] bytes)
+		{
+			this.AppendString(Convert.ToBase64String(bytes));
+		}
+		else
+		{
+			this.AppendString(value?.ToString());
+		}
+	}
+
+	public void jy()
+	{
+		this.text.Append('}');
+	}
+
+	public byte[] wd()
+	{
+		return Encoding.UTF8.GetBytes(this.text.ToString());
+	}
+
+	private void AppendString(string value)
+	{
+		if (value == null)
+		{
+			this.text.Append("null");
+			return;
+		}
+		this.text.Append('"');
+		foreach (char c in value)
+		{
+			switch (c)
+			{
+				case '"': this.text.Append("\\\""); break;
+				case '\\': this.text.Append("\\\\"); break;
+				case '\n': this.text.Append("\\n"); break;
+				case '\r': this.text.Append("\\r"); break;
+				case '\t': this.text.Append("\\t"); break;
+				default:
+					if (c < ' ')
+					{
+						this.text.Append("\\u").Append(((int)c).ToString("x4"));
+					}
+					else
+					{
+						this.text.Append(c);
+					}
+					break;
+			}
+		}
+		this.text.Append('"');
+	}
+}
