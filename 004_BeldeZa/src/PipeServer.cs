@@ -11,6 +11,7 @@ internal sealed class PipeServer : PipeServerBase, IPipeServer
     private bool isDisposed;
     public readonly string ConnectionId;
     private readonly bool hasPersist;
+    private readonly bool messageMode;
 
     public event EventHandler<ConnectedEventArgs> Connected;
     public event EventHandler<TextEventArgs> Disconnected;
@@ -28,13 +29,23 @@ internal sealed class PipeServer : PipeServerBase, IPipeServer
     /// </summary>
     public PipeServer(string pipeName, int maxInstances, PipeSecurity pipeSecurity, bool debuggingServer)
     {
-        server = new NamedPipeServerStream(
-            pipeName,
-            PipeDirection.InOut,
-            maxInstances,
-            PipeTransmissionMode.Message,
-            PipeOptions.Asynchronous,
-            0, 0, pipeSecurity);
+        try
+        {
+            server = new NamedPipeServerStream(
+                pipeName,
+                PipeDirection.InOut,
+                maxInstances,
+                PipeTransmissionMode.Message,
+                PipeOptions.Asynchronous,
+                0, 0, pipeSecurity);
+            messageMode = true;
+        }
+        catch (PlatformNotSupportedException)
+        {
+            // Unix pipes (Mono) have neither message mode nor pipe security: a read shorter than
+            // the buffer then ends a message, and the socket file's permissions guard the pipe.
+            server = new NamedPipeServerStream(pipeName, PipeDirection.InOut, maxInstances, PipeTransmissionMode.Byte, PipeOptions.Asynchronous);
+        }
         ConnectionId = Guid.NewGuid().ToString();
         // When this is true, reading stops after each complete message and resumes only after a
         // write completes.
@@ -151,7 +162,7 @@ internal sealed class PipeServer : PipeServerBase, IPipeServer
             ReadState state = (ReadState)result.AsyncState;
             state.MessageBuilder.Append(System.Text.Encoding.UTF8.GetString(state.Buffer, 0, bytesRead));
 
-            if (!server.IsMessageComplete)
+            if (messageMode ? !server.IsMessageComplete : bytesRead == state.Buffer.Length)
             {
                 // read some more
                 StartRead(state);
