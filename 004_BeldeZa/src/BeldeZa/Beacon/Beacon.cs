@@ -29,7 +29,7 @@ namespace BeldeZa.Beacon
         {
             this.user_id = status.user_id;
             this.filepath = status.executable.filepath;
-            this.sha256 = status.executable.sha256();
+            this.sha256 = status.executable.GetSha256();
             this.resolved_at = status.resolution.resolved_at;
         }
         [OnDeserialized]

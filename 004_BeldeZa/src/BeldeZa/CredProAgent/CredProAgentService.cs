@@ -334,7 +334,7 @@ namespace BeldeZa.CredProAgent
             while (!ServiceState2.GetInstance().IsReady())
             {
                 AgentEndpoint.GetInstance().GenerateJwtToken(nCounter == 0);
-                if (nCounter == 0 && !AgentEndpoint.GetInstance().IsLoggedIn())
+                if (nCounter == 0 && AgentEndpoint.GetInstance().IsLoggedIn())
                 {
                     CheckEndpoint();
                     ProcessQueue();

@@ -1,0 +1,45 @@
+using System;
+using System.Net.Http;
+
+/// <summary>
+/// Sends beacons to the cloud with the endpoint's token, or with the access token set for the
+/// environment.
+/// </summary>
+internal sealed class BeaconApi : ApiClientBase
+{
+    private static string _accessToken;
+    private readonly AgentEndpoint _endpoint;
+
+    private BeaconApi(AgentEndpoint endpoint)
+    {
+        _endpoint = endpoint;
+    }
+
+    public static void SetAccessToken(string token)
+    {
+        _accessToken = token;
+    }
+
+    public static BeaconApi GetInstance(AgentEndpoint endpoint)
+    {
+        return new BeaconApi(endpoint);
+    }
+
+    public override string BuildUrl(string resource)
+    {
+        return Constants.Http.HTTPS + MachineSettings.GetInstance().GetProviderUrl() + resource;
+    }
+
+    /// <summary>
+    /// Returns the beacon as the cloud stored it; throws when it was not accepted.
+    /// </summary>
+    public BeldeZa.Beacon.Beacon SendBeacon(BeldeZa.Beacon.Beacon beacon)
+    {
+        string token = _endpoint?.GetAccessToken() ?? _accessToken;
+        if (token == null)
+            throw new InvalidOperationException("No access token for beacons");
+
+        HttpRequestMessage request = CreateRequest(HttpMethod.Post, "beacons").WithBody(beacon, token);
+        return ReadResponse<BeldeZa.Beacon.Beacon>(CreateHttpClient().SendAsync(request), "beacons");
+    }
+}
