@@ -68,7 +68,7 @@ internal sealed class ElevationCache
         // finish after this method returns.
         var _ = System.Threading.Tasks.Task.Run(() =>
         {
-            return BeldeZa.CredProAgent.AuditLog.AuditLogger.aiu().ain(new BeldeZa.CredProAgent.AuditLog.Audit(strReason, statusType), new BeldeZa.CredProAgent.AuditLog.AuditConfiguration(MachineSettings.GetInstance().GetIsVerbose()));
+            return BeldeZa.CredProAgent.AuditLog.AuditLogger.GetInstance().Log(new BeldeZa.CredProAgent.AuditLog.Audit(strReason, statusType), new BeldeZa.CredProAgent.AuditLog.AuditConfiguration(MachineSettings.GetInstance().GetIsVerbose()));
         });
     }
 
@@ -104,7 +104,7 @@ internal sealed class ElevationCache
         }
         else
         {
-            string strUserName = AccountResolver.nx((int)ChosenSessionID).no();
+            string strUserName = AccountResolver.ForSession((int)ChosenSessionID).GetUserName();
 
             // If the session has no resolvable user, no grant is stored and false is returned with
             // strError set.
@@ -226,7 +226,7 @@ internal sealed class ElevationCache
         Logger.LogInfo(strAuditMessage);
         LogAudit(strAuditMessage, BeldeZa.CredProAgent.AuditLog.Event.StatusType.Success);
 
-        return EndUserElevationManager.kf(token, strPath, out Response);
+        return EndUserElevationManager.LaunchRedeemedElevation(token, strPath, out Response);
     }
 
     private static string GetHelperPath()

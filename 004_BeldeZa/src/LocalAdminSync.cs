@@ -104,7 +104,7 @@ internal sealed partial class LocalAdminSync
 
     public void Start()
     {
-        AgentService.ia(MachineSettings.GetInstance().GetProviderUrl());
+        AgentService.SetProviderUrl(MachineSettings.GetInstance().GetProviderUrl());
 
         // One-shot timer fired after 5 seconds. ProcessChanges re-arms it for 60 seconds after
         // every pass.
@@ -181,7 +181,7 @@ internal sealed partial class LocalAdminSync
 
     private AgentService GetApi()
     {
-        return AgentService.ahf(AgentEndpoint.ahi());
+        return AgentService.GetInstance(AgentEndpoint.GetCurrentInstance());
     }
 
     private void ProcessChanges()
@@ -283,7 +283,7 @@ internal sealed partial class LocalAdminSync
             {
                 try
                 {
-                    GetApi().ie(adminChanges.Removed);
+                    GetApi().RevokeAdmins(adminChanges.Removed);
                     if (!_log_removal)
                     {
                         _log_removal = true;
@@ -312,7 +312,7 @@ internal sealed partial class LocalAdminSync
             {
                 try
                 {
-                    GetApi().ib(adminChanges.Added);
+                    GetApi().AddAdmins(adminChanges.Added);
                     if (!_log_adminset)
                     {
                         _log_adminset = true;
@@ -341,7 +341,7 @@ internal sealed partial class LocalAdminSync
             {
                 try
                 {
-                    GetApi().ic(adminChanges.Modified);
+                    GetApi().ModifyAdmins(adminChanges.Modified);
 
                     if (!_log_modified)
                     {
@@ -382,7 +382,7 @@ internal sealed partial class LocalAdminSync
             {
                 // The first run posts the whole admin list. Only success clears _isFirstRun, so a
                 // failure repeats the full upload later.
-                GetApi().ahg(adminChanges.Added);
+                GetApi().UploadAllAdmins(adminChanges.Added);
 
                 if (!_log_comms)
                 {
@@ -580,7 +580,7 @@ internal sealed partial class LocalAdminSync
             try
             {
                 // It's entirely possible that errors can occur due to either server or network availability.
-                actionsToProcess = GetApi().ahd().Where(a => null == a.action_guid || a.action_guid == "");
+                actionsToProcess = GetApi().GetActions().Where(a => null == a.action_guid || a.action_guid == "");
             }
             catch (Exception e)
             {
@@ -696,7 +696,7 @@ internal sealed partial class LocalAdminSync
     {
         try
         {
-            GetApi().ia(action.action_guid, StringTable.gv(849657656), strWorkingResponse, 0);
+            GetApi().ReportActionUpdate(action.action_guid, StringTable.gv(849657656), strWorkingResponse, 0);
         }
         catch (Exception e)
         {
@@ -708,7 +708,7 @@ internal sealed partial class LocalAdminSync
     {
         try
         {
-            GetApi().ia(action.action_guid, StringTable.gv(849657845), string.Empty, 0);
+            GetApi().ReportActionUpdate(action.action_guid, StringTable.gv(849657845), string.Empty, 0);
             Logger.LogInfo(BuildActionTelemetryMsg(StringTable.gv(849657851), action));
         }
         catch (Exception e)
@@ -767,7 +767,7 @@ internal sealed partial class LocalAdminSync
 
         // Searches by account name, then keeps only the exact SID, so a different account with the
         // same name is not returned.
-        PrincipalSearcher principalSearcher = new PrincipalSearcher(new UserPrincipal(DomainContext.mp()) { SamAccountName = user.SamAccountName });
+        PrincipalSearcher principalSearcher = new PrincipalSearcher(new UserPrincipal(DomainContext.GetMachineContext()) { SamAccountName = user.SamAccountName });
 
         var foundPrincipals = principalSearcher.FindAll().Where(p => p.Sid == sid);
         if (foundPrincipals.Count() > 0)

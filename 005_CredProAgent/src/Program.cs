@@ -60,7 +60,7 @@ internal sealed class CredentialUserResolver
 				}
 				else
 				{
-					List<LocalUser> list = LocalUser.ws();
+					List<LocalUser> list = LocalUser.BuildAdminsList();
 					// When no name is configured, the first local user whose wr() text ends with a
 					// fixed suffix is taken. When a name is configured, it is matched
 					// case-insensitively and returned exactly as configured.
@@ -70,7 +70,7 @@ internal sealed class CredentialUserResolver
 					{
 						if (flag)
 						{
-							if (!localUser.wr().ToString().EndsWith(ResourceStrings.nr(1463408700)))
+							if (!localUser.Sid.ToString().EndsWith(ResourceStrings.nr(1463408700)))
 							{
 								continue;
 							}
