@@ -4,16 +4,18 @@ set -u
 cd "$(dirname "$0")"
 export DEBIAN_FRONTEND=noninteractive
 if ! command -v mono >/dev/null || ! command -v xvfb-run >/dev/null || ! command -v mono-service >/dev/null \
-   || ! command -v msiinfo >/dev/null; then
-  apt-get update -q && apt-get install -y -q mono-complete xvfb xauth gcc msitools || exit 1
+   || ! command -v msiinfo >/dev/null || [ ! -f /usr/include/openssl/evp.h ]; then
+  apt-get update -q && apt-get install -y -q mono-complete xvfb xauth gcc msitools openssl libssl-dev || exit 1
 fi
 export MONO_IOMAP=all
-# Where Mono finds the native helper stand-in when a program is loaded from elsewhere (the tests).
-export LD_LIBRARY_PATH="$PWD/stubs/CredProAgentHelper${LD_LIBRARY_PATH:+:$LD_LIBRARY_PATH}"
+# Where Mono finds the native stand-ins when a program is loaded from elsewhere (the tests).
+export LD_LIBRARY_PATH="$PWD/stubs/CredProAgentHelper:$PWD/stubs/LocalAccounts${LD_LIBRARY_PATH:+:$LD_LIBRARY_PATH}"
 [ -x stubs/build.sh ] && { bash stubs/build.sh || exit 1; }
 
 failed=""
-dotnet build stubs/UpdateServer/UpdateServer.csproj -nologo -v q >/dev/null || exit 1
+for s in UpdateServer/UpdateServer CloudServer/CloudServer; do
+  dotnet build "stubs/$s.csproj" -nologo -v q >/dev/null || exit 1
+done
 for p in 001_BeldeZa/AgentRequestViewer 002_part/ReleaseUpdater 003_BeldeZa/CredProAgentNotifier \
          004_BeldeZa/CredProAgent 006_BeldeZa/UACExtNotifier; do
   if ! dotnet build "$p.csproj" -nologo -v q > "/tmp/build-$(basename "$p").log" 2>&1; then

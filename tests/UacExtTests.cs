@@ -6,6 +6,7 @@ using System.Windows.Forms;
 using Xunit;
 using CountdownForm = uacext::CountdownForm;
 
+[Collection("service")]
 public class UacExtTests
 {
     static void SetHostPath(string path)

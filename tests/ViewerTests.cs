@@ -12,6 +12,7 @@ using ElevateStatus = viewer::BeldeZa.Beacon.ElevateStatus;
 using ElevateExecutable = viewer::BeldeZa.Beacon.ElevateExecutable;
 using RequestViewerForm = viewer::RequestViewerForm;
 
+[Collection("service")]
 public class ViewerTests
 {
     const BindingFlags Private = BindingFlags.Instance | BindingFlags.NonPublic;

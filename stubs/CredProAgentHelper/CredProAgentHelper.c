@@ -6,6 +6,8 @@
  * A queue record read by GetUACBlockPathAndUser is this stand-in's own layout:
  *   uint32 first number, uint32 second number (little endian), then three UTF-8 strings, each
  *   ending in a NUL byte, in the order of the out parameters.
+ * DecodePassword takes an AES-256-CBC password in base64 with its session key and base64 IV; the
+ * key is SHA-256 of the caller's credential text followed by the session key. It uses libcrypto.
  * Strings from Unicode callers arrive as UTF-16; BSTR results are allocated the way Mono frees
  * them (a 4-byte byte count before the characters).
  */
@@ -15,6 +17,8 @@
 #include <signal.h>
 #include <unistd.h>
 #include <sys/wait.h>
+#include <openssl/evp.h>
+#include <openssl/sha.h>
 
 typedef uint16_t wchar16;
 
@@ -140,5 +144,47 @@ int GetWorkgroupAndDomain(wchar16 **workgroup, wchar16 **domain)
     if (getdomainname(dom, sizeof dom - 1) != 0 || strcmp(dom, "(none)") == 0) dom[0] = 0;
     *workgroup = bstr(host);
     *domain = bstr(dom);
+    return 0;
+}
+
+static unsigned char *base64_decode(const char *text, int *length)
+{
+    size_t n = strlen(text);
+    unsigned char *out = malloc(n / 4 * 3 + 3);
+    int len = EVP_DecodeBlock(out, (const unsigned char *)text, (int)n);
+    if (len < 0) { free(out); return NULL; }
+    while (n > 0 && text[n - 1] == '=') { n--; len--; }
+    *length = len;
+    return out;
+}
+
+int DecodePassword(const char *b64_data, const char *session_key, const char *b64_iv, uint64_t size, const char *who, wchar16 **decoded)
+{
+    unsigned char key[SHA256_DIGEST_LENGTH], *data, *iv, *clear;
+    int data_len, iv_len, len1 = 0, len2 = 0, ok;
+    char *secret;
+    EVP_CIPHER_CTX *ctx;
+    (void)size;
+    *decoded = bstr("");
+    if (!b64_data || !session_key || !b64_iv || !who) return 1;
+    secret = malloc(strlen(who) + strlen(session_key) + 1);
+    strcpy(secret, who);
+    strcat(secret, session_key);
+    EVP_Digest(secret, strlen(secret), key, NULL, EVP_sha256(), NULL);
+    free(secret);
+    data = base64_decode(b64_data, &data_len);
+    iv = base64_decode(b64_iv, &iv_len);
+    if (!data || !iv || iv_len != 16) { free(data); free(iv); return 2; }
+    clear = malloc(data_len + 17);
+    ctx = EVP_CIPHER_CTX_new();
+    ok = EVP_DecryptInit_ex(ctx, EVP_aes_256_cbc(), NULL, key, iv)
+        && EVP_DecryptUpdate(ctx, clear, &len1, data, data_len)
+        && EVP_DecryptFinal_ex(ctx, clear + len1, &len2);
+    EVP_CIPHER_CTX_free(ctx);
+    free(data); free(iv);
+    if (!ok) { free(clear); return 3; }
+    clear[len1 + len2] = 0;
+    *decoded = bstr((const char *)clear);
+    free(clear);
     return 0;
 }
