@@ -8,6 +8,7 @@ using System.Windows.Forms;
 using Microsoft.Win32;
 using Xunit;
 
+[Collection("service")]
 public class NotifierTests
 {
     static readonly Assembly Notifier = typeof(notifier::AboutDialog).Assembly;

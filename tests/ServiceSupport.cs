@@ -62,7 +62,20 @@ static class ServiceSupport
         assembly.GetType("MachineSettings").GetField("Instance", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, null);
         assembly.GetType("AgentEndpoint").GetField("_instance", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, null);
         service::ServiceState2.GetInstance().SetReady(false);
-        if (Directory.Exists(EventLogFolder)) Directory.Delete(EventLogFolder, true);
+        logMark = Entries().Length;
+    }
+
+    static int logMark;
+
+    static string[] Entries()
+    {
+        if (!EventLog.Exists("Application")) return new string[0];
+        using (var log = new EventLog("Application"))
+        {
+            var messages = new string[log.Entries.Count];
+            for (int i = 0; i < messages.Length; i++) messages[i] = log.Entries[i].Message;
+            return messages;
+        }
     }
 
     public static CloudServer Cloud() => new CloudServer(8443, Region, Credential);
@@ -77,13 +90,16 @@ static class ServiceSupport
     }
 
     /// <summary>
-    /// Closes the named pipes of the services a test made, so that other tests own the names.
+    /// Stops the services a test made and closes their named pipes, so that other tests own the
+    /// names and no polling thread outlives its test.
     /// </summary>
     public static void CloseAgents()
     {
         const BindingFlags Private = BindingFlags.NonPublic | BindingFlags.Instance;
         foreach (var agent in Agents)
         {
+            Stop(agent);
+            ((Thread)typeof(CredProAgentService).GetField("_PollingThread", Private).GetValue(agent))?.Join(5000);
             foreach (var name in new[] { "_EndUserElevationManager", "_SecurePipeRequestManager", "_ApiRequestManager" })
             {
                 object manager = typeof(CredProAgentService).GetField(name, Private).GetValue(agent);
@@ -105,14 +121,13 @@ static class ServiceSupport
         return (T)target.GetType().GetMethod(method, BindingFlags.NonPublic | BindingFlags.Instance).Invoke(target, args);
     }
 
-    /// <summary>The messages of the service's event log, one a line.</summary>
+    /// <summary>The messages the service logged since the last Configure, one a line.</summary>
     public static string Log()
     {
         var text = new StringBuilder();
-        if (!EventLog.Exists("Application")) return string.Empty;
-        using (var log = new EventLog("Application"))
-            foreach (EventLogEntry entry in log.Entries)
-                text.AppendLine(entry.Message);
+        var entries = Entries();
+        for (int i = logMark; i < entries.Length; i++)
+            text.AppendLine(entries[i]);
         return text.ToString();
     }
 

@@ -46,6 +46,9 @@ internal sealed class AccountResolver
 
         foreach (string dir in Directory.GetDirectories("/proc"))
         {
+            int pid;
+            if (!int.TryParse(Path.GetFileName(dir), out pid))
+                continue;
             try
             {
                 // Fields after the command's closing parenthesis: state, ppid, pgrp, session.
@@ -66,10 +69,7 @@ internal sealed class AccountResolver
             }
             catch (IOException)
             {
-                // The process ended while it was read, or is not a process folder.
-            }
-            catch (System.FormatException)
-            {
+                // The process ended while it was read.
             }
         }
         return null;

@@ -580,7 +580,7 @@ internal sealed partial class LocalAdminSync
             try
             {
                 // It's entirely possible that errors can occur due to either server or network availability.
-                actionsToProcess = GetApi().GetActions().Where(a => null == a.action_guid || a.action_guid == "");
+                actionsToProcess = GetApi().GetActions().Where(a => !string.IsNullOrEmpty(a.action_guid));
             }
             catch (Exception e)
             {

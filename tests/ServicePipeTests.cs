@@ -1,0 +1,123 @@
+extern alias service;
+extern alias cloud;
+extern alias uacext;
+using System;
+using System.Collections.Generic;
+using System.Text;
+using System.Threading;
+using System.Windows.Forms;
+using Xunit;
+using ElevationCache = service::ElevationCache;
+
+[Collection("service")]
+public class ServicePipeTests : IDisposable
+{
+    public void Dispose() => ServiceSupport.CloseAgents();
+
+    /// <summary>One request over a service pipe, through the countdown window's pipe client.</summary>
+    static string Ask(string pipe, string message)
+    {
+        var client = new uacext::PipeClient(pipe);
+        client.SetConnectTimeout(5000);
+        client.Connect();
+        try
+        {
+            client.SendMessageAsync(message).Wait();
+            var reply = client.ReadResponse(5000);
+            return reply == null ? null : Encoding.UTF8.GetString(reply);
+        }
+        finally
+        {
+            client.Disconnect();
+        }
+    }
+
+    static string Grant(uint minutes) => Ask("UACExtNotifier", "{\"extend_uac\":{\"session\":0,\"timeout\":" + minutes + ",\"email\":\"ann@example.test\"}}");
+
+    static string SecondsLeft() => Ask("UACExtNotifier", "{\"query_session_remaining_uac\":{\"session\":0}}");
+
+    [Fact]
+    public void GrantedUacSessionCountsDownInTheWindowUntilRevoked()
+    {
+        ServiceSupport.Configure(null, null, uacFeature: true);
+        ServiceSupport.NewAgent();
+        Assert.Contains("\"success\":true", Grant(5));
+        Assert.Matches("\"seconds_remaining\":(29\\d|300)", SecondsLeft());
+
+        string title = null;
+        var closed = TestSupport.RunForm(() => new uacext::CountdownForm(300), form =>
+        {
+            new Thread(() =>
+            {
+                Thread.Sleep(2500);
+                form.Invoke(new Action(() => title = form.Text));
+                Grant(0);
+            }) { IsBackground = true }.Start();
+        }, TimeSpan.FromSeconds(20));
+        Assert.Matches("^UAC window: 4 minutes and \\d+ seconds left$", title);
+        Assert.True(closed);
+        Assert.Contains("\"seconds_remaining\":0", SecondsLeft());
+    }
+
+    [Fact]
+    public void ViewerListsAndRevokesTheRequestsTheServiceHolds()
+    {
+        ServiceSupport.Configure(ServiceSupport.Region, ServiceSupport.Credential);
+        using (var cloud = ServiceSupport.Cloud())
+        {
+            cloud.Elevations.Add(new Dictionary<string, object> { { "guid", "g-sent" }, { "status", "pending" }, { "user_id", "ann" } });
+            cloud.Elevations.Add(new Dictionary<string, object> { { "guid", "g-ok" }, { "status", "approved" }, { "user_id", "ann" } });
+            ServiceSupport.NewAgent().StartDebug();
+            Assert.True(ServiceSupport.WaitFor(() => (Ask("AgentRequestViewer", "requests") ?? "").Contains("g-ok")));
+
+            string list = Ask("AgentRequestViewer", "requests");
+            Assert.Matches("\"ApprovedRequests\":\\[\\{[^]]*\"g-ok\"", list);
+            Assert.Matches("\"SentRequests\":\\[\\{[^]]*\"g-sent\"", list);
+            Assert.Equal("revoked", Ask("AgentRequestViewer", "guid: g-ok"));
+            Assert.DoesNotContain("g-ok", Ask("AgentRequestViewer", "requests"));
+            Assert.StartsWith("not found", Ask("AgentRequestViewer", "sha256: 00"));
+        }
+    }
+
+    [Fact]
+    public void UserApiPipeResolvesUsersThroughTheCloud()
+    {
+        ServiceSupport.Configure(ServiceSupport.Region, ServiceSupport.Credential);
+        using (var cloud = ServiceSupport.Cloud())
+        {
+            cloud.Users["ann"] = true;
+            ServiceSupport.NewAgent().StartDebug();
+            Assert.True(ServiceSupport.WaitFor(() => service::AgentEndpoint.GetCurrentInstance().IsLoggedIn()));
+            Thread.Sleep(500);
+
+            string known = Ask("CredProAgentApi", "{\"resolve_user\":{\"user\":\"ann\"}}");
+            Assert.Contains("\"resolved_user\":\"ann\"", known);
+            Assert.Contains("\"mfa_enabled\":true", known);
+            string unknown = Ask("CredProAgentApi", "{\"resolve_user\":{\"user\":\"bob\"}}");
+            Assert.Contains("\"error_response\"", unknown);
+            Assert.DoesNotContain("resolved_user", unknown);
+        }
+    }
+
+    [Fact]
+    public void GrantsExpireAndNeedTheFeature()
+    {
+        ServiceSupport.Configure(null, null, uacFeature: true);
+        var cache = ElevationCache.GetInstance();
+        var grants = (Dictionary<uint, ElevationCache.GrantEntry>)typeof(ElevationCache)
+            .GetField("_cache", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).GetValue(cache);
+        grants[7] = new ElevationCache.GrantEntry { ExpiresUtc = DateTime.UtcNow.AddSeconds(-1) };
+        grants[8] = new ElevationCache.GrantEntry { ExpiresUtc = DateTime.UtcNow.AddSeconds(90.7) };
+
+        Assert.False(cache.TryGetGrant(7, out _));
+        Assert.False(grants.ContainsKey(7));
+        Assert.True(cache.GetRemainingSeconds(8, out uint left));
+        Assert.InRange(left, 89u, 90u);
+
+        ServiceSupport.Configure(null, null, uacFeature: false);
+        Assert.False(cache.GetRemainingSeconds(8, out left));
+        Assert.Equal(0u, left);
+        Assert.False(cache.UpdateGrant(8, 5, "r", out string error));
+        Assert.Equal("849648388", error);
+    }
+}
