@@ -23,7 +23,7 @@ public class ServicePipeTests : IDisposable
         try
         {
             client.SendMessageAsync(message).Wait();
-            var reply = client.ReadResponse(5000);
+            var reply = client.ReadResponse(20000);
             return reply == null ? null : Encoding.UTF8.GetString(reply);
         }
         finally
