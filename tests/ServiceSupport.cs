@@ -24,6 +24,7 @@ static class ServiceSupport
 
     static ServiceSupport()
     {
+        if (Directory.Exists(EventLogFolder)) Directory.Delete(EventLogFolder, true);
         Environment.SetEnvironmentVariable("MONO_EVENTLOG_TYPE", "local:" + EventLogFolder);
         Environment.SetEnvironmentVariable("CREDPRO_ADMIN_GROUP", AdminGroup);
         // The machine fingerprint asks for its hash algorithm by one of the product's hidden

@@ -8,7 +8,7 @@ using BeldeZa.Beacon;
 /// The agent's login to the management cloud, with the region and the credential file's text of
 /// MachineSettings. A successful login raises JwtLoginSucceededEvent with the token's claims.
 /// </summary>
-internal sealed class AgentEndpoint : ApiClientBase
+internal sealed class AgentEndpoint : CloudApiClient
 {
     private static AgentEndpoint _instance;
     private static readonly object _padlock = new object();
@@ -36,11 +36,6 @@ internal sealed class AgentEndpoint : ApiClientBase
     public static AgentEndpoint GetCurrentInstance()
     {
         return _instance;
-    }
-
-    public override string BuildUrl(string resource)
-    {
-        return Constants.Http.HTTPS + MachineSettings.GetInstance().GetProviderUrl() + resource;
     }
 
     /// <summary>
@@ -98,8 +93,7 @@ internal sealed class AgentEndpoint : ApiClientBase
                     credential = settings.GetLicenseText(),
                     machine_fingerprint = settings.GetMachineFingerprint()
                 };
-                HttpRequestMessage request = CreateRequest(HttpMethod.Post, "agent/login").WithBody(body, null);
-                LoginResponse response = ReadResponse<LoginResponse>(CreateHttpClient().SendAsync(request), "agent/login");
+                LoginResponse response = Send<LoginResponse>(HttpMethod.Post, "agent/login", body, null);
 
                 _payload = JWTPayload.FromToken(response.token);
                 _token = response.token;

@@ -9,7 +9,7 @@ using CredProAgent.LocalAdmins;
 /// The agent's cloud calls for upgrades, local administrators and agent actions, made with the
 /// endpoint's token.
 /// </summary>
-internal sealed class AgentService : ApiClientBase
+internal sealed class AgentService : CloudApiClient
 {
     private static string _providerUrl;
     private readonly AgentEndpoint _endpoint;
@@ -98,8 +98,7 @@ internal sealed class AgentService : ApiClientBase
         if (token == null)
             throw new InvalidOperationException("Not logged in to the cloud");
 
-        HttpRequestMessage request = CreateRequest(method, resource).WithBody(body, token);
-        return ReadResponse<T>(CreateHttpClient().SendAsync(request), resource);
+        return Send<T>(method, resource, body, token);
     }
 
     [DataContract]

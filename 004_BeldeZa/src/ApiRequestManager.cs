@@ -10,7 +10,7 @@ using CredProAgent.Desktop.PipeRequests;
 /// elevation_rules, crypt_data_request) is passed to the cloud and its answer returned as
 /// ApiResponse; a failure answers error_response.
 /// </summary>
-internal sealed class ApiRequestManager : ApiClientBase
+internal sealed class ApiRequestManager : CloudApiClient
 {
     public const string PipeName = "CredProAgentApi";
 
@@ -33,11 +33,6 @@ internal sealed class ApiRequestManager : ApiClientBase
             _userPipe.Close();
             _userPipe = null;
         }
-    }
-
-    public override string BuildUrl(string resource)
-    {
-        return Constants.Http.HTTPS + MachineSettings.GetInstance().GetProviderUrl() + resource;
     }
 
     internal string Answer(string message)
@@ -68,8 +63,6 @@ internal sealed class ApiRequestManager : ApiClientBase
 
     private T Call<T>(string resource, object body)
     {
-        AgentEndpoint endpoint = AgentEndpoint.GetCurrentInstance();
-        HttpRequestMessage request = CreateRequest(HttpMethod.Post, resource).WithBody(body, endpoint?.GetAccessToken());
-        return ReadResponse<T>(CreateHttpClient().SendAsync(request), resource);
+        return Send<T>(HttpMethod.Post, resource, body, AgentEndpoint.GetCurrentInstance()?.GetAccessToken());
     }
 }

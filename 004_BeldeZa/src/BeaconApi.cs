@@ -5,7 +5,7 @@ using System.Net.Http;
 /// Sends beacons to the cloud with the endpoint's token, or with the access token set for the
 /// environment.
 /// </summary>
-internal sealed class BeaconApi : ApiClientBase
+internal sealed class BeaconApi : CloudApiClient
 {
     private static string _accessToken;
     private readonly AgentEndpoint _endpoint;
@@ -25,11 +25,6 @@ internal sealed class BeaconApi : ApiClientBase
         return new BeaconApi(endpoint);
     }
 
-    public override string BuildUrl(string resource)
-    {
-        return Constants.Http.HTTPS + MachineSettings.GetInstance().GetProviderUrl() + resource;
-    }
-
     /// <summary>
     /// Returns the beacon as the cloud stored it; throws when it was not accepted.
     /// </summary>
@@ -39,7 +34,6 @@ internal sealed class BeaconApi : ApiClientBase
         if (token == null)
             throw new InvalidOperationException("No access token for beacons");
 
-        HttpRequestMessage request = CreateRequest(HttpMethod.Post, "beacons").WithBody(beacon, token);
-        return ReadResponse<BeldeZa.Beacon.Beacon>(CreateHttpClient().SendAsync(request), "beacons");
+        return Send<BeldeZa.Beacon.Beacon>(HttpMethod.Post, "beacons", beacon, token);
     }
 }

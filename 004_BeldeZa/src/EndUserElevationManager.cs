@@ -117,7 +117,7 @@ internal sealed class EndUserElevationManager
     /// <summary>
     /// The cloud's list of this endpoint's elevation requests.
     /// </summary>
-    private sealed class ElevationsApi : ApiClientBase
+    private sealed class ElevationsApi : CloudApiClient
     {
         private readonly AgentEndpoint _endpoint;
 
@@ -126,15 +126,9 @@ internal sealed class EndUserElevationManager
             _endpoint = endpoint;
         }
 
-        public override string BuildUrl(string resource)
-        {
-            return Constants.Http.HTTPS + MachineSettings.GetInstance().GetProviderUrl() + resource;
-        }
-
         public ElevateStatuses GetElevations()
         {
-            HttpRequestMessage request = CreateRequest(HttpMethod.Get, "elevations").WithBody(null, _endpoint?.GetAccessToken());
-            return ReadResponse<ElevateStatuses>(CreateHttpClient().SendAsync(request), "elevations");
+            return Send<ElevateStatuses>(HttpMethod.Get, "elevations", null, _endpoint?.GetAccessToken());
         }
     }
 }

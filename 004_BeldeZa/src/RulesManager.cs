@@ -9,7 +9,7 @@ using CredProAgent.Desktop.PipeRequests;
 /// The elevation rules of this machine: asked from the cloud after login, kept in the rules file
 /// under the agent's data folder, and read back from it at start.
 /// </summary>
-internal sealed class RulesManager : ApiClientBase, IDisposable
+internal sealed class RulesManager : CloudApiClient, IDisposable
 {
     private static readonly RulesManager Instance = new RulesManager();
     private readonly object _lock = new object();
@@ -52,8 +52,7 @@ internal sealed class RulesManager : ApiClientBase, IDisposable
         try
         {
             var filter = new ElevationRulesFilter { rules_type = ElevationRulesFilter.RulesRequestType.All };
-            HttpRequestMessage request = CreateRequest(HttpMethod.Post, "desktop/elevation_rules").WithBody(filter, AgentEndpoint.GetCurrentInstance()?.GetAccessToken());
-            ElevationRulesResponse response = ReadResponse<ElevationRulesResponse>(CreateHttpClient().SendAsync(request), "desktop/elevation_rules");
+            ElevationRulesResponse response = Send<ElevationRulesResponse>(HttpMethod.Post, "desktop/elevation_rules", filter, AgentEndpoint.GetCurrentInstance()?.GetAccessToken());
             Directory.CreateDirectory(Path.GetDirectoryName(GetRulesFilePath()));
             File.WriteAllText(GetRulesFilePath(), ApiJson.ToJson(response));
             ReloadRulesFile();
@@ -62,11 +61,6 @@ internal sealed class RulesManager : ApiClientBase, IDisposable
         {
             Logger.LogError("Could not get the elevation rules from the cloud", ex, false);
         }
-    }
-
-    public override string BuildUrl(string resource)
-    {
-        return Constants.Http.HTTPS + MachineSettings.GetInstance().GetProviderUrl() + resource;
     }
 
     public void Dispose()
