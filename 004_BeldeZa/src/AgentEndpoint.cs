@@ -48,7 +48,9 @@ internal sealed class AgentEndpoint : CloudApiClient
         {
             if (Login())
                 _loginTimer.Change(Timeout.Infinite, Timeout.Infinite);
-        }, null, TimeSpan.Zero, period);
+        });
+        // Armed only once the field holds the timer, which its callback stops.
+        _loginTimer.Change(TimeSpan.Zero, period);
     }
 
     /// <summary>

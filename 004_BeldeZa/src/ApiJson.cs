@@ -5,30 +5,18 @@ using System.Runtime.Serialization.Json;
 using System.Text;
 
 /// <summary>
-/// JSON of the cloud API calls and the pipe messages, and the bearer token of the API calls.
+/// The JSON body and the bearer token of the cloud API calls. The body is written as its own
+/// type, so a derived beacon keeps its members.
 /// </summary>
 internal static class ApiJson
 {
-    public static string ToJson(object value)
+    public static HttpContent Content(object body)
     {
         using (var stream = new MemoryStream())
         {
-            new DataContractJsonSerializer(value.GetType()).WriteObject(stream, value);
-            return Encoding.UTF8.GetString(stream.ToArray());
+            new DataContractJsonSerializer(body.GetType()).WriteObject(stream, body);
+            return new StringContent(Encoding.UTF8.GetString(stream.ToArray()), Encoding.UTF8, "application/json");
         }
-    }
-
-    public static T FromJson<T>(string json)
-    {
-        using (var stream = new MemoryStream(Encoding.UTF8.GetBytes(json)))
-        {
-            return (T)new DataContractJsonSerializer(typeof(T)).ReadObject(stream);
-        }
-    }
-
-    public static HttpContent Content(object body)
-    {
-        return new StringContent(ToJson(body), Encoding.UTF8, "application/json");
     }
 
     public static HttpRequestMessage WithBody(this HttpRequestMessage request, object body, string token)

@@ -1,5 +1,6 @@
 using System;
 using System.Net.Http;
+using System.Text;
 using BeldeZa.API;
 using BeldeZa.CredProAgent;
 using CredProAgent.Desktop;
@@ -37,7 +38,7 @@ internal sealed class ApiRequestManager : CloudApiClient
 
     internal string Answer(string message)
     {
-        ApiRequest request = ApiJson.FromJson<ApiRequest>(message);
+        ApiRequest request = FileUtilities.DeserializeFromJson<ApiRequest>(Encoding.UTF8.GetBytes(message));
         var response = new ApiResponse();
         try
         {
@@ -58,7 +59,7 @@ internal sealed class ApiRequestManager : CloudApiClient
             error.Message = ex.GetBaseException().Message;
             response.error_response = error;
         }
-        return ApiJson.ToJson(response);
+        return Encoding.UTF8.GetString(FileUtilities.SerializeToJson(response));
     }
 
     private T Call<T>(string resource, object body)

@@ -24,24 +24,22 @@ internal static class DeviceInfo
     public static string GetAdDomain()
     {
         string workgroup, domain;
-        try
-        {
-            return NativeMethods.GetWorkgroupAndDomain(out workgroup, out domain) == 0 ? domain ?? string.Empty : string.Empty;
-        }
-        catch (DllNotFoundException)
-        {
-            return string.Empty;
-        }
+        return ReadWorkgroupAndDomain(out workgroup, out domain) ? domain ?? string.Empty : string.Empty;
     }
 
     /// <summary>The machine's workgroup or Azure AD tenant, from the native helper.</summary>
     public static bool TryGetValue(out string value)
     {
         string domain;
-        value = null;
+        return ReadWorkgroupAndDomain(out value, out domain) && !string.IsNullOrEmpty(value);
+    }
+
+    private static bool ReadWorkgroupAndDomain(out string workgroup, out string domain)
+    {
+        workgroup = domain = null;
         try
         {
-            return NativeMethods.GetWorkgroupAndDomain(out value, out domain) == 0 && !string.IsNullOrEmpty(value);
+            return NativeMethods.GetWorkgroupAndDomain(out workgroup, out domain) == 0;
         }
         catch (DllNotFoundException)
         {

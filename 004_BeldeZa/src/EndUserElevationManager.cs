@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Net.Http;
+using System.Text;
 using BeldeZa.Beacon;
 using BeldeZa.CredProAgent;
 
@@ -75,8 +76,9 @@ internal sealed class EndUserElevationManager
             return false;
         }
 
-        string sha256 = System.IO.File.Exists(path) ? FileUtilities.ComputeSha256(path) : null;
-        string md5 = System.IO.File.Exists(path) ? FileUtilities.ComputeMd5(path) : null;
+        bool exists = System.IO.File.Exists(path);
+        string sha256 = exists ? FileUtilities.ComputeSha256(path) : null;
+        string md5 = exists ? FileUtilities.ComputeMd5(path) : null;
         lock (_lock)
         {
             _unsent.Add(new UnsentEndUserElevation(path, null, user, details, md5, sha256));
@@ -91,12 +93,12 @@ internal sealed class EndUserElevationManager
         {
             if (command == QueryRequestsCommand)
             {
-                return ApiJson.ToJson(new PipeEUERequestData
+                return Encoding.UTF8.GetString(FileUtilities.SerializeToJson(new PipeEUERequestData
                 {
                     UnsentRequests = _unsent.ToList(),
                     SentRequests = _sent.ToList(),
                     ApprovedRequests = _approved.ToList()
-                });
+                }));
             }
 
             int removed = 0;

@@ -34,7 +34,7 @@ internal sealed class RulesManager : CloudApiClient, IDisposable
         try
         {
             if (File.Exists(GetRulesFilePath()))
-                rules = ApiJson.FromJson<ElevationRulesResponse>(File.ReadAllText(GetRulesFilePath())).elevation_rules ?? rules;
+                rules = FileUtilities.DeserializeFromJson<ElevationRulesResponse>(File.ReadAllBytes(GetRulesFilePath())).elevation_rules ?? rules;
         }
         catch (Exception ex)
         {
@@ -54,7 +54,7 @@ internal sealed class RulesManager : CloudApiClient, IDisposable
             var filter = new ElevationRulesFilter { rules_type = ElevationRulesFilter.RulesRequestType.All };
             ElevationRulesResponse response = Send<ElevationRulesResponse>(HttpMethod.Post, "desktop/elevation_rules", filter, AgentEndpoint.GetCurrentInstance()?.GetAccessToken());
             Directory.CreateDirectory(Path.GetDirectoryName(GetRulesFilePath()));
-            File.WriteAllText(GetRulesFilePath(), ApiJson.ToJson(response));
+            File.WriteAllBytes(GetRulesFilePath(), FileUtilities.SerializeToJson(response));
             ReloadRulesFile();
         }
         catch (Exception ex)

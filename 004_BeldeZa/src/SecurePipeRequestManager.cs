@@ -1,3 +1,4 @@
+using System.Text;
 using BeldeZa.CredProAgent;
 
 /// <summary>
@@ -18,7 +19,7 @@ internal sealed class SecurePipeRequestManager
 
     internal static string Answer(string message)
     {
-        SecurePipePayloadRequest request = ApiJson.FromJson<SecurePipePayloadRequest>(message);
+        SecurePipePayloadRequest request = FileUtilities.DeserializeFromJson<SecurePipePayloadRequest>(Encoding.UTF8.GetBytes(message));
         var response = new SecurePipePayloadResponse();
         ElevationCache cache = ElevationCache.GetInstance();
 
@@ -45,6 +46,6 @@ internal sealed class SecurePipeRequestManager
         {
             response.response = new GenericResponse { success = false, error_message = "Unknown request" };
         }
-        return ApiJson.ToJson(response);
+        return Encoding.UTF8.GetString(FileUtilities.SerializeToJson(response));
     }
 }

@@ -80,7 +80,7 @@ public sealed class CloudServer : IDisposable
     {
         string guid = Guid.NewGuid().ToString();
         lock (Actions)
-            Actions.Add(new Dictionary<string, object> { { "guid", guid }, { "action", action }, { "object_sid", sid }, { "status", "849650280" }, { "parameters", parameters } });
+            Actions.Add(new Dictionary<string, object> { { "action_guid", guid }, { "action", action }, { "object_sid", sid }, { "status", "849650280" }, { "parameters", parameters } });
         return guid;
     }
 
@@ -193,8 +193,7 @@ public sealed class CloudServer : IDisposable
                 lock (Admins) Admins.RemoveAll(a => sids.Contains((string)a["sid"]));
                 return sids.Select(s => new Dictionary<string, object> { { "sid", s } }).ToList();
             case "GET actions":
-                lock (Actions) return Actions.Where(a => !ActionUpdates.ContainsKey((string)a["guid"]))
-                    .Select(a => new Dictionary<string, object>(a) { ["action_guid"] = a["guid"] }.Where(p => p.Key != "guid").ToDictionary(p => p.Key, p => p.Value)).ToList();
+                lock (Actions) return Actions.Where(a => !ActionUpdates.ContainsKey((string)a["action_guid"])).ToList();
             case "POST desktop/resolve_user":
                 string user = (string)data["user"];
                 bool mfa;
