@@ -121,6 +121,23 @@ public class NotifierTests
     }
 
     [Fact]
+    public void UacExpiredShowsWhenTheUnsentRequestWasMade()
+    {
+        var type = Notifier.GetType("BeldeZa.CredProAgent.UnsentEndUserElevation");
+        var unsent = Activator.CreateInstance(type, "/opt/app/tool.exe", null, "ann", "need it", "m", "s");
+        var json = new MemoryStream();
+        new System.Runtime.Serialization.Json.DataContractJsonSerializer(type).WriteObject(json, unsent);
+        var name = Guid.NewGuid().ToString("N");
+        using (var key = Registry.LocalMachine.CreateSubKey("500795319"))
+            key.SetValue(name, Encoding.UTF8.GetString(json.ToArray()));
+        string shown = null;
+        var ended = TestSupport.RunMain<Form>(Notifier, new[] { "500797133", name }, f => { shown = Text(f); f.Close(); }, TimeSpan.FromSeconds(20));
+        Assert.True(ended);
+        Assert.Contains("/opt/app/tool.exe", shown);
+        Assert.Contains(DateTime.Now.ToShortDateString(), shown);
+    }
+
+    [Fact]
     public void UnknownArgumentClosesItselfAfterFiveSeconds()
     {
         string shown = null;

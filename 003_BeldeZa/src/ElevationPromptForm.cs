@@ -153,7 +153,7 @@ public sealed partial class ElevationPromptForm : Form
     {
         // Render status to form.
         m_RtbMain.AppendText(StackGuard.GetString(500797248)); AppendWithBoldKey(StackGuard.GetString(500796149), unsent.Path);
-        AppendWithBoldKey(StackGuard.GetString(500796130), DateTimeOffset.FromUnixTimeSeconds(unsent.time).DateTime.ToLocalTime().ToString()); AppendWithBoldKey(StackGuard.GetString(500796053), unsent.Reason);
+        AppendWithBoldKey(StackGuard.GetString(500796130), new DateTime(unsent.time * TimeSpan.TicksPerSecond, DateTimeKind.Utc).ToLocalTime().ToString()); AppendWithBoldKey(StackGuard.GetString(500796053), unsent.Reason);
         
         // EOF.
         m_RtbMain.AppendText(StackGuard.GetString(500796032));
