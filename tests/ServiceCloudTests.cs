@@ -12,7 +12,7 @@ public class ServiceCloudTests : IDisposable
 {
     public void Dispose() => ServiceSupport.CloseAgents();
 
-    static string[] BeaconKinds(cloud::CloudServer cloud)
+    internal static string[] BeaconKinds(cloud::CloudServer cloud)
     {
         lock (cloud.Beacons)
             return cloud.Beacons.Select(b => (string)((System.Collections.Generic.Dictionary<string, object>)b["custom"])["credpro_beacon_type"]).ToArray();

@@ -15,7 +15,7 @@ public class ServicePipeTests : IDisposable
     public void Dispose() => ServiceSupport.CloseAgents();
 
     /// <summary>One request over a service pipe, through the countdown window's pipe client.</summary>
-    static string Ask(string pipe, string message)
+    internal static string Ask(string pipe, string message)
     {
         var client = new uacext::PipeClient(pipe);
         client.SetConnectTimeout(5000);
@@ -97,6 +97,39 @@ public class ServicePipeTests : IDisposable
             Assert.Contains("\"error_response\"", unknown);
             Assert.DoesNotContain("resolved_user", unknown);
         }
+    }
+
+    /// <summary>
+    /// A pipe closes while its client is leaving: the leaving connection holds its server while it
+    /// asks for the listener's list, and the close must not hold the list while it waits for the
+    /// server.
+    /// </summary>
+    [Fact]
+    public void PipeClosesWhileItsClientLeaves()
+    {
+        var listener = new service::PipeListener("close-test", message => message);
+        var servers = (List<service::PipeServer>)typeof(service::PipeListener).GetField("_servers", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).GetValue(listener);
+        var server = servers[0];
+        var client = new System.IO.Pipes.NamedPipeClientStream(".", "close-test");
+        client.Connect(5000);
+        Assert.True(ServiceSupport.WaitFor(() => { lock (servers) return servers.Count == 2; }));
+
+        // Runs first among the server's Disconnected handlers, while the leaving connection holds
+        // the server: it waits until the close holds the listener's list.
+        var leaving = new ManualResetEventSlim();
+        var field = typeof(service::PipeServer).GetField("Disconnected", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance);
+        EventHandler<service::TextEventArgs> first = (sender, e) =>
+        {
+            leaving.Set();
+            for (int i = 0; i < 100 && Monitor.TryEnter(servers); i++) { Monitor.Exit(servers); Thread.Sleep(10); }
+        };
+        field.SetValue(server, Delegate.Combine(first, (Delegate)field.GetValue(server)));
+
+        client.Dispose();
+        Assert.True(leaving.Wait(5000));
+        var close = new Thread(listener.Close) { IsBackground = true };
+        close.Start();
+        Assert.True(close.Join(10000));
     }
 
     [Fact]

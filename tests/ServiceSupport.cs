@@ -117,6 +117,47 @@ static class ServiceSupport
         typeof(CredProAgentService).GetMethod("OnStop", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(agent, null);
     }
 
+    /// <summary>The lock file the README gives mono-service: named after the service.</summary>
+    public const string LockFile = "/tmp/EvoNetAgentRemediate.lock";
+
+    /// <summary>
+    /// Starts the service the way the README does: under mono-service from its build folder, with
+    /// a copy of Mono's configuration that gives the fingerprint's hash name a hash.
+    /// </summary>
+    public static Process StartUnderMonoService(string updateRepository = null)
+    {
+        string config = Path.Combine(Path.GetTempPath(), "credpro-monocfg");
+        string machine = Path.Combine(config, "mono", "4.5", "machine.config");
+        if (!File.Exists(machine))
+        {
+            Directory.CreateDirectory(config);
+            TestSupport.Run("cp", "-r /etc/mono " + config);
+            File.WriteAllText(machine, File.ReadAllText(machine)
+                .Replace("</cryptoClasses>", "<cryptoClass agentHash=\"System.Security.Cryptography.SHA256Managed, mscorlib\"/></cryptoClasses>")
+                .Replace("</cryptoNameMapping>", "<nameEntry name=\"849648265\" class=\"agentHash\"/></cryptoNameMapping>"));
+        }
+        File.Delete(LockFile);
+        var start = new ProcessStartInfo("mono-service", "--debug -l:" + LockFile + " CredProAgent.exe")
+        {
+            WorkingDirectory = Path.GetFullPath(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "..", "..", "..", "004_BeldeZa", "bin", "Debug")),
+            UseShellExecute = false
+        };
+        start.EnvironmentVariables["MONO_CFG_DIR"] = config;
+        start.EnvironmentVariables["MONO_REGISTRY_PATH"] = "/etc/mono/registry";
+        if (updateRepository != null) start.EnvironmentVariables["WelnefenRepo"] = updateRepository;
+        var process = Process.Start(start);
+        WaitFor(() => File.Exists(LockFile));
+        return process;
+    }
+
+    /// <summary>Stops a service run under mono-service as the README does, by its lock file's pid.</summary>
+    public static bool StopUnderMonoService(Process service)
+    {
+        if (!service.HasExited)
+            TestSupport.Run("kill", service.Id.ToString());
+        return service.WaitForExit(20000);
+    }
+
     public static T Call<T>(object target, string method, params object[] args)
     {
         return (T)target.GetType().GetMethod(method, BindingFlags.NonPublic | BindingFlags.Instance).Invoke(target, args);

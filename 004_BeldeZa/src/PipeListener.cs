@@ -28,7 +28,7 @@ internal sealed class PipeListener
             if (_closed)
                 return;
 
-            var server = new PipeServer(_name, NamedPipeServerStream.MaxAllowedServerInstances, null);
+            var server = new PipeServer(_name, NamedPipeServerStream.MaxAllowedServerInstances, null, true);
             server.Connected += (sender, e) => Listen();
             server.Disconnected += (sender, e) => { lock (_servers) _servers.Remove(server); };
             server.MessageReceived += (sender, e) =>
@@ -50,16 +50,22 @@ internal sealed class PipeListener
         }
     }
 
+    /// <summary>
+    /// The servers are closed outside the list's lock: a connection's events take the server's
+    /// lock first and then the list's.
+    /// </summary>
     public void Close()
     {
+        PipeServer[] servers;
         lock (_servers)
         {
             _closed = true;
-            foreach (PipeServer server in _servers)
-            {
-                try { server.DisconnectAndClose(); } catch (Exception) { }
-            }
+            servers = _servers.ToArray();
             _servers.Clear();
+        }
+        foreach (PipeServer server in servers)
+        {
+            try { server.DisconnectAndClose(); } catch (Exception) { }
         }
     }
 }
