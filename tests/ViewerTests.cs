@@ -58,7 +58,8 @@ public class ViewerTests
     static string[] Rows(RequestViewerForm form)
     {
         var list = (ListView)typeof(RequestViewerForm).GetField("requestListView", Private).GetValue(form);
-        return list.Items.Cast<ListViewItem>().Select(i => (i.Selected ? "*" : "") + i.Text + "|" + i.SubItems[1].Text + "|" + i.SubItems[3].Text).ToArray();
+        int Column(string header) => list.Columns.Cast<ColumnHeader>().First(c => c.Text == header).Index;
+        return list.Items.Cast<ListViewItem>().Select(i => (i.Selected ? "*" : "") + i.Text + "|" + i.SubItems[Column("File")].Text + "|" + i.SubItems[Column("Status")].Text).ToArray();
     }
 
     static void OnBackground(Form form, Action<RequestViewerForm> work)

@@ -473,11 +473,11 @@ public sealed partial class RequestViewerForm : Form
         requestListView.BorderStyle = System.Windows.Forms.BorderStyle.None;
         requestListView.Columns.AddRange(new[] {
             userChHeader,
-            reasonChHeader,
             file_nameChHeader,
             updatedChHeader,
             statusChHeader,
             stateChHeader,
+            reasonChHeader,
             argsChHeader });
         requestListView.FullRowSelect = true;
         requestListView.HideSelection = false;
