@@ -71,6 +71,60 @@ public class ViewerTests
         }) { IsBackground = true }.Start();
     }
 
+    static Dictionary<string, object> Elevation(string guid, string status, string file) => new Dictionary<string, object>
+    {
+        { "guid", guid }, { "status", status }, { "state", "open" }, { "user_id", "ann" }, { "request_reason", "work" }, { "created_at", 1766160000L },
+        { "executable", new Dictionary<string, object> { { "filepath", file }, { "arguments", "-x" },
+            { "hash", new System.Collections.ArrayList { new Dictionary<string, object> { { "kind", "sha256" }, { "value", "aa" } } } } } }
+    };
+
+    [Fact]
+    public void ListsTheRunningServiceRequestsAndRevokesTheSelectedOne()
+    {
+        ServiceSupport.Configure(ServiceSupport.Region, ServiceSupport.Credential);
+        using (var cloud = ServiceSupport.Cloud())
+        {
+            cloud.Elevations.Add(Elevation("g-sent", "pending", "/opt/app/tool.exe"));
+            cloud.Elevations.Add(Elevation("g-ok", "approved", "/opt/app/make.exe"));
+            var service = ServiceSupport.StartUnderMonoService();
+            string[] listed = null, afterRevoke = null;
+            string held = null;
+            bool? revokeWhileStopped = null, connectedWhileStopped = null;
+            try
+            {
+                TestSupport.RunForm(() => new RequestViewerForm(), form => OnBackground(form, f =>
+                {
+                    var revoke = (Button)typeof(RequestViewerForm).GetField("revokeButton", Private).GetValue(f);
+                    var list = (ListView)typeof(RequestViewerForm).GetField("requestListView", Private).GetValue(f);
+                    T OnForm<T>(Func<T> read) => (T)f.Invoke(read);
+                    ServiceSupport.WaitFor(() => OnForm(() => Rows(f)).Length == 2, 30);
+                    listed = OnForm(() => Rows(f));
+                    OnForm(() => list.Items[1].Selected = true);
+                    ServiceSupport.WaitFor(() => OnForm(() => revoke.Enabled), 10);
+                    OnForm(() => { revoke.PerformClick(); return 0; });
+                    ServiceSupport.WaitFor(() => OnForm(() => Rows(f)).Length == 1, 10);
+                    afterRevoke = OnForm(() => Rows(f));
+                    held = ServicePipeTests.Ask("AgentRequestViewer", "requests");
+
+                    ServiceSupport.StopUnderMonoService(service);
+                    OnForm(() => list.Items[0].Selected = true);
+                    Thread.Sleep(4500);
+                    revokeWhileStopped = OnForm(() => revoke.Enabled);
+                    connectedWhileStopped = OnForm(() => (bool)typeof(RequestViewerForm).GetField("connected", Private).GetValue(f));
+                }), TimeSpan.FromSeconds(90));
+            }
+            finally
+            {
+                ServiceSupport.StopUnderMonoService(service);
+            }
+            Assert.Equal(new[] { "ann|tool.exe|pending", "ann|make.exe|approved" }, listed);
+            Assert.Equal(new[] { "ann|tool.exe|pending" }, afterRevoke);
+            Assert.DoesNotContain("g-ok", held);
+            Assert.False(revokeWhileStopped);
+            Assert.False(connectedWhileStopped);
+        }
+    }
+
     [Fact]
     public void ListShowsTheServiceRequestsAndKeepsTheSelection()
     {
