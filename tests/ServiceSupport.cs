@@ -24,6 +24,9 @@ static class ServiceSupport
 
     static ServiceSupport()
     {
+        // The service and the cloud stand-in share this process's thread pool, and both block pool
+        // threads on synchronous calls; a pool of two threads (one a core) then starves for seconds.
+        ThreadPool.SetMinThreads(32, 32);
         if (Directory.Exists(EventLogFolder)) Directory.Delete(EventLogFolder, true);
         Environment.SetEnvironmentVariable("MONO_EVENTLOG_TYPE", "local:" + EventLogFolder);
         Environment.SetEnvironmentVariable("CREDPRO_ADMIN_GROUP", AdminGroup);
