@@ -3,6 +3,7 @@ extern alias cloud;
 extern alias uacext;
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using System.Text;
 using System.Threading;
 using System.Windows.Forms;
@@ -80,12 +81,19 @@ public class ServicePipeTests : IDisposable
     }
 
     [Fact]
-    public void UserApiPipeResolvesUsersThroughTheCloud()
+    public void UserApiPipeResolvesUsersSendsPushesAndFiltersRulesThroughTheCloud()
     {
         ServiceSupport.Configure(ServiceSupport.Region, ServiceSupport.Credential);
+        var file = System.IO.Path.GetTempFileName();
+        System.IO.File.WriteAllText(file, "tool");
+        string fileHash;
+        using (var sha = System.Security.Cryptography.SHA256.Create())
+            fileHash = BitConverter.ToString(sha.ComputeHash(Encoding.UTF8.GetBytes("tool"))).Replace("-", "").ToLower();
         using (var cloud = ServiceSupport.Cloud())
         {
             cloud.Users["ann"] = true;
+            foreach (var rule in new[] { new[] { "ann", "00" }, new[] { "bob", fileHash }, new[] { "carl", "11" } })
+                cloud.Rules.Add(new Dictionary<string, object> { { "id", cloud.Rules.Count + 1 }, { "name", rule[0] }, { "sha_hash", rule[1] }, { "status", "allow" }, { "enabled", true } });
             ServiceSupport.NewAgent().StartDebug();
             Assert.True(ServiceSupport.WaitFor(() => service::AgentEndpoint.GetCurrentInstance().IsLoggedIn()));
             Thread.Sleep(500);
@@ -96,6 +104,20 @@ public class ServicePipeTests : IDisposable
             string unknown = Ask("CredProAgentApi", "{\"resolve_user\":{\"user\":\"bob\"}}");
             Assert.Contains("\"error_response\"", unknown);
             Assert.DoesNotContain("resolved_user", unknown);
+
+            string push = Ask("CredProAgentApi", "{\"send_push\":{\"user\":\"ann\"}}");
+            Assert.Contains("\"mfa_enabled\":true", push);
+            Assert.Contains("\"resolved_user\":\"ann\"", push);
+            Assert.Contains("\"request_id\":\"" + cloud.Pushes.Single().Key + "\"", push);
+            string unknownPush = Ask("CredProAgentApi", "{\"send_push\":{\"user\":\"bob\"}}");
+            Assert.Contains("\"error_response\"", unknownPush);
+            Assert.DoesNotContain("request_id", unknownPush);
+
+            string Rules(string filter) => string.Join(",", System.Text.RegularExpressions.Regex.Matches(
+                Ask("CredProAgentApi", "{\"elevation_rules\":{" + filter + "}}"), "\"name\":\"(\\w+)\"").Cast<System.Text.RegularExpressions.Match>().Select(m => m.Groups[1].Value));
+            Assert.Equal("ann,bob,carl", Rules("\"rules_type\":0"));
+            Assert.Equal("ann", Rules("\"rules_type\":1,\"full_username\":\"ann\""));
+            Assert.Equal("bob", Rules("\"rules_type\":2,\"file_path\":\"" + file + "\""));
         }
     }
 

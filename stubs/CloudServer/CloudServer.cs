@@ -31,7 +31,8 @@ public sealed class CloudServer : IDisposable
     public readonly List<Dictionary<string, object>> Rules = new List<Dictionary<string, object>>();
     /// <summary>The directory of users: name to whether they use MFA.</summary>
     public readonly Dictionary<string, bool> Users = new Dictionary<string, bool>(StringComparer.OrdinalIgnoreCase);
-    public readonly List<string> Pushes = new List<string>();
+    /// <summary>The pushes sent: request id to user.</summary>
+    public readonly Dictionary<string, string> Pushes = new Dictionary<string, string>();
     public string AgentVersion = "0.0.0.0";
 
     public CloudServer(int port, string region, string credential)
@@ -195,20 +196,22 @@ public sealed class CloudServer : IDisposable
             case "GET actions":
                 lock (Actions) return Actions.Where(a => !ActionUpdates.ContainsKey((string)a["action_guid"])).ToList();
             case "POST desktop/resolve_user":
+            case "POST desktop/send_push":
                 string user = (string)data["user"];
                 bool mfa;
                 lock (Users)
                 {
                     if (!Users.TryGetValue(user, out mfa)) { status = 404; return new Dictionary<string, object> { { "message", "unknown user " + user } }; }
                 }
-                return new Dictionary<string, object> { { "resolved_user", user }, { "mfa_enabled", mfa }, { "user_disabled", false } };
-            case "POST desktop/send_push":
-                lock (Pushes) Pushes.Add((string)data["user"]);
-                return new Dictionary<string, object>();
+                if (path == "desktop/resolve_user")
+                    return new Dictionary<string, object> { { "resolved_user", user }, { "mfa_enabled", mfa }, { "user_disabled", false } };
+                string requestId = Guid.NewGuid().ToString();
+                lock (Pushes) Pushes[requestId] = user;
+                return new Dictionary<string, object> { { "request_id", requestId }, { "resolved_user", user }, { "mfa_enabled", mfa } };
             case "POST desktop/crypt_data":
                 return Crypt(data);
             case "POST desktop/elevation_rules":
-                lock (Rules) return new Dictionary<string, object> { { "total_entries", Rules.Count }, { "elevation_rules", Rules.ToList() } };
+                return ElevationRules(data);
         }
         if (method == "PUT" && path.StartsWith("actions/"))
         {
@@ -217,6 +220,26 @@ public sealed class CloudServer : IDisposable
         }
         status = 404;
         return new Dictionary<string, object> { { "message", "no such resource: " + method + " " + path } };
+    }
+
+    /// <summary>
+    /// The rules of rules_type All (0); for User (1) those named after full_username; for File (2)
+    /// those whose sha_hash is the SHA-256 of the file at file_path.
+    /// </summary>
+    Dictionary<string, object> ElevationRules(Dictionary<string, object> data)
+    {
+        int type = data.ContainsKey("rules_type") ? Convert.ToInt32(data["rules_type"]) : 0;
+        string key = type == 1 ? "name" : "sha_hash", wanted = null;
+        if (type == 1)
+            wanted = (string)data["full_username"];
+        else if (type == 2)
+            using (var file = File.OpenRead((string)data["file_path"]))
+                wanted = BitConverter.ToString(SHA256.Create().ComputeHash(file)).Replace("-", "");
+        lock (Rules)
+        {
+            var rules = Rules.Where(r => (type != 1 && type != 2) || string.Equals(r.ContainsKey(key) ? r[key] as string : null, wanted, StringComparison.OrdinalIgnoreCase)).ToList();
+            return new Dictionary<string, object> { { "total_entries", rules.Count }, { "elevation_rules", rules } };
+        }
     }
 
     /// <summary>
