@@ -31,7 +31,7 @@ public class ServiceProcessTests
             }
             finally
             {
-                if (!service.HasExited) service.Kill();
+                ServiceSupport.StopUnderMonoService(service);
             }
         }
     }
@@ -52,7 +52,7 @@ public class ServiceProcessTests
             var service = ServiceSupport.StartUnderMonoService("http://127.0.0.1:8081");
             try
             {
-                Assert.True(ServiceSupport.WaitFor(() => File.Exists(log) && (File.ReadAllText(log).Contains("[INF]") || File.ReadAllText(log).Contains("[ERR]")), 100));
+                Assert.True(ServiceSupport.WaitFor(() => File.Exists(log) && System.Text.RegularExpressions.Regex.IsMatch(File.ReadAllText(log), @"\[(INF|ERR)\]"), 100));
                 Assert.Contains("Starting updater: " + Path.Combine(service.StartInfo.WorkingDirectory, "EvoUpdater.exe"), ServiceSupport.Log());
                 Assert.DoesNotContain("Failed to get update information", File.ReadAllText(log));
             }

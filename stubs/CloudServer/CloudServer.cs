@@ -229,15 +229,21 @@ public sealed class CloudServer : IDisposable
     Dictionary<string, object> ElevationRules(Dictionary<string, object> data)
     {
         int type = data.ContainsKey("rules_type") ? Convert.ToInt32(data["rules_type"]) : 0;
-        string key = type == 1 ? "name" : "sha_hash", wanted = null;
+        string key = null, wanted = null;
         if (type == 1)
+        {
+            key = "name";
             wanted = (string)data["full_username"];
+        }
         else if (type == 2)
+        {
+            key = "sha_hash";
             using (var file = File.OpenRead((string)data["file_path"]))
                 wanted = BitConverter.ToString(SHA256.Create().ComputeHash(file)).Replace("-", "");
+        }
         lock (Rules)
         {
-            var rules = Rules.Where(r => (type != 1 && type != 2) || string.Equals(r.ContainsKey(key) ? r[key] as string : null, wanted, StringComparison.OrdinalIgnoreCase)).ToList();
+            var rules = Rules.Where(r => key == null || string.Equals(r.ContainsKey(key) ? r[key] as string : null, wanted, StringComparison.OrdinalIgnoreCase)).ToList();
             return new Dictionary<string, object> { { "total_entries", rules.Count }, { "elevation_rules", rules } };
         }
     }
