@@ -4,8 +4,8 @@ set -u
 cd "$(dirname "$0")"
 export DEBIAN_FRONTEND=noninteractive
 if ! command -v mono >/dev/null || ! command -v xvfb-run >/dev/null || ! command -v mono-service >/dev/null \
-   || ! command -v msiinfo >/dev/null || [ ! -f /usr/include/openssl/evp.h ]; then
-  apt-get update -q && apt-get install -y -q mono-complete xvfb xauth gcc msitools openssl libssl-dev || exit 1
+   || ! command -v msiinfo >/dev/null || ! command -v osslsigncode >/dev/null || [ ! -f /usr/include/openssl/evp.h ]; then
+  apt-get update -q && apt-get install -y -q mono-complete xvfb xauth gcc msitools osslsigncode openssl libssl-dev || exit 1
 fi
 export MONO_IOMAP=all
 # Where Mono finds the native stand-ins when a program is loaded from elsewhere (the tests).

@@ -104,9 +104,11 @@ class EmbeddedAssemblyResolver {
     }
     static 
     System.IO.Stream ResolveFile(System.Collections.Generic.Dictionary<string, string> embeddedCollection, string resourceName) {
-        string source;
-        if (embeddedCollection.TryGetValue(resourceName, out source)) {
-            return GetResourceStream(source);
+        foreach (var entry in embeddedCollection) {
+            // A name in the table may go on with a processor architecture, which a request leaves out.
+            if (string.Equals(entry.Key, resourceName, StringComparison.OrdinalIgnoreCase) || entry.Key.StartsWith(resourceName + ",", StringComparison.OrdinalIgnoreCase)) {
+                return GetResourceStream(entry.Value);
+            }
         }
         return null;
     }
@@ -118,10 +120,14 @@ class EmbeddedAssemblyResolver {
     }
     static 
     Assembly ResolveFile(System.Collections.Generic.Dictionary<string, string> embeddedCollection, System.Collections.Generic.Dictionary<string, string> pdbCollection, AssemblyName resourceName) {
-        string name = resourceName.Name.ToLowerInvariant();
+        // The table is keyed by display name: name, version, culture and public key token.
+        string culture = "neutral";
         if (resourceName.CultureInfo != null && !string.IsNullOrEmpty(resourceName.CultureInfo.Name)) {
-            name = resourceName.CultureInfo.Name + ".resources." + name;
+            culture = resourceName.CultureInfo.Name;
         }
+        byte[] token = resourceName.GetPublicKeyToken();
+        string name = string.Format("{0}, version={1}, culture={2}, publickey={3}", resourceName.Name, resourceName.Version, culture,
+            token == null || token.Length == 0 ? "null" : BitConverter.ToString(token).Replace("-", string.Empty));
         byte[] value;
         using (System.IO.Stream stream = ResolveFile(embeddedCollection, name)) {
             if (stream == null) {

@@ -10,6 +10,7 @@ using System.Security;
 using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
 using System.Threading.Tasks;
+using AuthenticodeExaminer;
 using EvoUpdater;
 using Microsoft.Win32;
 using Serilog;
@@ -228,6 +229,9 @@ public static class UpdateService
 
     private static string LoadCertificate(string executablePath)
     {
+        // The signer is compared only once the signature matches the file and chains to a trusted root.
+        if (new FileInspector(executablePath).Validate(RevocationChecking.Offline) != SignatureCheckResult.Valid)
+            throw new SecurityException("File signature is not valid");
         using (var certificate = new X509Certificate2(executablePath))
             return certificate.Thumbprint.ToLower();
     }
@@ -281,7 +285,13 @@ public static class UpdateService
         start.UseShellExecute = false;
         start.CreateNoWindow = true;
 
-        Process.Start(start)?.WaitForExit();
+        using (var process = Process.Start(start))
+        {
+            process.WaitForExit();
+            // msiexec also reports success with a restart pending (3010) or started (1641).
+            if (!new[] { 0, 1641, 3010 }.Contains(process.ExitCode))
+                throw new InvalidOperationException($"Installer exited with code {process.ExitCode}");
+        }
     }
 
     [DataContract]

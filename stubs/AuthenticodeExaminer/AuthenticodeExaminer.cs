@@ -1,7 +1,7 @@
 // Stand-in for the AuthenticodeExaminer package (not served by the NuGet registry here); only the
-// members the programs call. It reads the signature table of a PE file (its certificate directory)
-// and checks each PKCS#7 signature and its signer certificate with .NET's SignedCms. The file's own
-// digest is not recomputed against the signed one.
+// members the programs call. It reads the signature table of a PE file (its certificate directory),
+// checks each PKCS#7 signature and its signer certificate with .NET's SignedCms, and recomputes the
+// file's digest against the signed one.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -30,10 +30,12 @@ namespace AuthenticodeExaminer
     public sealed class FileInspector
     {
         readonly List<AuthenticodeSignature> signatures = new List<AuthenticodeSignature>();
+        readonly byte[] image;
 
         public FileInspector(string filePath)
         {
-            foreach (byte[] blob in ReadCertificateTable(File.ReadAllBytes(filePath)))
+            image = File.ReadAllBytes(filePath);
+            foreach (byte[] blob in ReadCertificateTable(image))
             {
                 var cms = new SignedCms();
                 try { cms.Decode(blob); } catch { continue; }
@@ -52,12 +54,69 @@ namespace AuthenticodeExaminer
             foreach (var signature in signatures)
             {
                 try { signature.Cms.CheckSignature(true); } catch { return SignatureCheckResult.BadDigest; }
+                if (!DigestMatches(signature.Cms.ContentInfo.Content)) return SignatureCheckResult.BadDigest;
                 var chain = new X509Chain();
                 chain.ChainPolicy.RevocationMode = revocationChecking == RevocationChecking.Online ? X509RevocationMode.Online
                     : revocationChecking == RevocationChecking.Offline ? X509RevocationMode.Offline : X509RevocationMode.NoCheck;
                 if (signature.SigningCertificate == null || !chain.Build(signature.SigningCertificate)) return SignatureCheckResult.UntrustedRoot;
             }
             return SignatureCheckResult.Valid;
+        }
+
+        // The signed content (SpcIndirectDataContent) ends in a DigestInfo: the hash algorithm and the
+        // image's hash, taken over the whole file but its checksum, its certificate directory entry
+        // and the certificate table itself.
+        bool DigestMatches(byte[] content)
+        {
+            int pos = 0;
+            Enter(content, ref pos, 0x30);
+            pos = Enter(content, ref pos, 0x30);
+            Enter(content, ref pos, 0x30);
+            int algorithmEnd = Enter(content, ref pos, 0x30);
+            byte[] oid = new byte[Enter(content, ref pos, 0x06) - pos];
+            Array.Copy(content, pos, oid, 0, oid.Length);
+            pos = algorithmEnd;
+            byte[] signed = new byte[Enter(content, ref pos, 0x04) - pos];
+            Array.Copy(content, pos, signed, 0, signed.Length);
+
+            string name = new System.Security.Cryptography.Oid(DecodeOid(oid)).FriendlyName;
+            using (var hash = System.Security.Cryptography.HashAlgorithm.Create(name))
+            {
+                if (hash == null) return false;
+                int pe = BitConverter.ToInt32(image, 0x3C), optional = pe + 24;
+                int entry = optional + (BitConverter.ToUInt16(image, optional) == 0x20B ? 112 : 96) + 4 * 8;
+                long table = BitConverter.ToUInt32(image, entry);
+                hash.TransformBlock(image, 0, optional + 64, null, 0);
+                hash.TransformBlock(image, optional + 68, entry - optional - 68, null, 0);
+                hash.TransformFinalBlock(image, entry + 8, (int)(table > 0 ? table : image.Length) - entry - 8);
+                return System.Linq.Enumerable.SequenceEqual(hash.Hash, signed);
+            }
+        }
+
+        // Reads a DER header of the tag given: pos is left at the value, and the value's end returned.
+        static int Enter(byte[] der, ref int pos, byte tag)
+        {
+            if (der[pos++] != tag) throw new FormatException("Unexpected DER tag");
+            int length = der[pos++];
+            if (length >= 0x80)
+            {
+                int count = length & 0x7F;
+                length = 0;
+                while (count-- > 0) length = (length << 8) | der[pos++];
+            }
+            return pos + length;
+        }
+
+        static string DecodeOid(byte[] oid)
+        {
+            var text = new System.Text.StringBuilder((oid[0] / 40) + "." + (oid[0] % 40));
+            long value = 0;
+            for (int i = 1; i < oid.Length; i++)
+            {
+                value = (value << 7) | (oid[i] & 0x7FL);
+                if ((oid[i] & 0x80) == 0) { text.Append('.').Append(value); value = 0; }
+            }
+            return text.ToString();
         }
 
         // WIN_CERTIFICATE entries of the PE security directory: length, revision, type, then the data.
