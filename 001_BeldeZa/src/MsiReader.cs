@@ -45,7 +45,7 @@ internal sealed class MsiReader
         try
         {
             properties = new Dictionary<string, string>();
-            using (var msi = new Microsoft.Deployment.WindowsInstaller.Database(installerPath, Microsoft.Deployment.WindowsInstaller.DatabaseOpenMode.Direct))
+            using (var msi = new Microsoft.Deployment.WindowsInstaller.Database(installerPath, Microsoft.Deployment.WindowsInstaller.DatabaseOpenMode.ReadOnly))
             {
                 foreach (string propertyName in MsiPropertyNames)
                 {

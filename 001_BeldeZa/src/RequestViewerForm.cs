@@ -300,8 +300,8 @@ public sealed partial class RequestViewerForm : Form
 
         foreach (ColumnHeader col in requestListView.Columns)
         {
-            if (col.Width < ColumnSizes.Length)
-                col.Width = ColumnSizes.Length;
+            if (col.Width < ColumnSizes[col.Index])
+                col.Width = ColumnSizes[col.Index];
         }
     }
 

@@ -61,7 +61,7 @@ sealed class MsiReader
         {
             output = new Dictionary<string, string>();
 
-            using (Database db = new Database(filename, DatabaseOpenMode.Direct))
+            using (Database db = new Database(filename, DatabaseOpenMode.ReadOnly))
             {
                 foreach (string query in MsiPropertyNames)
                 {
