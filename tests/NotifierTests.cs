@@ -138,6 +138,25 @@ public class NotifierTests
     }
 
     [Fact]
+    public void InstallerPayloadCarriesItsPropertiesAndALocalAccountKind()
+    {
+        var msi = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N") + ".msi");
+        const string insert = " -q \"INSERT INTO `Property` (`Property`, `Value`) VALUES ";
+        TestSupport.Run("msibuild", msi + " -q \"CREATE TABLE `Property` (`Property` CHAR(72) NOT NULL, `Value` LONGCHAR NOT NULL PRIMARY KEY `Property`)\""
+            + insert + "('ProductName', 'Tool')\"" + insert + "('ProductVersion', '1.2.3')\"" + insert + "('Manufacturer', 'Acme')\"");
+        var type = Notifier.GetType("BeldeZa.Beacon.ElevatePayload");
+        var payload = type.GetMethod("CreateFromFile").Invoke(null, new object[] { msi, "/qn", "need it", Environment.MachineName + "\\ann", null, null });
+        var json = new MemoryStream();
+        new System.Runtime.Serialization.Json.DataContractJsonSerializer(type).WriteObject(json, payload);
+        var text = Encoding.UTF8.GetString(json.ToArray());
+        Assert.Contains("\"action\":\"install\"", text);
+        Assert.Contains("\"product_name\":\"Tool\"", text);
+        Assert.Contains("\"publisher\":\"Acme\"", text);
+        Assert.Contains("\"version\":\"1.2.3\"", text);
+        Assert.Contains("\"kind\":\"local\"", text);
+    }
+
+    [Fact]
     public void UnknownArgumentClosesItselfAfterFiveSeconds()
     {
         string shown = null;

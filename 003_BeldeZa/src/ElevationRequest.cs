@@ -14,6 +14,7 @@ public sealed class ElevationRequest
     public string UserId;
     public string Arguments;
     public string Guid;
+    public string Copyright;
 
     public ElevationRequest()
     {

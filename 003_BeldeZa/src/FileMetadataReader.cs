@@ -21,7 +21,7 @@ sealed class FileMetadataReader
         // null path, so both give false.
         var ext = Path.GetExtension(fileName);
         // The comparison ignores case, so "setup.MSI" and "app.Exe" both match.
-        return ext != null && ext.EndsWith(extension, StringComparison.CurrentCultureIgnoreCase);
+        return ext != null && ext.EndsWith(extension, StringComparison.OrdinalIgnoreCase);
     }
 
 
@@ -65,11 +65,11 @@ sealed class FileMetadataReader
                 {
                     Company = versionInfo.GetCompany(),
                     ProductVersion = versionInfo.GetProductVersion(),
-                    FileVersion = versionInfo.GetProductName(),
-                    ProductName = versionInfo.GetFileDescription(),
-                    Path = versionInfo.GetFileVersion(),
-                    Arguments = versionInfo.GetInternalName(),
-                    Guid = versionInfo.GetLegalCopyright()
+                    FileVersion = versionInfo.GetFileVersion(),
+                    ProductName = versionInfo.GetProductName(),
+                    Description = versionInfo.GetFileDescription(),
+                    InternalName = versionInfo.GetInternalName(),
+                    Copyright = versionInfo.GetLegalCopyright()
                 };
             }
             else if (IsInstaller(fileName))
@@ -81,7 +81,7 @@ sealed class FileMetadataReader
                 {
                     Company = tray.GetPublisher(),
                     ProductVersion = tray.GetVersion(),
-                    FileVersion = tray.GetProductName(),
+                    ProductName = tray.GetProductName(),
                     Reason = tray.GetComments(),
                     UserId = tray.GetInstallSource()
                 };

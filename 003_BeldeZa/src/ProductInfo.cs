@@ -1,5 +1,6 @@
 /// <summary>
-/// Plain holder for installer metadata; every field stays null until its setter is called.
+/// Plain holder for installer metadata; every field stays null until its setter is called. The
+/// installer properties Manufacturer, ProductVersion and ProductName set it by name.
 /// </summary>
 public sealed class ProductInfo
 {
@@ -8,6 +9,10 @@ public sealed class ProductInfo
     private string productName;
     private string comments;
     private string installSource;
+
+    public string Manufacturer { get => publisher; set => publisher = value; }
+    public string ProductVersion { get => version; set => version = value; }
+    public string ProductName { get => productName; set => productName = value; }
 
 
     public string GetPublisher()

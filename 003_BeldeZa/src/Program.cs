@@ -74,12 +74,14 @@ static class Program
         {
             // A missing key makes writeKey null, and the resulting exception is caught below, so
             // the caller sees null just as for a missing value.
-            RegistryKey writeKey = Registry.LocalMachine.OpenSubKey("QUEUE_REGISTRY_KEY", true);
-            output = writeKey.GetValue(regKey, null) as byte[];
-            // The value is deleted right after reading, so a record can be consumed once only; a
-            // second run with the same reference finds nothing. If only the delete fails, the data
-            // already read is still returned.
-            writeKey.DeleteValue(regKey, false);
+            using (RegistryKey writeKey = Registry.LocalMachine.OpenSubKey("QUEUE_REGISTRY_KEY", true))
+            {
+                output = writeKey.GetValue(regKey, null) as byte[];
+                // The value is deleted right after reading, so a record can be consumed once only; a
+                // second run with the same reference finds nothing. If only the delete fails, the data
+                // already read is still returned.
+                writeKey.DeleteValue(regKey, false);
+            }
         }
         catch (Exception ex)
         {

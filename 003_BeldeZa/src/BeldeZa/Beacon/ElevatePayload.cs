@@ -48,9 +48,9 @@ namespace BeldeZa.Beacon
             CredProNative.GetWorkgroupAndDomain(out string workgroup, out string joinedDomain);
             if (joinedDomain != null && String.Compare(joinedDomain, domain, true) == 0)
             {
-                return "local";
+                return "ad";
             }
-            return "ad";
+            return "local";
         }
 
 
@@ -154,11 +154,11 @@ namespace BeldeZa.Beacon
                     publisher = metadata?.Company,
                     cert_entries = catalogue.Count != 0 ? catalogue : null,
                     filename = Path.GetFileName(file),
-                    file_version = metadata?.Path,
-                    copyright = metadata?.Guid,
-                    internal_name = metadata?.Arguments,
-                    description = metadata?.ProductName,
-                    product_name = metadata?.FileVersion,
+                    file_version = metadata?.FileVersion,
+                    copyright = metadata?.Copyright,
+                    internal_name = metadata?.InternalName,
+                    description = metadata?.Description,
+                    product_name = metadata?.ProductName,
                 }
             };
 
