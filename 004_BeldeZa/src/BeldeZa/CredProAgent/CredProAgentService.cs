@@ -26,7 +26,7 @@ namespace BeldeZa.CredProAgent
         private SecurePipeRequestManager _SecurePipeRequestManager;
         /// <summary>
         /// The queue is filled from OnStart, CheckEndpoint and OnStop and emptied only in
-        /// ProcessQueue, which runs on the polling thread and in OnStop.
+        /// ProcessQueue, which runs on the polling thread and in OnStop; each holds its lock.
         /// </summary>
         private Queue<CredProBeaconPayload> PayloadsQueue { get; set; } = new Queue<CredProBeaconPayload>();
         private Timer _UpdateTimer;
@@ -114,7 +114,7 @@ namespace BeldeZa.CredProAgent
 
                     // The startup beacon only leaves the queue when ProcessQueue runs, on the
                     // polling thread or at stop.
-                    PayloadsQueue.Enqueue(CredProBeaconPayload.CreateAgentStartup());
+                    lock (PayloadsQueue) PayloadsQueue.Enqueue(CredProBeaconPayload.CreateAgentStartup());
 
                     _EndUserElevationManager.StartMonitoring();
                     _RulesManager.ReloadRulesFile();
@@ -175,6 +175,7 @@ namespace BeldeZa.CredProAgent
             {
                 var cpBeaconInstance = CreateBeaconApi();
 
+                lock (PayloadsQueue)
                 while (PayloadsQueue.Count > 0)
                 {
                     // The payload is only peeked here and dequeued after SendBeacon returns, so a
@@ -226,7 +227,7 @@ namespace BeldeZa.CredProAgent
                 // already exists.
                 if (AgentEndpoint.GetCurrentInstance() != null)
                 {
-                    PayloadsQueue.Enqueue(CredProBeaconPayload.CreateAgentStop());
+                    lock (PayloadsQueue) PayloadsQueue.Enqueue(CredProBeaconPayload.CreateAgentStop());
                     ProcessQueue();
                 }
 
@@ -363,7 +364,7 @@ namespace BeldeZa.CredProAgent
                     if (_nConnectionFailCount == 3)
                     {
                         // Send beacon that we are down
-                        PayloadsQueue.Enqueue(CredProBeaconPayload.CreateSystemOffline());
+                        lock (PayloadsQueue) PayloadsQueue.Enqueue(CredProBeaconPayload.CreateSystemOffline());
                         Logger.LogInfo("Endpoint is Down, Beacon");
                     }
                 }
@@ -373,7 +374,7 @@ namespace BeldeZa.CredProAgent
                     // keeps the two beacons paired.
                     if (_nConnectionFailCount >= 3)
                     {
-                        PayloadsQueue.Enqueue(CredProBeaconPayload.CreateSystemOnline());
+                        lock (PayloadsQueue) PayloadsQueue.Enqueue(CredProBeaconPayload.CreateSystemOnline());
                         Logger.LogInfo("Endpoint now Up, Beacon");
                     }
                     _nConnectionFailCount = 0;
@@ -409,20 +410,23 @@ namespace BeldeZa.CredProAgent
         {
             try
             {
-                var clientForAuthenticatedApiAccess = new HttpClient();
-                HttpRequestMessage request = new HttpRequestMessage(HttpMethod.Head, Constants.Http.HTTPS + MachineSettings.GetInstance().GetProviderUrl());
-                var req = clientForAuthenticatedApiAccess.SendAsync(request);
-                // Wait throws an AggregateException when the send faults, which the catch below
-                // turns into a false result.
-                req.Wait();
-                if (req.Exception != null)
-                    throw req.Exception;
+                using (var clientForAuthenticatedApiAccess = new HttpClient())
+                using (HttpRequestMessage request = new HttpRequestMessage(HttpMethod.Head, Constants.Http.HTTPS + MachineSettings.GetInstance().GetProviderUrl()))
+                {
+                    var req = clientForAuthenticatedApiAccess.SendAsync(request);
+                    // Wait throws an AggregateException when the send faults, which the catch below
+                    // turns into a false result.
+                    req.Wait();
+                    if (req.Exception != null)
+                        throw req.Exception;
 
-                _LastConnectionCheck = DateTime.Now;
+                    _LastConnectionCheck = DateTime.Now;
 
-                // Only 200 counts as up; any other status, such as a redirect, counts as a failure
-                // even though the check time was updated.
-                return req.Result.StatusCode == HttpStatusCode.OK;
+                    // Only 200 counts as up; any other status, such as a redirect, counts as a failure
+                    // even though the check time was updated.
+                    using (req.Result)
+                        return req.Result.StatusCode == HttpStatusCode.OK;
+                }
             }
             catch (Exception ex)
             {

@@ -168,10 +168,10 @@ namespace BeldeZa.CredProAgent
         {
             foreach (var local in known)
             {
-                // Unlike the sent-request check, the user is compared case-sensitively here. The
-                // hash is still compared case-insensitively and the arguments case-sensitively. An
-                // instance already in the list matches itself.
-                if ((String.Compare(User, local.User, false) == 0) &&
+                // As in the sent-request check, the user and the hash are compared
+                // case-insensitively and the arguments case-sensitively. An instance already in the
+                // list matches itself.
+                if ((String.Compare(User, local.User, true) == 0) &&
                     (String.Compare(sha256, local.sha256, true) == 0) &&
                     (String.Compare(Arguments, local.Arguments) == 0))
                 {

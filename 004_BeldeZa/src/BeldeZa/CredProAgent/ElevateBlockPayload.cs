@@ -70,9 +70,7 @@ namespace BeldeZa.CredProAgent
         //
         public static ElevateBlockPayload FromJson(string s)
         {
-            // ASCII encoding turns every non-ASCII character into '?', so non-ASCII text in reason
-            // or block does not survive.
-            var mem = new MemoryStream(Encoding.ASCII.GetBytes(s));
+            var mem = new MemoryStream(Encoding.UTF8.GetBytes(s));
             try
             {
                 var serializer = new DataContractJsonSerializer(typeof(ElevateBlockPayload));
