@@ -152,36 +152,50 @@ public sealed partial class LocalAccountApi
         public string Owner;
     }
 
+    // USER_INFO_4, the level of NetUserGetInfo that carries the user's SID.
     public struct UserDetailsNative
     {
         [MarshalAs(UnmanagedType.LPWStr)]
         public string Name;
         [MarshalAs(UnmanagedType.LPWStr)]
-        public string FullName;
-        [MarshalAs(UnmanagedType.LPWStr)]
-        public string Comment;
-        [MarshalAs(UnmanagedType.LPWStr)]
-        public string UserComment;
-        public uint Parameters;
-        public uint Workstations;
+        public string Password;
+        public uint PasswordAge;
         public uint Privilege;
         [MarshalAs(UnmanagedType.LPWStr)]
         public string HomeDirectory;
         [MarshalAs(UnmanagedType.LPWStr)]
+        public string Comment;
+        public uint Flags;
+        [MarshalAs(UnmanagedType.LPWStr)]
         public string ScriptPath;
         public uint AuthFlags;
+        [MarshalAs(UnmanagedType.LPWStr)]
+        public string FullName;
+        [MarshalAs(UnmanagedType.LPWStr)]
+        public string UserComment;
+        [MarshalAs(UnmanagedType.LPWStr)]
+        public string Parameters;
+        [MarshalAs(UnmanagedType.LPWStr)]
+        public string Workstations;
         public uint LastLogon;
         public uint LastLogoff;
         public uint AccountExpires;
-        [MarshalAs(UnmanagedType.LPWStr)]
-        public string Profile;
+        public uint MaxStorage;
+        public uint UnitsPerWeek;
+        public IntPtr LogonHours;
         public uint BadPasswordCount;
+        public uint NumLogons;
         [MarshalAs(UnmanagedType.LPWStr)]
         public string LogonServer;
         public uint CountryCode;
         public uint CodePage;
         public IntPtr SidPointer;
-        public uint Reserved;
+        public uint PrimaryGroupId;
+        [MarshalAs(UnmanagedType.LPWStr)]
+        public string Profile;
+        [MarshalAs(UnmanagedType.LPWStr)]
+        public string HomeDirectoryDrive;
+        public uint PasswordExpired;
     }
 
     public struct HandleHolder
@@ -356,7 +370,7 @@ public sealed partial class LocalAccountApi
         IntPtr bufPtr = IntPtr.Zero;
         try
         {
-            if (NetUserGetInfo(null, name, 11u, out bufPtr) == 0)
+            if (NetUserGetInfo(null, name, 4u, out bufPtr) == 0)
                 return new UserDetails(Marshal.PtrToStructure<UserDetailsNative>(bufPtr));
         }
         finally
@@ -471,8 +485,9 @@ public sealed partial class LocalAccountApi
             SetFullName(plainUser.FullName);
             SetComment(plainUser.Comment);
             SetUserComment(plainUser.UserComment);
-            byte[] sid = new byte[21];
-            Marshal.Copy(plainUser.SidPointer, sid, 0, sid.Length);
+            var userSid = new SecurityIdentifier(plainUser.SidPointer);
+            byte[] sid = new byte[userSid.BinaryLength];
+            userSid.GetBinaryForm(sid, 0);
             SetSidBytes(sid);
         }
 
