@@ -1,6 +1,7 @@
 extern alias uacext;
 using System;
 using System.IO;
+using System.Linq;
 using System.Threading;
 using System.Windows.Forms;
 using Xunit;
@@ -34,11 +35,14 @@ public class UacExtTests
     }
 
     [Fact]
-    public void ManualCloseLaunchesOptionsWindow()
+    public void ManualCloseLaunchesOptionsWindowAndStopsTheCountdown()
     {
         SetHostPath(MarkerScript(out var marker));
-        var closed = TestSupport.RunForm(() => new CountdownForm(130), form => form.Close(), TimeSpan.FromSeconds(20));
+        CountdownForm countdown = null;
+        var closed = TestSupport.RunForm(() => countdown = new CountdownForm(130), form => form.Controls.OfType<Button>().Single().PerformClick(), TimeSpan.FromSeconds(20));
         Assert.True(closed);
+        var timer = (System.Windows.Forms.Timer)typeof(CountdownForm).GetField("timer", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic).GetValue(countdown);
+        Assert.False(timer.Enabled);
         for (int i = 0; i < 50 && !File.Exists(marker); i++) Thread.Sleep(100);
         Assert.True(File.Exists(marker));
     }

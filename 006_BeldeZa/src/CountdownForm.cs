@@ -94,6 +94,8 @@ public sealed partial class CountdownForm : Form
 
     protected override void Dispose(bool disposing)
     {
+        if (disposing)
+            timer.Dispose();
         if (disposing && (components != null))
         {
             components.Dispose();

@@ -3,6 +3,7 @@ using System.IO;
 using System.IO.Pipes;
 using System.Runtime.Serialization.Json;
 using System.Text;
+using System.Threading;
 using System.Threading.Tasks;
 
 /// <summary>
@@ -126,9 +127,10 @@ public sealed partial class PipeClient : IPipeMessenger, IPipeConnection
                 bool messageMode = true;
                 try { pipe.ReadMode = PipeTransmissionMode.Message; } catch (PlatformNotSupportedException) { messageMode = false; }
 
-                while (!timedOut)
+                // The callback sets the flags on another thread, so the loop reads them volatile.
+                while (!Volatile.Read(ref timedOut))
                 {
-                    if (!readPending)
+                    if (!Volatile.Read(ref readPending))
                     {
                         readPending = true;
                         // The callback is created on the first read and reused for every later
