@@ -54,7 +54,7 @@ namespace AuthenticodeExaminer
             foreach (var signature in signatures)
             {
                 try { signature.Cms.CheckSignature(true); } catch { return SignatureCheckResult.BadDigest; }
-                if (!DigestMatches(signature.Cms.ContentInfo.Content)) return SignatureCheckResult.BadDigest;
+                if (!DigestMatches(signature.Cms)) return SignatureCheckResult.BadDigest;
                 var chain = new X509Chain();
                 chain.ChainPolicy.RevocationMode = revocationChecking == RevocationChecking.Online ? X509RevocationMode.Online
                     : revocationChecking == RevocationChecking.Offline ? X509RevocationMode.Offline : X509RevocationMode.NoCheck;
@@ -63,31 +63,27 @@ namespace AuthenticodeExaminer
             return SignatureCheckResult.Valid;
         }
 
-        // The signed content (SpcIndirectDataContent) ends in a DigestInfo: the hash algorithm and the
-        // image's hash, taken over the whole file but its checksum, its certificate directory entry
-        // and the certificate table itself.
-        bool DigestMatches(byte[] content)
+        // The signed content (SpcIndirectDataContent) ends in a DigestInfo: the hash algorithm, which is
+        // the signer's, and the image's hash, taken over the whole file but its checksum, its
+        // certificate directory entry and the certificate table itself.
+        bool DigestMatches(SignedCms cms)
         {
+            byte[] content = cms.ContentInfo.Content;
             int pos = 0;
             Enter(content, ref pos, 0x30);
             pos = Enter(content, ref pos, 0x30);
             Enter(content, ref pos, 0x30);
-            int algorithmEnd = Enter(content, ref pos, 0x30);
-            byte[] oid = new byte[Enter(content, ref pos, 0x06) - pos];
-            Array.Copy(content, pos, oid, 0, oid.Length);
-            pos = algorithmEnd;
+            pos = Enter(content, ref pos, 0x30);
             byte[] signed = new byte[Enter(content, ref pos, 0x04) - pos];
             Array.Copy(content, pos, signed, 0, signed.Length);
 
-            string name = new System.Security.Cryptography.Oid(DecodeOid(oid)).FriendlyName;
-            using (var hash = System.Security.Cryptography.HashAlgorithm.Create(name))
+            using (var hash = System.Security.Cryptography.HashAlgorithm.Create(cms.SignerInfos[0].DigestAlgorithm.FriendlyName))
             {
                 if (hash == null) return false;
-                int pe = BitConverter.ToInt32(image, 0x3C), optional = pe + 24;
-                int entry = optional + (BitConverter.ToUInt16(image, optional) == 0x20B ? 112 : 96) + 4 * 8;
+                int entry = CertificateDirectoryEntry(image), checksum = BitConverter.ToInt32(image, 0x3C) + 24 + 64;
                 long table = BitConverter.ToUInt32(image, entry);
-                hash.TransformBlock(image, 0, optional + 64, null, 0);
-                hash.TransformBlock(image, optional + 68, entry - optional - 68, null, 0);
+                hash.TransformBlock(image, 0, checksum, null, 0);
+                hash.TransformBlock(image, checksum + 4, entry - checksum - 4, null, 0);
                 hash.TransformFinalBlock(image, entry + 8, (int)(table > 0 ? table : image.Length) - entry - 8);
                 return System.Linq.Enumerable.SequenceEqual(hash.Hash, signed);
             }
@@ -107,16 +103,11 @@ namespace AuthenticodeExaminer
             return pos + length;
         }
 
-        static string DecodeOid(byte[] oid)
+        // The security entry of the PE data directories, after the optional header's fixed fields.
+        static int CertificateDirectoryEntry(byte[] image)
         {
-            var text = new System.Text.StringBuilder((oid[0] / 40) + "." + (oid[0] % 40));
-            long value = 0;
-            for (int i = 1; i < oid.Length; i++)
-            {
-                value = (value << 7) | (oid[i] & 0x7FL);
-                if ((oid[i] & 0x80) == 0) { text.Append('.').Append(value); value = 0; }
-            }
-            return text.ToString();
+            int optional = BitConverter.ToInt32(image, 0x3C) + 24;
+            return optional + (BitConverter.ToUInt16(image, optional) == 0x20B ? 112 : 96) + 4 * 8;
         }
 
         // WIN_CERTIFICATE entries of the PE security directory: length, revision, type, then the data.
@@ -125,9 +116,7 @@ namespace AuthenticodeExaminer
             if (image.Length < 0x40 || image[0] != 'M' || image[1] != 'Z') yield break;
             int pe = BitConverter.ToInt32(image, 0x3C);
             if (pe < 0 || pe + 24 + 2 > image.Length || BitConverter.ToUInt32(image, pe) != 0x4550) yield break;
-            int optional = pe + 24;
-            int directories = optional + (BitConverter.ToUInt16(image, optional) == 0x20B ? 112 : 96);
-            int entry = directories + 4 * 8;
+            int entry = CertificateDirectoryEntry(image);
             if (entry + 8 > image.Length) yield break;
             long offset = BitConverter.ToUInt32(image, entry), size = BitConverter.ToUInt32(image, entry + 4);
             long end = Math.Min(offset + size, image.Length);
