@@ -34,7 +34,7 @@ public sealed partial class RequestViewerForm : Form
         // Disable the Revoke button upon launch
         revokeButton.Enabled = false;
 
-        Icon = Resources2.GetIcon();
+        Icon = AgentRequestViewer.Properties.Resources.GetIcon();
         // Captured before any autosizing, so these are the designer widths that
         // AutosizeRequestList restores when the list is empty.
         RecordColumnWidths();
@@ -117,9 +117,9 @@ public sealed partial class RequestViewerForm : Form
             updateTimer.Enabled = false;
             updateTimer.Interval = 2000;
 
-            bool IsServiceRunning = IsRemediationServiceRunning();
-            DisplayStatus(IsServiceRunning);
-            if (IsServiceRunning)
+            bool serviceRunning = IsRemediationServiceRunning();
+            DisplayStatus(serviceRunning);
+            if (serviceRunning)
                 Task.Run(() => UpdateLists());
             else
             {
@@ -214,8 +214,7 @@ public sealed partial class RequestViewerForm : Form
         try
         {
             bool serviceRunning = IsRemediationServiceRunning();
-            bool AllowButton = serviceRunning && requestListView.SelectedIndices.Count > 0;
-            revokeButton.Enabled = AllowButton;
+            revokeButton.Enabled = serviceRunning && requestListView.SelectedIndices.Count > 0;
         }
         catch
         {
@@ -338,23 +337,20 @@ public sealed partial class RequestViewerForm : Form
 
     private void RevokeRequest(String target)
     {
-        PipeClient ca = null;
+        PipeClient client = null;
         try
         {
-            PipeClient elevateClient = new PipeClient("AgentRequestViewer");
-            elevateClient.Timeout(5000);
-            // ca is assigned only after construction and the timeout call succeed, so the finally
-            // block disposes a client only when one exists.
-            ca = elevateClient;
-            ca.Start();
+            client = new PipeClient("AgentRequestViewer");
+            client.Timeout(5000);
+            client.Start();
             // Wait blocks the UI thread until the command completes or throws. Exceptions reach
             // the MessageBox in RevokeButton_Click.
-            ca.SendCommandAsync(target).Wait();
+            client.SendCommandAsync(target).Wait();
         }
         finally
         {
-            if (ca != null)
-                ca.Dispose();
+            if (client != null)
+                client.Dispose();
         }
     }
 
