@@ -12,7 +12,7 @@ public class UacExtTests
 {
     static void SetHostPath(string path)
     {
-        typeof(CountdownForm).Assembly.GetType("Program").GetMethod("SetStoredText").Invoke(null, new object[] { path });
+        typeof(CountdownForm).Assembly.GetType("Program").GetMethod("SetHostPath").Invoke(null, new object[] { path });
     }
 
     static string MarkerScript(out string marker)

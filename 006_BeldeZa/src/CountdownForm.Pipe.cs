@@ -45,7 +45,7 @@ public sealed partial class CountdownForm
     /// </summary>
     private void LaunchOptionsWindow()
     {
-        var path = Program.GetStoredText();
+        var path = Program.GetHostPath();
         if (!string.IsNullOrEmpty(path))
         {
             Process.Start(path);

@@ -52,7 +52,7 @@ public sealed partial class CountdownForm : Form
         // For example, 130 seconds shows as 2 minutes and 10 seconds.
         var minutes = remaining / 60;
         var seconds = remaining % 60;
-        Text = string.Format(ResourceAccessor.UNew_UAC_Window_1d_minutes_and_1d_seconds__0, minutes, seconds);
+        Text = string.Format(ResourceAccessor.UAC_Window_Time_Left, minutes, seconds);
         timer.Enabled = true;
     }
 
@@ -79,12 +79,11 @@ public sealed partial class CountdownForm : Form
         using (var ms = new MemoryStream(payload))
         {
             var deserializer = new DataContractJsonSerializer(typeof(T));
-            var result = deserializer.ReadObject(ms);
-            return (T)result;
+            return (T)deserializer.ReadObject(ms);
         }
     }
 
-    private void Form1_FormClosed(object sender, FormClosedEventArgs e)
+    private void CountdownForm_FormClosed(object sender, FormClosedEventArgs e)
     {
         if (showOptions)
         {
@@ -111,7 +110,7 @@ public sealed partial class CountdownForm : Form
         this.buttonQuit.Name = "buttonQuit";
         this.buttonQuit.Size = new System.Drawing.Size(184, 28);
         this.buttonQuit.TabIndex = 0;
-        this.buttonQuit.Text = ResourceAccessor.Close_UAC_Windo_25_;
+        this.buttonQuit.Text = ResourceAccessor.Close_UAC_Window;
         this.buttonQuit.UseVisualStyleBackColor = true;
         this.buttonQuit.Click += new System.EventHandler(this.buttonQuit_Click);
         this.AutoScaleDimensions = new System.Drawing.SizeF(6F, 13F);
@@ -121,12 +120,12 @@ public sealed partial class CountdownForm : Form
         this.FormBorderStyle = System.Windows.Forms.FormBorderStyle.FixedToolWindow;
         this.MaximizeBox = false;
         this.MinimizeBox = false;
-        this.Name = "Form1";
+        this.Name = "CountdownForm";
         this.ShowInTaskbar = false;
         this.StartPosition = System.Windows.Forms.FormStartPosition.Manual;
         this.Text = "New UAC Window [__] minutes and [__] seconds";
         this.TopMost = true;
-        this.FormClosed += new System.Windows.Forms.FormClosedEventHandler(this.Form1_FormClosed);
+        this.FormClosed += new System.Windows.Forms.FormClosedEventHandler(this.CountdownForm_FormClosed);
         this.ResumeLayout(false);
     }
 }

@@ -16,9 +16,9 @@ public sealed partial class PipeClient : IPipeMessenger, IPipeConnection
     readonly NamedPipeClientStream pipe;
     int _timeout;
 
-    public PipeClient(string processName)
+    public PipeClient(string pipeName)
     {
-        pipe = new NamedPipeClientStream(".", processName, PipeDirection.InOut, PipeOptions.Asynchronous);
+        pipe = new NamedPipeClientStream(".", pipeName, PipeDirection.InOut, PipeOptions.Asynchronous);
     }
 
     public void Connect()
@@ -135,7 +135,7 @@ public sealed partial class PipeClient : IPipeMessenger, IPipeConnection
                         readPending = true;
                         // The callback is created on the first read and reused for every later
                         // one.
-                        pipe.BeginRead(readBuffer, 0, 2048, callback ?? (callback = ar =>
+                        pipe.BeginRead(readBuffer, 0, readBuffer.Length, callback ?? (callback = ar =>
                         {
                             try
                             {

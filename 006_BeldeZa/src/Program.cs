@@ -2,17 +2,17 @@ using System;
 
 static class Program
 {
-    static string hostPathNameValue;
+    static string hostPath;
     static uint timeout;
 
-    public static string GetStoredText()
+    public static string GetHostPath()
     {
-        return hostPathNameValue;
+        return hostPath;
     }
 
-    public static void SetStoredText(string value)
+    public static void SetHostPath(string value)
     {
-        hostPathNameValue = value;
+        hostPath = value;
     }
 
     static uint GetTimeout()
@@ -43,17 +43,17 @@ static class Program
     }
 
     /// <summary>
-    /// The optional second argument is stored as text, and any further arguments are ignored.
+    /// The optional second argument is stored as the host path, and any further arguments are ignored.
     /// </summary>
     static bool ProcessArgs(string[] args)
     {
-        uint i;
-        if (args.Length >= 1 && uint.TryParse(args[0], out i))
+        uint seconds;
+        if (args.Length >= 1 && uint.TryParse(args[0], out seconds))
         {
-            SetTimeout(i);
+            SetTimeout(seconds);
             if (args.Length >= 2)
             {
-                SetStoredText(args[1]);
+                SetHostPath(args[1]);
             }
             return true;
         }

@@ -33,13 +33,13 @@ internal sealed class ResourceAccessor
         resourceCulture = value;
     }
 
-    internal static string UNew_UAC_Window_1d_minutes_and_1d_seconds__0
+    internal static string UAC_Window_Time_Left
     {
-        get { return GetResourceManager().GetString("UNew_UAC_Window_1d_minutes_and_1d_seconds__0", resourceCulture); }
+        get { return GetResourceManager().GetString("UAC_Window_Time_Left", resourceCulture); }
     }
 
-    internal static string Close_UAC_Windo_25_
+    internal static string Close_UAC_Window
     {
-        get { return GetResourceManager().GetString("Close_UAC_Windo_25_", resourceCulture); }
+        get { return GetResourceManager().GetString("Close_UAC_Window", resourceCulture); }
     }
 }
