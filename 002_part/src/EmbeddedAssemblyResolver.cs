@@ -40,7 +40,7 @@ class EmbeddedAssemblyResolver {
         currentDomain.AssemblyResolve += new ResolveEventHandler(OnAssemblyResolve);
     }
     public static 
-    Assembly OnAssemblyResolve(object Sender, ResolveEventArgs args) {
+    Assembly OnAssemblyResolve(object sender, ResolveEventArgs args) {
         lock (resolutionLock) {
             if (resolvingFailed.ContainsKey(args.Name))
                 return null;
@@ -119,14 +119,14 @@ class EmbeddedAssemblyResolver {
         return result;
     }
     static 
-    Assembly ResolveFile(System.Collections.Generic.Dictionary<string, string> embeddedCollection, System.Collections.Generic.Dictionary<string, string> pdbCollection, AssemblyName resourceName) {
+    Assembly ResolveFile(System.Collections.Generic.Dictionary<string, string> embeddedCollection, System.Collections.Generic.Dictionary<string, string> pdbCollection, AssemblyName assemblyName) {
         // The table is keyed by display name: name, version, culture and public key token.
         string culture = "neutral";
-        if (resourceName.CultureInfo != null && !string.IsNullOrEmpty(resourceName.CultureInfo.Name)) {
-            culture = resourceName.CultureInfo.Name;
+        if (assemblyName.CultureInfo != null && !string.IsNullOrEmpty(assemblyName.CultureInfo.Name)) {
+            culture = assemblyName.CultureInfo.Name;
         }
-        byte[] token = resourceName.GetPublicKeyToken();
-        string name = string.Format("{0}, version={1}, culture={2}, publickey={3}", resourceName.Name, resourceName.Version, culture,
+        byte[] token = assemblyName.GetPublicKeyToken();
+        string name = string.Format("{0}, version={1}, culture={2}, publickey={3}", assemblyName.Name, assemblyName.Version, culture,
             token == null || token.Length == 0 ? "null" : BitConverter.ToString(token).Replace("-", string.Empty));
         byte[] value;
         using (System.IO.Stream stream = ResolveFile(embeddedCollection, name)) {
