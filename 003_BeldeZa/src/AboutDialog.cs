@@ -6,7 +6,7 @@ using System.Windows.Forms;
 public sealed partial class AboutDialog : Form
 {
     private string defaultText = "\n";
-    private Font underOne;
+    private Font regular;
     private Font bold;
 
 
@@ -44,7 +44,7 @@ public sealed partial class AboutDialog : Form
         richTextBox1.SelectionFont = bold;
         richTextBox1.AppendText(label);
         richTextBox1.AppendText(": ");
-        richTextBox1.SelectionFont = underOne;
+        richTextBox1.SelectionFont = regular;
         richTextBox1.AppendText(value is null ? String.Empty : value);
     }
 
@@ -58,10 +58,10 @@ public sealed partial class AboutDialog : Form
     private void _determineFonts()
     {
         // The guard lets the fonts be derived only once, even if this is called again.
-        if (underOne is null)
+        if (regular is null)
         {
-            underOne = richTextBox1.SelectionFont;
-            bold = new Font(underOne, FontStyle.Bold);
+            regular = richTextBox1.SelectionFont;
+            bold = new Font(regular, FontStyle.Bold);
         }
     }
 }

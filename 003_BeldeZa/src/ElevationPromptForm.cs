@@ -23,7 +23,7 @@ public sealed partial class ElevationPromptForm : Form
     private BeldeZa.Beacon.ElevateStatus m_Status;
     private Font m_BlackText;
     private Font m_BoldText;
-    private System.Threading.Timer m_hBtnThread;
+    private System.Threading.Timer m_ElevateTimer;
     private BeldeZa.CredProAgent.UnsentEndUserElevation m_UnsentElevation;
     private System.ComponentModel.IContainer components;
     private System.Windows.Forms.Button m_BtnElevate;
@@ -49,17 +49,17 @@ public sealed partial class ElevationPromptForm : Form
             AppLogger.LogIfTrace(sb.ToString());
         }
 
-        // create # of arguments.
-        string argNo = string.Empty; if (Program.CommandLineArgs.Length != 0) argNo = Program.CommandLineArgs[0];
+        // The first argument names the mode.
+        string mode = string.Empty; if (Program.CommandLineArgs.Length != 0) mode = Program.CommandLineArgs[0];
 
         // Determine element launch to render based on argument in main().
-        if (argNo == StackGuard.GetString(500796977)) { LoadRequest(); EndElevation(); RenderEndUserElevationFormApproved(); AppLogger.LogIfInformation(string.Format(StackGuard.GetString(500797160), argNo, m_Status)); return; }
-        if (argNo == StackGuard.GetString(500796962)) { LoadRequest(); EndElevation(); RenderEndUserElevationFormUacExpired(); AppLogger.LogIfInformation(string.Format(StackGuard.GetString(500797160), argNo, m_Status)); OnLaunchedProcess(m_Status); return; }
-        if (argNo == StackGuard.GetString(500797149)) { m_EndUserElevation = true; m_RtbMain.AppendText(StackGuard.GetString(500797073)); ParseCredProArguments(); m_RtbMain.AppendText(m_FilePath); AppLogger.LogIfInformation(StackGuard.GetString(500797107) + argNo + StackGuard.GetString(500797100) + m_FilePath); return; }
-        if (argNo == StackGuard.GetString(500797133)) { RenderElevationFormUacExpired(); return; } if (argNo == StackGuard.GetString(500797176)) { RenderEndUserElevationForm(); return; }
+        if (mode == StackGuard.GetString(500796977)) { LoadRequest(); EndElevation(); RenderEndUserElevationFormApproved(); AppLogger.LogIfInformation(string.Format(StackGuard.GetString(500797160), mode, m_Status)); return; }
+        if (mode == StackGuard.GetString(500796962)) { LoadRequest(); EndElevation(); RenderEndUserElevationFormUacExpired(); AppLogger.LogIfInformation(string.Format(StackGuard.GetString(500797160), mode, m_Status)); OnLaunchedProcess(m_Status); return; }
+        if (mode == StackGuard.GetString(500797149)) { m_EndUserElevation = true; m_RtbMain.AppendText(StackGuard.GetString(500797073)); ParseCredProArguments(); m_RtbMain.AppendText(m_FilePath); AppLogger.LogIfInformation(StackGuard.GetString(500797107) + mode + StackGuard.GetString(500797100) + m_FilePath); return; }
+        if (mode == StackGuard.GetString(500797133)) { RenderElevationFormUacExpired(); return; } if (mode == StackGuard.GetString(500797176)) { RenderEndUserElevationForm(); return; }
 
         // Unknown argument.
-        m_RtbMain.Text = StackGuard.GetString(500796765); CreateTimer(5); AppLogger.LogIfError(StackGuard.GetString(500796778) + argNo);
+        m_RtbMain.Text = StackGuard.GetString(500796765); CreateTimer(5); AppLogger.LogIfError(StackGuard.GetString(500796778) + mode);
     }
     private void CreateTimer(int start) { m_TimeoutCountdown = start; m_Timer = new System.Windows.Forms.Timer(); m_Timer.Interval = 1000; m_Timer.Tick += new EventHandler(OnTimerTickEvent); m_Timer.Start(); }
 
@@ -164,7 +164,7 @@ public sealed partial class ElevationPromptForm : Form
         m_RtbMain.AppendText(StackGuard.GetString(500797248)); m_RtbMain.SelectionFont = m_BoldText; m_RtbMain.AppendText(key); m_RtbMain.AppendText(StackGuard.GetString(500797328)); m_RtbMain.SelectionFont = m_BlackText; m_RtbMain.AppendText(text ?? string.Empty);
     }
     static string GetExpectedUacManifest() { return Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.System), StackGuard.GetString(500795768)); }
-    void BtnEscalate_Click(object sender, EventArgs e) { LaunchElevated(m_Status.user_id, m_Status.executable.filepath, m_Status.executable.arguments); }
+    void BtnElevate_Click(object sender, EventArgs e) { LaunchElevated(m_Status.user_id, m_Status.executable.filepath, m_Status.executable.arguments); }
     static string Trim(string file) { char[] delims = new char[] { ' ', '"' }; return file.Trim(delims); }
     public static void LaunchElevatedProcess(string who, string file, string arguments)
     {
@@ -188,7 +188,7 @@ public sealed partial class ElevationPromptForm : Form
         AppLogger.LogIfInformation(StackGuard.GetString(500795648) + who + StackGuard.GetString(500795864) + binary + StackGuard.GetString(500795854) + launch_arguments + StackGuard.GetString(500795890) + file + StackGuard.GetString(500795807) + arguments);
 
         // Launch.
-        uint pid; string xtra; if (CredProNative.LaunchProcessUnderUserSession(who, binary, launch_arguments, out pid, out xtra) != 0) { AppLogger.LogIfError(StackGuard.GetString(500795783) + who + StackGuard.GetString(500795475) + binary + StackGuard.GetString(500795475) + launch_arguments + StackGuard.GetString(500795890) + file + StackGuard.GetString(500795807) + arguments + StackGuard.GetString(500795467) + xtra); }
+        uint pid; string error; if (CredProNative.LaunchProcessUnderUserSession(who, binary, launch_arguments, out pid, out error) != 0) { AppLogger.LogIfError(StackGuard.GetString(500795783) + who + StackGuard.GetString(500795475) + binary + StackGuard.GetString(500795475) + launch_arguments + StackGuard.GetString(500795890) + file + StackGuard.GetString(500795807) + arguments + StackGuard.GetString(500795467) + error); }
     }
     void LaunchElevated(string who, string file, string arguments)
     {
@@ -202,16 +202,16 @@ public sealed partial class ElevationPromptForm : Form
         Close();
     }
     void BtnCancel_Click(object sender, EventArgs e) { Close(); }
-    void FrmUAC_Shown(object sender, EventArgs e) { if (m_EndUserElevation) { /* Disable the window reference. */ m_EndUserElevation = false; m_hBtnThread = new System.Threading.Timer(OnEndUserElevationElevateThreadedCallback, this, 100, Timeout.Infinite); } }
+    void ElevationPromptForm_Shown(object sender, EventArgs e) { if (m_EndUserElevation) { /* Disable the window reference. */ m_EndUserElevation = false; m_ElevateTimer = new System.Threading.Timer(OnEndUserElevationElevateThreadedCallback, this, 100, Timeout.Infinite); } }
     void EndUserElevationElevateThreadedWorker()
     {
         // Do we need to invoke the thread?
-        if (InvokeRequired) { Action del = new Action(EndUserElevationElevateThreadedWorkerSafe); Invoke(del); return; }
+        if (InvokeRequired) { Invoke(new Action(EndUserElevationElevateThreadedWorkerSafe)); return; }
 
         // Call into the thread safe invocation.
         LaunchElevated(m_PID, m_FilePath, m_Arguments); 
     }
-    static void OnEndUserElevationElevateThreadedCallback(object state) { ElevationPromptForm _this = (ElevationPromptForm)state; _this.EndUserElevationElevateThreadedWorker(); }
+    static void OnEndUserElevationElevateThreadedCallback(object state) { ((ElevationPromptForm)state).EndUserElevationElevateThreadedWorker(); }
     void RenderEndUserElevationForm()
     {
         // Ask the user to elevate if they choose.
@@ -236,10 +236,10 @@ public sealed partial class ElevationPromptForm : Form
         try
         {
             // When this event happens, we need to kill the process that is requesting credentials on the system.
-            if (m_Status!= null) { uint last_process_id; string last_process_path; 
-                CredProNative.LaunchProcessAsUser(m_Status.user_id, GetKillProcessName(), null, out last_process_id, out last_process_path); }
-            else if (m_UnsentElevation!=null) { uint last_process_id; string last_process_path; 
-                CredProNative.LaunchProcessAsUser(m_UnsentElevation.User, GetKillProcessName(), null, out last_process_id, out last_process_path); }
+            if (m_Status!= null) { uint last_process_id; string error_message; 
+                CredProNative.LaunchProcessAsUser(m_Status.user_id, GetKillProcessName(), null, out last_process_id, out error_message); }
+            else if (m_UnsentElevation!=null) { uint last_process_id; string error_message; 
+                CredProNative.LaunchProcessAsUser(m_UnsentElevation.User, GetKillProcessName(), null, out last_process_id, out error_message); }
         }
         catch (Exception ex) { MessageBox.Show(StackGuard.GetString(500794916) + ex.Message); }
 
@@ -264,7 +264,7 @@ public sealed partial class ElevationPromptForm : Form
         m_BtnClipboardGuid = new System.Windows.Forms.Button();
         SuspendLayout();
         // 
-        // m_BtnEscalate
+        // m_BtnElevate
         // 
         m_BtnElevate.Anchor = ((System.Windows.Forms.AnchorStyles)(System.Windows.Forms.AnchorStyles.Bottom | System.Windows.Forms.AnchorStyles.Left));
         m_BtnElevate.Location = new System.Drawing.Point(232, 167);
@@ -274,7 +274,7 @@ public sealed partial class ElevationPromptForm : Form
         m_BtnElevate.Text = StackGuard.GetString(500795010);
         m_BtnElevate.UseVisualStyleBackColor = true;
         m_BtnElevate.Visible = false;
-        m_BtnElevate.Click += new System.EventHandler(BtnEscalate_Click);
+        m_BtnElevate.Click += new System.EventHandler(BtnElevate_Click);
         // 
         // m_BtnCancel
         // 
@@ -324,7 +324,7 @@ public sealed partial class ElevationPromptForm : Form
         StartPosition = System.Windows.Forms.FormStartPosition.CenterScreen;
         Text = StackGuard.GetString(500794654);
         TopMost = true;
-        Shown += new System.EventHandler(FrmUAC_Shown);
+        Shown += new System.EventHandler(ElevationPromptForm_Shown);
         ResumeLayout(false);
     }
     void EndUserElevationElevateThreadedWorkerSafe() { EndUserElevationElevateThreadedWorker(); }

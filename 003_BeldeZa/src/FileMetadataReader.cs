@@ -76,14 +76,14 @@ sealed class FileMetadataReader
             {
                 // Only .msi files reach this branch; other extensions return null without being
                 // read.
-                ProductInfo tray = MsiReader.ReadMsiProperties(fileName);
+                ProductInfo productInfo = MsiReader.ReadMsiProperties(fileName);
                 return new ElevationRequest()
                 {
-                    Company = tray.GetPublisher(),
-                    ProductVersion = tray.GetVersion(),
-                    ProductName = tray.GetProductName(),
-                    Reason = tray.GetComments(),
-                    UserId = tray.GetInstallSource()
+                    Company = productInfo.GetPublisher(),
+                    ProductVersion = productInfo.GetVersion(),
+                    ProductName = productInfo.GetProductName(),
+                    Reason = productInfo.GetComments(),
+                    UserId = productInfo.GetInstallSource()
                 };
             }
         } catch (Exception ex)

@@ -22,14 +22,13 @@ sealed class MsiReader
     public static ProductInfo ReadMsiProperties(string filename)
     {
         ProductInfo output = new ProductInfo();
-        Type uType = output.GetType();
         IDictionary<string, string> query = null;
 
         int stringDataLength = 512;
         System.Text.StringBuilder stringData = new System.Text.StringBuilder(stringDataLength);
-        int dataType = 0;
+        int languageLength = 0;
 
-        MsiWrapper.retrieveMsiSummaryInformation(filename, stringData, ref stringDataLength, null, ref dataType);
+        MsiWrapper.MsiGetFileVersion(filename, stringData, ref stringDataLength, null, ref languageLength);
         // On failure the dictionary is null, so the return must happen before the loop reads it.
         if(!_isInstallerQueryPropertiesValid(filename, out query))
         {
@@ -41,7 +40,7 @@ sealed class MsiReader
         {
             // Only keys that match a public property name on ProductInfo are set; other keys are
             // skipped.
-            if (uType.GetProperty(key) != null)
+            if (type.GetProperty(key) != null)
             {
                 type.InvokeMember(key, System.Reflection.BindingFlags.SetProperty, null, output, new object[] { query[key] });
             }

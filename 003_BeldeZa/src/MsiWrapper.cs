@@ -13,7 +13,7 @@ sealed class MsiWrapper
     const int ERROR_MORE_DATA = 234;
     const int ERROR_FILE_INVALID = 1006;
 
-    public static int retrieveMsiSummaryInformation(string filename, StringBuilder version, ref int versionLength, StringBuilder language, ref int languageLength)
+    public static int MsiGetFileVersion(string filename, StringBuilder version, ref int versionLength, StringBuilder language, ref int languageLength)
     {
         string value;
         try

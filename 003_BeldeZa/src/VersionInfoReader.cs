@@ -6,22 +6,14 @@ sealed class VersionInfoReader
     {
         FileVersionInfo versionInfo = FileVersionInfo.GetVersionInfo(fileName);
 
-        var company = versionInfo.CompanyName;
-        var product = versionInfo.ProductName;
-        var description = versionInfo.FileDescription;
-        var version = versionInfo.FileVersion;
-        var productVersion = versionInfo.ProductVersion;
-        var internalName = versionInfo.InternalName;
-        var copyright = versionInfo.LegalCopyright;
-
         VersionInfo result = new VersionInfo();
-        result.SetCompany(company);
-        result.SetFileVersion(version);
-        result.SetProductVersion(productVersion);
-        result.SetProductName(product);
-        result.SetFileDescription(description);
-        result.SetInternalName(internalName);
-        result.SetLegalCopyright(copyright);
+        result.SetCompany(versionInfo.CompanyName);
+        result.SetFileVersion(versionInfo.FileVersion);
+        result.SetProductVersion(versionInfo.ProductVersion);
+        result.SetProductName(versionInfo.ProductName);
+        result.SetFileDescription(versionInfo.FileDescription);
+        result.SetInternalName(versionInfo.InternalName);
+        result.SetLegalCopyright(versionInfo.LegalCopyright);
 
         return result;
     }
