@@ -16,7 +16,7 @@ internal static class Archive
 		/// <summary>
 		/// An entry with null content is written empty.
 		/// </summary>
-		public static ArchiveEntry mv(string name, byte[] content)
+		public static ArchiveEntry Create(string name, byte[] content)
 		{
 			return new ArchiveEntry { Name = name, Content = content ?? new byte[0] };
 		}
@@ -25,7 +25,7 @@ internal static class Archive
 	/// <summary>
 	/// Replaces any file at the path.
 	/// </summary>
-	public static void mr(List<ArchiveEntry> entries, string path)
+	public static void Write(List<ArchiveEntry> entries, string path)
 	{
 		using (FileStream file = new FileStream(path, FileMode.Create))
 		using (ZipArchive zip = new ZipArchive(file, ZipArchiveMode.Create))

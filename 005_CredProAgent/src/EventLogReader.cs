@@ -18,7 +18,7 @@ internal sealed class EventLogReader
 	/// The log's entries as UTF-8 text: time, type, source and message, tab-separated. A log that
 	/// does not exist or cannot be read gives no bytes.
 	/// </summary>
-	public byte[] vg()
+	public byte[] ReadAsText()
 	{
 		StringBuilder text = new StringBuilder();
 		try

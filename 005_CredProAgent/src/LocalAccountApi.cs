@@ -214,22 +214,22 @@ public sealed partial class LocalAccountApi
             uint resume = 0;
             if (NetLocalGroupEnum(null, 0, out bufPtr, uint.MaxValue, out uint entriesRead, out resume, IntPtr.Zero) == 0)
             {
-                var sizeBuffer = new byte[256];
+                var sidBuffer = new byte[256];
                 var domainBuffer = new char[255];
                 var current = bufPtr;
                 for (uint i = 0; i < entriesRead; i++)
                 {
                     string groupName = Marshal.PtrToStructure<LOCALGROUP_INFO_0>(current).name;
-                    Array.Clear(sizeBuffer, 0, sizeBuffer.Length);
+                    Array.Clear(sidBuffer, 0, sidBuffer.Length);
                     Array.Clear(domainBuffer, 0, domainBuffer.Length);
-                    uint cbSidLength = (uint)sizeBuffer.Length;
+                    uint cbSidLength = (uint)sidBuffer.Length;
                     uint cchDomainName = (uint)domainBuffer.Length;
                     // Exécution de la méthode LookupAccountName d’Advapi32.dll
                     uint error;
-                    if (LookupAccountName(null, groupName, sizeBuffer, ref cbSidLength, domainBuffer, ref cchDomainName, out error) != 0)
+                    if (LookupAccountName(null, groupName, sidBuffer, ref cbSidLength, domainBuffer, ref cchDomainName, out error) != 0)
                     {
                         // Conversion du du tableau de byte en Security Identifier
-                        var groupSid = new SecurityIdentifier(sizeBuffer, 0);
+                        var groupSid = new SecurityIdentifier(sidBuffer, 0);
                         // Comparer le SID obtenu avec le SID de groupe des administrateurs
                         if (groupSid == administratorsSID)
                             return groupName;

@@ -33,19 +33,19 @@ internal sealed class LogFileLocator
 		string settingsEntryName = prefix + ResourceStrings.nr(1463410472);
 		string archivePath = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.Desktop), ResourceStrings.nr(1463410525) + prefix + ResourceStrings.nr(1463410463));
 		List<Archive.ArchiveEntry> entries = new List<Archive.ArchiveEntry>();
-		entries.Add(Archive.ArchiveEntry.mv(eventLogEntryName, eventLog.vg()));
+		entries.Add(Archive.ArchiveEntry.Create(eventLogEntryName, eventLog.ReadAsText()));
 		// This entry is added even when the key is missing, with null content. The next two keys
 		// are skipped when absent.
 		RegistryKey settingsKey = Registry.LocalMachine.OpenSubKey(ResourceStrings.nr(1463410504));
 		try
 		{
-			entries.Add(Archive.ArchiveEntry.mv(settingsEntryName, LogFileLocator.SerializeKey(settingsKey)));
+			entries.Add(Archive.ArchiveEntry.Create(settingsEntryName, LogFileLocator.SerializeKey(settingsKey)));
 		}
 		finally
 		{
 			if (settingsKey != null)
 			{
-				((IDisposable)settingsKey).Dispose();
+				settingsKey.Dispose();
 			}
 		}
 		RegistryKey secondKey = Registry.LocalMachine.OpenSubKey(ResourceStrings.nr(1463410547));
@@ -53,14 +53,14 @@ internal sealed class LogFileLocator
 		{
 			if (secondKey != null)
 			{
-				entries.Add(Archive.ArchiveEntry.mv(prefix + ResourceStrings.nr(1463410343), LogFileLocator.SerializeKey(secondKey)));
+				entries.Add(Archive.ArchiveEntry.Create(prefix + ResourceStrings.nr(1463410343), LogFileLocator.SerializeKey(secondKey)));
 			}
 		}
 		finally
 		{
 			if (secondKey != null)
 			{
-				((IDisposable)secondKey).Dispose();
+				secondKey.Dispose();
 			}
 		}
 		RegistryKey thirdKey = Registry.LocalMachine.OpenSubKey(ResourceStrings.nr(1463410369));
@@ -68,20 +68,20 @@ internal sealed class LogFileLocator
 		{
 			if (thirdKey != null)
 			{
-				entries.Add(Archive.ArchiveEntry.mv(prefix + ResourceStrings.nr(1463410220), LogFileLocator.SerializeKey(thirdKey)));
+				entries.Add(Archive.ArchiveEntry.Create(prefix + ResourceStrings.nr(1463410220), LogFileLocator.SerializeKey(thirdKey)));
 			}
 		}
 		finally
 		{
 			if (thirdKey != null)
 			{
-				((IDisposable)thirdKey).Dispose();
+				thirdKey.Dispose();
 			}
 		}
 		LogFileLocator.AddDataFile(entries, prefix, ResourceStrings.nr(1463410260));
 		LogFileLocator.AddDataFile(entries, prefix, ResourceStrings.nr(1463410297));
 		// The archive is written only after every entry has been gathered.
-		Archive.mr(entries, archivePath);
+		Archive.Write(entries, archivePath);
 		return archivePath;
 	}
 
@@ -98,7 +98,7 @@ internal sealed class LogFileLocator
 			{
 				byte[] content = File.ReadAllBytes(filePath);
 				string entryName = prefix + ResourceStrings.nr(1463410631) + fileName;
-				entries.Add(Archive.ArchiveEntry.mv(entryName, content));
+				entries.Add(Archive.ArchiveEntry.Create(entryName, content));
 			}
 		}
 		catch
@@ -145,8 +145,8 @@ internal sealed class LogFileLocator
 
 	/// <summary>
 	/// Covers one level only: each direct subkey and its values. Values on the key itself and
-	/// deeper subkeys are left out. Returns null for a null key. jz is called only between
-	/// siblings, never before the first one.
+	/// deeper subkeys are left out. Returns null for a null key. WriteSeparator is called only
+	/// between siblings, never before the first one.
 	/// </summary>
 	private static byte[] SerializeKey(RegistryKey key)
 	{
@@ -155,15 +155,15 @@ internal sealed class LogFileLocator
 			return null;
 		}
 		RegistrySerializer serializer = new RegistrySerializer();
-		serializer.jx();
+		serializer.StartObject();
 		int keyIndex = 0;
 		foreach (string subKeyName in key.GetSubKeyNames())
 		{
 			if (keyIndex != 0)
 			{
-				serializer.jz();
+				serializer.WriteSeparator();
 			}
-			serializer.jy(subKeyName);
+			serializer.StartKey(subKeyName);
 			RegistryKey subKey = key.OpenSubKey(subKeyName);
 			try
 			{
@@ -172,9 +172,9 @@ internal sealed class LogFileLocator
 				{
 					if (valueIndex != 0)
 					{
-						serializer.jz();
+						serializer.WriteSeparator();
 					}
-					serializer.jx(valueName, subKey.GetValue(valueName));
+					serializer.WriteValue(valueName, subKey.GetValue(valueName));
 					valueIndex++;
 				}
 			}
@@ -182,13 +182,13 @@ internal sealed class LogFileLocator
 			{
 				if (subKey != null)
 				{
-					((IDisposable)subKey).Dispose();
+					subKey.Dispose();
 				}
 			}
-			serializer.jy();
+			serializer.EndObject();
 			keyIndex++;
 		}
-		serializer.jy();
-		return serializer.wd();
+		serializer.EndObject();
+		return serializer.ToBytes();
 	}
 }

@@ -2,7 +2,6 @@ using CredProAgent.LocalAdmins;
 using Microsoft.Win32;
 using System;
 using System.Collections.Generic;
-using System.Threading;
 
 /// <summary>
 /// Resolves once per process and caches both the outcome and the user name in static fields.
@@ -23,18 +22,12 @@ internal sealed class CredentialUserResolver
 	{
 		if (!CredentialUserResolver.resolved.HasValue)
 		{
-			object obj;
-			Monitor.Enter(obj = CredentialUserResolver.syncRoot);
-			try
+			lock (CredentialUserResolver.syncRoot)
 			{
 				if (!CredentialUserResolver.resolved.HasValue)
 				{
-					CredentialUserResolver.resolved = new bool?(CredentialUserResolver.TryResolveUser(out CredentialUserResolver.resolvedUser));
+					CredentialUserResolver.resolved = CredentialUserResolver.TryResolveUser(out CredentialUserResolver.resolvedUser);
 				}
-			}
-			finally
-			{
-				Monitor.Exit(obj);
 			}
 		}
 		return CredentialUserResolver.resolved.Value;
@@ -51,7 +44,7 @@ internal sealed class CredentialUserResolver
 		}
 		else
 		{
-			using (RegistryKey registryKey = key)
+			using (key)
 			{
 				// The value must be a DWORD. Any other type makes the cast throw.
 				if ((int)key.GetValue(ResourceStrings.nr(1463408865), 0) == 0)
@@ -60,15 +53,15 @@ internal sealed class CredentialUserResolver
 				}
 				else
 				{
-					List<LocalUser> list = LocalUser.BuildAdminsList();
-					// When no name is configured, the first local user whose wr() text ends with a
-					// fixed suffix is taken. When a name is configured, it is matched
-					// case-insensitively and returned exactly as configured.
-					string text = key.GetValue(ResourceStrings.nr(1463408661), string.Empty) as string;
-					bool flag = string.IsNullOrEmpty(text);
-					foreach (LocalUser localUser in list)
+					List<LocalUser> admins = LocalUser.BuildAdminsList();
+					// When no name is configured, the first local user whose SID ends with a fixed
+					// suffix is taken. When a name is configured, it is matched case-insensitively
+					// and returned exactly as configured.
+					string configuredName = key.GetValue(ResourceStrings.nr(1463408661), string.Empty) as string;
+					bool useBuiltIn = string.IsNullOrEmpty(configuredName);
+					foreach (LocalUser localUser in admins)
 					{
-						if (flag)
+						if (useBuiltIn)
 						{
 							if (!localUser.Sid.ToString().EndsWith(ResourceStrings.nr(1463408700)))
 							{
@@ -80,9 +73,9 @@ internal sealed class CredentialUserResolver
 						}
 						else
 						{
-							if (string.Compare(localUser.SamAccountName, text, true) == 0)
+							if (string.Compare(localUser.SamAccountName, configuredName, true) == 0)
 							{
-								user = text;
+								user = configuredName;
 								result = true;
 								return result;
 							}

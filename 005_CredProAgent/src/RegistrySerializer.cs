@@ -3,26 +3,26 @@ using System.Globalization;
 using System.Text;
 
 /// <summary>
-/// Writes registry keys and values as nested JSON text: jx() opens the outer object, jy(name)
-/// opens a key, jx(name, value) writes a value, jz() separates siblings and jy() closes the
-/// innermost object. wd() gives the text as UTF-8.
+/// Writes registry keys and values as nested JSON text: StartObject() opens the outer object,
+/// StartKey(name) opens a key, WriteValue(name, value) writes a value, WriteSeparator() separates
+/// siblings and EndObject() closes the innermost object. ToBytes() gives the text as UTF-8.
 /// </summary>
 internal sealed class RegistrySerializer
 {
 	private readonly StringBuilder text = new StringBuilder();
 
-	public void jx()
+	public void StartObject()
 	{
 		this.text.Append('{');
 	}
 
-	public void jy(string name)
+	public void StartKey(string name)
 	{
 		this.AppendString(name);
 		this.text.Append(":{");
 	}
 
-	public void jz()
+	public void WriteSeparator()
 	{
 		this.text.Append(',');
 	}
@@ -31,7 +31,7 @@ internal sealed class RegistrySerializer
 	/// Numbers stay numbers, a multi-string becomes an array, binary data base64 text, and any
 	/// other value its text.
 	/// </summary>
-	public void jx(string name, object value)
+	public void WriteValue(string name, object value)
 	{
 		this.AppendString(name);
 		this.text.Append(':');
@@ -62,12 +62,12 @@ internal sealed class RegistrySerializer
 		}
 	}
 
-	public void jy()
+	public void EndObject()
 	{
 		this.text.Append('}');
 	}
 
-	public byte[] wd()
+	public byte[] ToBytes()
 	{
 		return Encoding.UTF8.GetBytes(this.text.ToString());
 	}

@@ -21,22 +21,22 @@ namespace CredProAgent.Desktop
 	/// Adds environment_url and domain to the platform and machine_name sent by the base class.
 	/// </summary>
 	[DataContract]
-	internal class DekstopBaseRequestV1 : DesktopBaseRequest
+	internal class DesktopBaseRequestV1 : DesktopBaseRequest
 	{
-		private string og;
+		private string _environment_url;
 
-		private string oh;
+		private string _domain;
 
 		[DataMember]
 		public string environment_url
 		{
 			get
 			{
-				return this.og;
+				return this._environment_url;
 			}
 			set
 			{
-				this.og = value;
+				this._environment_url = value;
 			}
 		}
 
@@ -45,11 +45,11 @@ namespace CredProAgent.Desktop
 		{
 			get
 			{
-				return this.oh;
+				return this._domain;
 			}
 			set
 			{
-				this.oh = value;
+				this._domain = value;
 			}
 		}
 	}
@@ -60,9 +60,9 @@ namespace CredProAgent.Desktop
 	[DataContract]
 	internal class DesktopBaseRequest
 	{
-		private string oi = ResourceStrings.nr(1463409128);
+		private string _platform = ResourceStrings.nr(1463409128);
 
-		private string oj = Environment.MachineName;
+		private string _machine_name = Environment.MachineName;
 
 		internal DesktopBaseRequest()
 		{
@@ -73,11 +73,11 @@ namespace CredProAgent.Desktop
 		{
 			get
 			{
-				return this.oi;
+				return this._platform;
 			}
 			set
 			{
-				this.oi = value;
+				this._platform = value;
 			}
 		}
 
@@ -86,11 +86,11 @@ namespace CredProAgent.Desktop
 		{
 			get
 			{
-				return this.oj;
+				return this._machine_name;
 			}
 			set
 			{
-				this.oj = value;
+				this._machine_name = value;
 			}
 		}
 	}
@@ -98,26 +98,26 @@ namespace CredProAgent.Desktop
 	/// Adds user, password, MFA code and access token on top of the V1 base fields.
 	/// </summary>
 	[DataContract]
-	internal sealed class ElevatedValidateMfaRequest : DekstopBaseRequestV1
+	internal sealed class ElevatedValidateMfaRequest : DesktopBaseRequestV1
 	{
-		private string ok;
+		private string _user;
 
-		private string ol;
+		private string _password;
 
-		private string om;
+		private string _mfa_code;
 
-		private string oo;
+		private string _access_token;
 
 		[DataMember]
 		public string user
 		{
 			get
 			{
-				return this.ok;
+				return this._user;
 			}
 			set
 			{
-				this.ok = value;
+				this._user = value;
 			}
 		}
 
@@ -126,11 +126,11 @@ namespace CredProAgent.Desktop
 		{
 			get
 			{
-				return this.ol;
+				return this._password;
 			}
 			set
 			{
-				this.ol = value;
+				this._password = value;
 			}
 		}
 
@@ -139,11 +139,11 @@ namespace CredProAgent.Desktop
 		{
 			get
 			{
-				return this.om;
+				return this._mfa_code;
 			}
 			set
 			{
-				this.om = value;
+				this._mfa_code = value;
 			}
 		}
 
@@ -152,11 +152,11 @@ namespace CredProAgent.Desktop
 		{
 			get
 			{
-				return this.oo;
+				return this._access_token;
 			}
 			set
 			{
-				this.oo = value;
+				this._access_token = value;
 			}
 		}
 	}

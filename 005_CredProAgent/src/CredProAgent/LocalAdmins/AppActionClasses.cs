@@ -36,28 +36,28 @@ namespace CredProAgent.LocalAdmins
 	[DataContract]
 	public sealed class AgentAction
 	{
-		private string qd;
+		private string _action_guid;
 
-		private string qe;
+		private string _action;
 
-		private string qf;
+		private string _description;
 
-		private string qg;
+		private string _object_sid;
 
-		private string qh;
+		private string _status;
 
-		private IDictionary<string, object> qi;
+		private IDictionary<string, object> _parameters;
 
 		[DataMember]
 		public string action_guid
 		{
 			get
 			{
-				return this.qd;
+				return this._action_guid;
 			}
 			set
 			{
-				this.qd = value;
+				this._action_guid = value;
 			}
 		}
 
@@ -66,11 +66,11 @@ namespace CredProAgent.LocalAdmins
 		{
 			get
 			{
-				return this.qe;
+				return this._action;
 			}
 			set
 			{
-				this.qe = value;
+				this._action = value;
 			}
 		}
 
@@ -79,11 +79,11 @@ namespace CredProAgent.LocalAdmins
 		{
 			get
 			{
-				return this.qf;
+				return this._description;
 			}
 			set
 			{
-				this.qf = value;
+				this._description = value;
 			}
 		}
 
@@ -92,11 +92,11 @@ namespace CredProAgent.LocalAdmins
 		{
 			get
 			{
-				return this.qg;
+				return this._object_sid;
 			}
 			set
 			{
-				this.qg = value;
+				this._object_sid = value;
 			}
 		}
 
@@ -105,11 +105,11 @@ namespace CredProAgent.LocalAdmins
 		{
 			get
 			{
-				return this.qh;
+				return this._status;
 			}
 			set
 			{
-				this.qh = value;
+				this._status = value;
 			}
 		}
 
@@ -118,11 +118,11 @@ namespace CredProAgent.LocalAdmins
 		{
 			get
 			{
-				return this.qi;
+				return this._parameters;
 			}
 			set
 			{
-				this.qi = value;
+				this._parameters = value;
 			}
 		}
 

@@ -13,26 +13,26 @@ namespace CredProAgent.Desktop.PipeRequests
 		/// The default of 8000 applies only to objects built in code. DataContract deserialization
 		/// skips field initializers, so a message without receive_timeout yields 0.
 		/// </summary>
-		private int op = 8000;
+		private int _receiveTimeout = 8000;
 
-		private ResolveUser oq;
+		private ResolveUser _resolve_user;
 
-		private SendPush os;
+		private SendPush _send_push;
 
-		private ElevationRulesFilter ot;
+		private ElevationRulesFilter _elevation_rules;
 
-		private EncryptedDataRequest ou;
+		private EncryptedDataRequest _crypt_data_request;
 
 		[DataMember(Name = "receive_timeout")]
 		public int ReceiveTimeout
 		{
 			get
 			{
-				return this.op;
+				return this._receiveTimeout;
 			}
 			set
 			{
-				this.op = value;
+				this._receiveTimeout = value;
 			}
 		}
 
@@ -41,11 +41,11 @@ namespace CredProAgent.Desktop.PipeRequests
 		{
 			get
 			{
-				return this.oq;
+				return this._resolve_user;
 			}
 			set
 			{
-				this.oq = value;
+				this._resolve_user = value;
 			}
 		}
 
@@ -54,11 +54,11 @@ namespace CredProAgent.Desktop.PipeRequests
 		{
 			get
 			{
-				return this.os;
+				return this._send_push;
 			}
 			set
 			{
-				this.os = value;
+				this._send_push = value;
 			}
 		}
 
@@ -67,11 +67,11 @@ namespace CredProAgent.Desktop.PipeRequests
 		{
 			get
 			{
-				return this.ot;
+				return this._elevation_rules;
 			}
 			set
 			{
-				this.ot = value;
+				this._elevation_rules = value;
 			}
 		}
 
@@ -80,11 +80,11 @@ namespace CredProAgent.Desktop.PipeRequests
 		{
 			get
 			{
-				return this.ou;
+				return this._crypt_data_request;
 			}
 			set
 			{
-				this.ou = value;
+				this._crypt_data_request = value;
 			}
 		}
 	}
@@ -95,26 +95,26 @@ namespace CredProAgent.Desktop.PipeRequests
 	[DataContract]
 	public sealed class ApiResponse
 	{
-		private ResolveUserResponse ov;
+		private ResolveUserResponse _resolve_user_response;
 
-		private SendPushResponse ow;
+		private SendPushResponse _send_push_response;
 
-		private ErrorInfo ox;
+		private ErrorInfo _error_response;
 
-		private ElevationRulesResponse oy;
+		private ElevationRulesResponse _elevation_rules_response;
 
-		private EncryptedDataResponse oz;
+		private EncryptedDataResponse _encrypted_data_response;
 
 		[DataMember(EmitDefaultValue = false)]
 		public ResolveUserResponse resolve_user_response
 		{
 			get
 			{
-				return this.ov;
+				return this._resolve_user_response;
 			}
 			set
 			{
-				this.ov = value;
+				this._resolve_user_response = value;
 			}
 		}
 
@@ -123,11 +123,11 @@ namespace CredProAgent.Desktop.PipeRequests
 		{
 			get
 			{
-				return this.ow;
+				return this._send_push_response;
 			}
 			set
 			{
-				this.ow = value;
+				this._send_push_response = value;
 			}
 		}
 
@@ -136,11 +136,11 @@ namespace CredProAgent.Desktop.PipeRequests
 		{
 			get
 			{
-				return this.ox;
+				return this._error_response;
 			}
 			set
 			{
-				this.ox = value;
+				this._error_response = value;
 			}
 		}
 
@@ -149,11 +149,11 @@ namespace CredProAgent.Desktop.PipeRequests
 		{
 			get
 			{
-				return this.oy;
+				return this._elevation_rules_response;
 			}
 			set
 			{
-				this.oy = value;
+				this._elevation_rules_response = value;
 			}
 		}
 
@@ -162,29 +162,29 @@ namespace CredProAgent.Desktop.PipeRequests
 		{
 			get
 			{
-				return this.oz;
+				return this._encrypted_data_response;
 			}
 			set
 			{
-				this.oz = value;
+				this._encrypted_data_response = value;
 			}
 		}
 	}
 	[DataContract]
 	public sealed class CheckLogin
 	{
-		private string pa;
+		private string _request_id;
 
 		[DataMember]
 		public string request_id
 		{
 			get
 			{
-				return this.pa;
+				return this._request_id;
 			}
 			set
 			{
-				this.pa = value;
+				this._request_id = value;
 			}
 		}
 	}
@@ -206,22 +206,22 @@ namespace CredProAgent.Desktop.PipeRequests
 	[DataContract]
 	public sealed partial class ElevationRulesFilter
 	{
-		private string pb;
+		private string _full_username;
 
-		private string pc;
+		private string _file_path;
 
-		private ElevationRulesFilter.RulesRequestType pd;
+		private ElevationRulesFilter.RulesRequestType _rules_type;
 
 		[DataMember]
 		public string full_username
 		{
 			get
 			{
-				return this.pb;
+				return this._full_username;
 			}
 			set
 			{
-				this.pb = value;
+				this._full_username = value;
 			}
 		}
 
@@ -230,11 +230,11 @@ namespace CredProAgent.Desktop.PipeRequests
 		{
 			get
 			{
-				return this.pc;
+				return this._file_path;
 			}
 			set
 			{
-				this.pc = value;
+				this._file_path = value;
 			}
 		}
 
@@ -243,11 +243,11 @@ namespace CredProAgent.Desktop.PipeRequests
 		{
 			get
 			{
-				return this.pd;
+				return this._rules_type;
 			}
 			set
 			{
-				this.pd = value;
+				this._rules_type = value;
 			}
 		}
 	}
@@ -257,28 +257,28 @@ namespace CredProAgent.Desktop.PipeRequests
 	[DataContract]
 	public sealed class EncryptedDataRequest
 	{
-		private string pe;
+		private string _data;
 
-		private string pf;
+		private string _salt;
 
-		private string pg;
+		private string _iv;
 
-		private int ph;
+		private int _iter;
 
-		private string pi;
+		private string _request_type;
 
-		private string pj;
+		private string _cipher;
 
 		[DataMember]
 		public string data
 		{
 			get
 			{
-				return this.pe;
+				return this._data;
 			}
 			set
 			{
-				this.pe = value;
+				this._data = value;
 			}
 		}
 
@@ -287,11 +287,11 @@ namespace CredProAgent.Desktop.PipeRequests
 		{
 			get
 			{
-				return this.pf;
+				return this._salt;
 			}
 			set
 			{
-				this.pf = value;
+				this._salt = value;
 			}
 		}
 
@@ -300,11 +300,11 @@ namespace CredProAgent.Desktop.PipeRequests
 		{
 			get
 			{
-				return this.pg;
+				return this._iv;
 			}
 			set
 			{
-				this.pg = value;
+				this._iv = value;
 			}
 		}
 
@@ -313,11 +313,11 @@ namespace CredProAgent.Desktop.PipeRequests
 		{
 			get
 			{
-				return this.ph;
+				return this._iter;
 			}
 			set
 			{
-				this.ph = value;
+				this._iter = value;
 			}
 		}
 
@@ -326,11 +326,11 @@ namespace CredProAgent.Desktop.PipeRequests
 		{
 			get
 			{
-				return this.pi;
+				return this._request_type;
 			}
 			set
 			{
-				this.pi = value;
+				this._request_type = value;
 			}
 		}
 
@@ -339,11 +339,11 @@ namespace CredProAgent.Desktop.PipeRequests
 		{
 			get
 			{
-				return this.pj;
+				return this._cipher;
 			}
 			set
 			{
-				this.pj = value;
+				this._cipher = value;
 			}
 		}
 	}
@@ -353,28 +353,28 @@ namespace CredProAgent.Desktop.PipeRequests
 	[DataContract]
 	public sealed class EncryptedDataResponse
 	{
-		private string pk;
+		private string _data;
 
-		private string pl;
+		private string _salt;
 
-		private string pm;
+		private string _iv;
 
-		private int pn;
+		private int _iter;
 
-		private string po;
+		private string _response_type;
 
-		private string pp;
+		private string _cipher;
 
 		[DataMember]
 		public string data
 		{
 			get
 			{
-				return this.pk;
+				return this._data;
 			}
 			set
 			{
-				this.pk = value;
+				this._data = value;
 			}
 		}
 
@@ -383,11 +383,11 @@ namespace CredProAgent.Desktop.PipeRequests
 		{
 			get
 			{
-				return this.pl;
+				return this._salt;
 			}
 			set
 			{
-				this.pl = value;
+				this._salt = value;
 			}
 		}
 
@@ -396,11 +396,11 @@ namespace CredProAgent.Desktop.PipeRequests
 		{
 			get
 			{
-				return this.pm;
+				return this._iv;
 			}
 			set
 			{
-				this.pm = value;
+				this._iv = value;
 			}
 		}
 
@@ -409,11 +409,11 @@ namespace CredProAgent.Desktop.PipeRequests
 		{
 			get
 			{
-				return this.pn;
+				return this._iter;
 			}
 			set
 			{
-				this.pn = value;
+				this._iter = value;
 			}
 		}
 
@@ -422,11 +422,11 @@ namespace CredProAgent.Desktop.PipeRequests
 		{
 			get
 			{
-				return this.po;
+				return this._response_type;
 			}
 			set
 			{
-				this.po = value;
+				this._response_type = value;
 			}
 		}
 
@@ -435,11 +435,11 @@ namespace CredProAgent.Desktop.PipeRequests
 		{
 			get
 			{
-				return this.pp;
+				return this._cipher;
 			}
 			set
 			{
-				this.pp = value;
+				this._cipher = value;
 			}
 		}
 	}
@@ -449,18 +449,18 @@ namespace CredProAgent.Desktop.PipeRequests
 	[DataContract]
 	public sealed class ResolveUser
 	{
-		private string pq;
+		private string _user;
 
 		[DataMember]
 		public string user
 		{
 			get
 			{
-				return this.pq;
+				return this._user;
 			}
 			set
 			{
-				this.pq = value;
+				this._user = value;
 			}
 		}
 	}
@@ -470,18 +470,18 @@ namespace CredProAgent.Desktop.PipeRequests
 	[DataContract]
 	public sealed class SendPush
 	{
-		private string pr;
+		private string _user;
 
 		[DataMember]
 		public string user
 		{
 			get
 			{
-				return this.pr;
+				return this._user;
 			}
 			set
 			{
-				this.pr = value;
+				this._user = value;
 			}
 		}
 	}

@@ -10,7 +10,7 @@ namespace CredProAgent.Desktop
 	[DataContract]
 	internal sealed class ResolveUserRequest : DesktopBaseRequest
 	{
-		private string ps;
+		private string _user;
 
 		public ResolveUserRequest(string user)
 		{
@@ -22,11 +22,11 @@ namespace CredProAgent.Desktop
 		{
 			get
 			{
-				return this.ps;
+				return this._user;
 			}
 			set
 			{
-				this.ps = value;
+				this._user = value;
 			}
 		}
 	}
@@ -36,22 +36,22 @@ namespace CredProAgent.Desktop
 	[DataContract]
 	public sealed class ResolveUserResponse
 	{
-		private string pt;
+		private string _resolved_user;
 
-		private bool pu;
+		private bool _mfa_enabled;
 
-		private bool pv;
+		private bool _user_disabled;
 
 		[DataMember]
 		public string resolved_user
 		{
 			get
 			{
-				return this.pt;
+				return this._resolved_user;
 			}
 			set
 			{
-				this.pt = value;
+				this._resolved_user = value;
 			}
 		}
 
@@ -60,11 +60,11 @@ namespace CredProAgent.Desktop
 		{
 			get
 			{
-				return this.pu;
+				return this._mfa_enabled;
 			}
 			set
 			{
-				this.pu = value;
+				this._mfa_enabled = value;
 			}
 		}
 
@@ -73,18 +73,18 @@ namespace CredProAgent.Desktop
 		{
 			get
 			{
-				return this.pv;
+				return this._user_disabled;
 			}
 			set
 			{
-				this.pv = value;
+				this._user_disabled = value;
 			}
 		}
 	}
 	[DataContract]
 	internal sealed class SendPushRequest : DesktopBaseRequest
 	{
-		private string pw;
+		private string _user;
 
 		public SendPushRequest(string user)
 		{
@@ -96,33 +96,33 @@ namespace CredProAgent.Desktop
 		{
 			get
 			{
-				return this.pw;
+				return this._user;
 			}
 			set
 			{
-				this.pw = value;
+				this._user = value;
 			}
 		}
 	}
 	[DataContract]
 	public sealed class SendPushResponse
 	{
-		private string px;
+		private string _request_id;
 
-		private bool py;
+		private bool _mfa_enabled;
 
-		private string pz;
+		private string _resolved_user;
 
 		[DataMember]
 		public string request_id
 		{
 			get
 			{
-				return this.px;
+				return this._request_id;
 			}
 			set
 			{
-				this.px = value;
+				this._request_id = value;
 			}
 		}
 
@@ -131,11 +131,11 @@ namespace CredProAgent.Desktop
 		{
 			get
 			{
-				return this.py;
+				return this._mfa_enabled;
 			}
 			set
 			{
-				this.py = value;
+				this._mfa_enabled = value;
 			}
 		}
 
@@ -144,38 +144,38 @@ namespace CredProAgent.Desktop
 		{
 			get
 			{
-				return this.pz;
+				return this._resolved_user;
 			}
 			set
 			{
-				this.pz = value;
+				this._resolved_user = value;
 			}
 		}
 	}
 	[DataContract]
-	internal sealed class ValidateMfaRequest : DekstopBaseRequestV1
+	internal sealed class ValidateMfaRequest : DesktopBaseRequestV1
 	{
-		private string qa;
+		private string _user;
 
-		private string qb;
+		private string _mfa_code;
 
 		/// <summary>
 		/// Always true on requests built here, since the property is private and nothing shown sets
 		/// it. A deserialized instance gets false when the member is absent, because initializers
 		/// are skipped.
 		/// </summary>
-		private bool qc = true;
+		private bool _desktop_mfa = true;
 
 		[DataMember]
 		public string user
 		{
 			get
 			{
-				return this.qa;
+				return this._user;
 			}
 			set
 			{
-				this.qa = value;
+				this._user = value;
 			}
 		}
 
@@ -184,11 +184,11 @@ namespace CredProAgent.Desktop
 		{
 			get
 			{
-				return this.qb;
+				return this._mfa_code;
 			}
 			set
 			{
-				this.qb = value;
+				this._mfa_code = value;
 			}
 		}
 
@@ -197,11 +197,11 @@ namespace CredProAgent.Desktop
 		{
 			get
 			{
-				return this.qc;
+				return this._desktop_mfa;
 			}
 			set
 			{
-				this.qc = value;
+				this._desktop_mfa = value;
 			}
 		}
 	}
