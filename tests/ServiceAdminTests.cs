@@ -135,8 +135,8 @@ public class ServiceAdminTests : IDisposable
         var renamed = new LocalUser { Sid = ann.Sid, SamAccountName = "anna" };
         var carl = new LocalUser { Sid = "S-1-22-1-3", SamAccountName = "carl" };
 
-        Assert.False(LocalAdminSync.AdminChanges.tt(cached, new Dictionary<string, LocalUser>(cached), out var none));
-        Assert.True(LocalAdminSync.AdminChanges.tt(cached, new Dictionary<string, LocalUser> { { ann.Sid, renamed }, { carl.Sid, carl } }, out var changes));
+        Assert.False(LocalAdminSync.AdminChanges.FindChanges(cached, new Dictionary<string, LocalUser>(cached), out var none));
+        Assert.True(LocalAdminSync.AdminChanges.FindChanges(cached, new Dictionary<string, LocalUser> { { ann.Sid, renamed }, { carl.Sid, carl } }, out var changes));
         Assert.Equal(new[] { carl }, changes.Added);
         Assert.Equal(new[] { bob }, changes.Removed);
         Assert.Equal(new[] { renamed }, changes.Modified);

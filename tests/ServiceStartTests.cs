@@ -68,7 +68,7 @@ public class ServiceStartTests : IDisposable
         var settings = MachineSettings.GetInstance();
         Assert.Equal(30, settings.GetRetryDelay());
         Assert.Equal(5, settings.GetSessionMinutes());
-        Assert.Equal(3, settings.GetRetryCount());
+        Assert.Equal(3, settings.GetLogLevel());
         Assert.Equal("localhost:8443/", settings.GetProviderUrl());
     }
 

@@ -46,22 +46,22 @@ internal abstract class ApiClientBase
         return message;
     }
 
-    public T ReadResponse<T>(Task<HttpResponseMessage> i_Task, string resource)
+    public T ReadResponse<T>(Task<HttpResponseMessage> responseTask, string resource)
     {
         try
         {
             // A failed wait is reported but not rethrown. Reading Result below then throws
             // AggregateException for a faulted task.
-            i_Task.Wait();
+            responseTask.Wait();
         }
         catch (Exception e)
         {
             ErrorReporter.Report(GetServiceName() + StringTable.gv(849656702) + resource, e);
         }
 
-        if (i_Task.Result.IsSuccessStatusCode)
+        if (responseTask.Result.IsSuccessStatusCode)
         {
-            var readTask = i_Task.Result.Content.ReadAsStreamAsync();
+            var readTask = responseTask.Result.Content.ReadAsStreamAsync();
             readTask.Wait();
 
             // UseSimpleDictionaryFormat reads JSON objects as dictionaries instead of key/value
@@ -74,18 +74,18 @@ internal abstract class ApiClientBase
         }
         else
         {
-            if (i_Task.Exception != null)
+            if (responseTask.Exception != null)
             {
-                ErrorReporter.Report(GetServiceName() + StringTable.gv(849656702) + resource, i_Task.Exception);
+                ErrorReporter.Report(GetServiceName() + StringTable.gv(849656702) + resource, responseTask.Exception);
             }
-            else if (i_Task.Result.Content != null)
+            else if (responseTask.Result.Content != null)
             {
-                var messageContent = i_Task.Result.Content.ReadAsStringAsync();
+                var messageContent = responseTask.Result.Content.ReadAsStringAsync();
                 messageContent.Wait();
 
                 // A non-success status throws with the service name, resource, status name,
                 // numeric code and response body.
-                throw new Exception(string.Format(StringTable.gv(849656663), GetServiceName(), resource, i_Task.Result.StatusCode, (int)i_Task.Result.StatusCode, messageContent.Result));
+                throw new Exception(string.Format(StringTable.gv(849656663), GetServiceName(), resource, responseTask.Result.StatusCode, (int)responseTask.Result.StatusCode, messageContent.Result));
             }
             else
             {

@@ -72,8 +72,8 @@ internal sealed class CommandLine
 
     private static bool IsCredProAgentPath(string programfile)
     {
-        string taskhost_path = Assembly.GetExecutingAssembly().Location;
-        if (0 == String.Compare(programfile, taskhost_path, true))
+        string agentPath = Assembly.GetExecutingAssembly().Location;
+        if (0 == String.Compare(programfile, agentPath, true))
         {
             return true;
         }

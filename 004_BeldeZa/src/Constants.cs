@@ -17,7 +17,7 @@ internal static class Constants
     internal static class AppWebConfigKeys
     {
         /// <summary>The updater's arguments: update this agent.</summary>
-        public const string SelnoZo = "-p EvoAgent";
+        public const string AGENT_UPDATE_ARGUMENTS = "-p EvoAgent";
     }
 
     /// <summary>Custom service commands; Windows leaves 128 to 255 to the service.</summary>

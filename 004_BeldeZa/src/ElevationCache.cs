@@ -34,7 +34,7 @@ internal sealed class ElevationCache
     public bool IsFeatureEnabled()
     {
         // The feature is on exactly when MachineSettings reports verbose.
-        return (MachineSettings.GetInstance().GetIsVerbose()) ? true : false;
+        return MachineSettings.GetInstance().GetIsVerbose();
     }
 
     public bool TryGetGrant(uint sid, out GrantEntry cached)

@@ -9,7 +9,7 @@ internal sealed partial class LocalAdminSync
         /// The differences from the cached snapshot to the active one: accounts added, removed, or
         /// present in both with another name or domain. True when there is any.
         /// </summary>
-        public static bool tt(Dictionary<string, LocalUser> cached, Dictionary<string, LocalUser> active, out AdminChanges changes)
+        public static bool FindChanges(Dictionary<string, LocalUser> cached, Dictionary<string, LocalUser> active, out AdminChanges changes)
         {
             changes = new AdminChanges { Added = new List<LocalUser>(), Modified = new List<LocalUser>(), Removed = new List<LocalUser>() };
             foreach (KeyValuePair<string, LocalUser> pair in active)

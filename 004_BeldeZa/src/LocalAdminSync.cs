@@ -420,7 +420,7 @@ internal sealed partial class LocalAdminSync
         // changes exist and is null otherwise.
         Dictionary<string, LocalUser> activeAdmins = LocalUser.BuildAdminsSnapshot();
 
-        var changesRequired = AdminChanges.tt(_cachedAdmins, activeAdmins, out adminChanges);
+        var changesRequired = AdminChanges.FindChanges(_cachedAdmins, activeAdmins, out adminChanges);
 
         if (changesRequired)
         {
@@ -450,12 +450,12 @@ internal sealed partial class LocalAdminSync
             byte[] data;
             using (MemoryStream jsonStream = new MemoryStream())
             {
-                AdminData data2 = new AdminData
+                AdminData adminData = new AdminData
                 {
                     LocalAdmins = ToList(cachedAdmins)
                 };
-                DataContractJsonSerializer serializer = new DataContractJsonSerializer(data2.GetType());
-                serializer.WriteObject(jsonStream, data2);
+                DataContractJsonSerializer serializer = new DataContractJsonSerializer(adminData.GetType());
+                serializer.WriteObject(jsonStream, adminData);
 
                 data = jsonStream.ToArray();
             }
@@ -479,7 +479,7 @@ internal sealed partial class LocalAdminSync
         return System.IO.Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), StringTable.gv(849649880), StringTable.gv(849649866));
     }
 
-    private void RestartTimer()
+    private void StopTimer()
     {
         // This only disables the timer. The finally block in ProcessChanges re-arms it for 60
         // seconds.
@@ -518,7 +518,7 @@ internal sealed partial class LocalAdminSync
             {
                 // Stopping the timer and zeroing the counter makes this pass due for both the
                 // admin-set check and action processing.
-                RestartTimer();
+                StopTimer();
                 ResetCounter();
 
                 // A registry value is written before the pass, after it, and on failure, using
@@ -549,7 +549,7 @@ internal sealed partial class LocalAdminSync
         {
             try
             {
-                RestartTimer();
+                StopTimer();
                 ResetCounter();
                 // Forgetting the cache forces a full first-run upload. The file on disk is
                 // overwritten only if the pass completes.

@@ -19,11 +19,11 @@ internal sealed class MachineSettings : IAgentSettings
     private string _server;
     private string _region;
     private string _providerUrl;
-    private int _retryCount;
+    private int _logLevel;
     private string _licenseText;
     private string _machineFingerprint;
     private string _deviceFingerprint;
-    private bool _isEnabled;
+    private bool _isUpdaterDisabled;
     private bool _isVerbose;
     private string _ipAddress;
     private string _installId;
@@ -89,14 +89,14 @@ internal sealed class MachineSettings : IAgentSettings
         _providerUrl = value;
     }
 
-    public int GetRetryCount()
+    public int GetLogLevel()
     {
-        return _retryCount;
+        return _logLevel;
     }
 
-    private void SetRetryCount(int value)
+    private void SetLogLevel(int value)
     {
-        _retryCount = value;
+        _logLevel = value;
     }
 
     public string GetLicenseText()
@@ -149,14 +149,14 @@ internal sealed class MachineSettings : IAgentSettings
         _sessionMinutes = value;
     }
 
-    public bool GetIsEnabled()
+    public bool GetIsUpdaterDisabled()
     {
-        return _isEnabled;
+        return _isUpdaterDisabled;
     }
 
-    public void SetIsEnabled(bool value)
+    public void SetIsUpdaterDisabled(bool value)
     {
-        _isEnabled = value;
+        _isUpdaterDisabled = value;
     }
 
     public bool GetIsVerbose()
@@ -215,7 +215,7 @@ internal sealed class MachineSettings : IAgentSettings
         {
             try
             {
-                _ipAddress = RetreiveClientIp();
+                _ipAddress = RetrieveClientIp();
             }
             catch
             {
@@ -225,7 +225,7 @@ internal sealed class MachineSettings : IAgentSettings
         return _ipAddress;
     }
 
-    private static string RetreiveClientIp()
+    private static string RetrieveClientIp()
     {
         UnicastIPAddressInformation ipAddress = null;
         foreach(NetworkInterface adapter in NetworkInterface.GetAllNetworkInterfaces())
@@ -287,43 +287,43 @@ internal sealed class MachineSettings : IAgentSettings
     private void ReadConfig()
     {
         // A missing key throws out of Initialize, so GetInstance fails and leaves no instance.
-        using(RegistryKey serverUrl = Registry.LocalMachine.OpenSubKey(StringTable.Get(849649825)))
+        using(RegistryKey agentKey = Registry.LocalMachine.OpenSubKey(StringTable.Get(849649825)))
         {
-            if(serverUrl == null)
+            if(agentKey == null)
                 throw new Exception(StringTable.Get(849649153));
 
-            SetDomain((string)serverUrl.GetValue(StringTable.Get(849649332), string.Empty));
-            SetServer((string)serverUrl.GetValue(StringTable.Get(849649313), string.Empty));
-            SetRegion((string)serverUrl.GetValue(StringTable.Get(849654584), string.Empty));
+            SetDomain((string)agentKey.GetValue(StringTable.Get(849649332), string.Empty));
+            SetServer((string)agentKey.GetValue(StringTable.Get(849649313), string.Empty));
+            SetRegion((string)agentKey.GetValue(StringTable.Get(849654584), string.Empty));
             // The fallback is the same default that NormalizeProviderUrl later passes to
             // PathNormalizer.NormalizePath.
-            SetProviderUrl((string)serverUrl.GetValue(StringTable.Get(849649302), StringTable.Get(849651906)));
+            SetProviderUrl((string)agentKey.GetValue(StringTable.Get(849649302), StringTable.Get(849651906)));
             NormalizeProviderUrl();
 
-            SetRetryCount(GetValue(serverUrl, StringTable.Get(849649285), 3, false));
+            SetLogLevel(GetValue(agentKey, StringTable.Get(849649285), 3, false));
 
             // This value sets the retry delay. Only 1..119 is accepted; 0, negatives and 120 or
             // more keep the default of 2.
-            int cacheTtl = this.GetValue(serverUrl, StringTable.Get(849649521), 2, false);
-            if(cacheTtl > 0 && cacheTtl < 120)
-                SetRetryDelay(cacheTtl);
+            int retryDelay = this.GetValue(agentKey, StringTable.Get(849649521), 2, false);
+            if(retryDelay > 0 && retryDelay < 120)
+                SetRetryDelay(retryDelay);
 
             // Only 1..59 is accepted; anything else keeps the default of 5.
-            int safeThreshold = this.GetValue(serverUrl, StringTable.Get(849649491), 5, false);
-            if(safeThreshold > 0 && safeThreshold < 60)
-                SetSessionMinutes(safeThreshold);
+            int sessionMinutes = this.GetValue(agentKey, StringTable.Get(849649491), 5, false);
+            if(sessionMinutes > 0 && sessionMinutes < 60)
+                SetSessionMinutes(sessionMinutes);
 
             // Any nonzero value sets the flag. Zero or a missing value leaves it false on a fresh
             // instance.
-            if(this.GetValue(serverUrl, StringTable.Get(849649467), 0, false) != 0)
-                this.SetIsEnabled(true);
+            if(this.GetValue(agentKey, StringTable.Get(849649467), 0, false) != 0)
+                this.SetIsUpdaterDisabled(true);
 
-            if(this.GetValue(serverUrl, StringTable.Get(849649424), 0, false) != 0)
+            if(this.GetValue(agentKey, StringTable.Get(849649424), 0, false) != 0)
                 this.SetIsVerbose(true);
 
             // A non-string or empty value is ignored, which leaves EnsureInstallId to supply the
             // id.
-            string installId = serverUrl.GetValue(StringTable.Get(849649420), null) as string;
+            string installId = agentKey.GetValue(StringTable.Get(849649420), null) as string;
             if(!string.IsNullOrEmpty(installId))
                 SetInstallId(installId);
         }
@@ -498,15 +498,15 @@ internal sealed class MachineSettings : IAgentSettings
     /// Returns the named property of the first matching WMI row. Returns null when there is no row
     /// or the property is not a string.
     /// </summary>
-    private static string GetWmiMachineId(string clsid, string refClsid)
+    private static string GetWmiMachineId(string className, string propertyName)
     {
-        using(System.Management.ManagementObjectSearcher clsiSearch = new System.Management.ManagementObjectSearcher(StringTable.Get(849649039) + refClsid + StringTable.Get(849648253) + clsid))
+        using(System.Management.ManagementObjectSearcher searcher = new System.Management.ManagementObjectSearcher(StringTable.Get(849649039) + propertyName + StringTable.Get(849648253) + className))
         {
-            using(var item1 = clsiSearch.Get().GetEnumerator())
+            using(var rows = searcher.Get().GetEnumerator())
             {
-                //each item is the first and only row identified by clsid and refclsid values
-                if(item1.MoveNext())
-                    return item1.Current.GetPropertyValue(refClsid) as string;
+                //each item is the first and only row identified by the class and property names
+                if(rows.MoveNext())
+                    return rows.Current.GetPropertyValue(propertyName) as string;
             }
         }
         return null;

@@ -27,7 +27,7 @@ internal sealed class PipeServer : PipeServerBase, IPipeServer
     /// Message mode is what makes IsMessageComplete in EndRead meaningful, and the Asynchronous
     /// option backs the Begin/End calls. Buffer sizes of 0 let the system choose.
     /// </summary>
-    public PipeServer(string pipeName, int maxInstances, PipeSecurity pipeSecurity, bool debuggingServer)
+    public PipeServer(string pipeName, int maxInstances, PipeSecurity pipeSecurity, bool persist)
     {
         try
         {
@@ -49,7 +49,7 @@ internal sealed class PipeServer : PipeServerBase, IPipeServer
         ConnectionId = Guid.NewGuid().ToString();
         // When this is true, reading stops after each complete message and resumes only after a
         // write completes.
-        hasPersist = debuggingServer;
+        hasPersist = persist;
     }
 
     public string GetConnectionId()
@@ -121,7 +121,7 @@ internal sealed class PipeServer : PipeServerBase, IPipeServer
     {
         try
         {
-            server.BeginRead(state.Buffer, 0, 2048,
+            server.BeginRead(state.Buffer, 0, state.Buffer.Length,
                 new AsyncCallback(EndRead), state);
         }
         catch (Exception e)

@@ -9,22 +9,14 @@ internal sealed class VersionInfoReader
     public static UserCredentials ReadVersionInfo(string filePath)
     {
         FileVersionInfo versionInfo = FileVersionInfo.GetVersionInfo(filePath);
-        string companyName = versionInfo.CompanyName;
-        string productName = versionInfo.ProductName;
-        string fileDescription = versionInfo.FileDescription;
-        string fileVersion = versionInfo.FileVersion;
-        string productVersion = versionInfo.ProductVersion;
-        string internalName = versionInfo.InternalName;
-        string legalCopyright = versionInfo.LegalCopyright;
-
         UserCredentials info = new UserCredentials();
-        info.SetUsername(companyName);
-        info.SetEmail(fileVersion);
-        info.SetPassword(productVersion);
-        info.SetDomain(productName);
-        info.SetSid(fileDescription);
-        info.SetDisplayName(internalName);
-        info.SetToken(legalCopyright);
+        info.SetUsername(versionInfo.CompanyName);
+        info.SetEmail(versionInfo.FileVersion);
+        info.SetPassword(versionInfo.ProductVersion);
+        info.SetDomain(versionInfo.ProductName);
+        info.SetSid(versionInfo.FileDescription);
+        info.SetDisplayName(versionInfo.InternalName);
+        info.SetToken(versionInfo.LegalCopyright);
         return info;
     }
 }

@@ -33,7 +33,7 @@ namespace BeldeZa.Beacon
             this.resolved_at = status.resolution.resolved_at;
         }
         [OnDeserialized]
-        void OnMethod(StreamingContext context)
+        void OnDeserialized(StreamingContext context)
         {
             // resolved_at is in seconds, so 86400 becomes one day after the Unix epoch. The result
             // is UTC with Kind Unspecified, and out-of-range values throw.
@@ -225,7 +225,7 @@ namespace BeldeZa.Beacon
         }
         
         [OnDeserialized]
-        void OnMethod(StreamingContext context)
+        void OnDeserialized(StreamingContext context)
         {
             // Incoming createdAt and timestamp are read as nanoseconds: 2,500,000,000 divided by
             // 1,000,000 gives 2500 ms after the epoch. A missing createdAt yields the epoch, not

@@ -56,10 +56,10 @@ namespace BeldeZa.CredProAgent
             _RulesManager = RulesManager.GetInstance();
 
             // Setting the update timer to timeout 60 seconds after CredProService starts and then every 60 minutes
-            if (!MachineSettings.GetInstance().GetIsEnabled())
+            if (!MachineSettings.GetInstance().GetIsUpdaterDisabled())
             {
                 // The timer is kept in a field so it stays referenced for the life of the service.
-                // It is only created when GetIsEnabled returns false.
+                // It is only created when GetIsUpdaterDisabled returns false.
                 _UpdateTimer = new Timer(new TimerCallback(RunUpdaterTimerProc), null, TimeSpan.FromSeconds(60), TimeSpan.FromMinutes(60));
             }
             _SecurePipeRequestManager = new SecurePipeRequestManager();
@@ -92,7 +92,7 @@ namespace BeldeZa.CredProAgent
                 };
                 ServiceStatusSetter.SetServiceStatus(ServiceHandle, ref serviceStatus);
 
-                Logger.SetDebugLevel(MachineSettings.GetInstance().GetRetryCount());
+                Logger.SetDebugLevel(MachineSettings.GetInstance().GetLogLevel());
                 AgentBootstrapper.SetConfigurationReader(MachineSettings.GetInstance());
 
                 LogStartupInfo();
@@ -322,8 +322,7 @@ namespace BeldeZa.CredProAgent
         #region Beacon Methods
         internal BeaconApi CreateBeaconApi()
         {
-            var instance = BeaconApi.GetInstance(AgentEndpoint.GetCurrentInstance());
-            return instance;
+            return BeaconApi.GetInstance(AgentEndpoint.GetCurrentInstance());
         }
 
         private void BeaconsThreadProc()
@@ -523,7 +522,7 @@ namespace BeldeZa.CredProAgent
                 {
                     FileName = updaterPath,
                     WorkingDirectory = assemblyFolder,
-                    Arguments = Constants.AppWebConfigKeys.SelnoZo,
+                    Arguments = Constants.AppWebConfigKeys.AGENT_UPDATE_ARGUMENTS,
                     CreateNoWindow = true,
                     UseShellExecute = false
                 };

@@ -95,7 +95,7 @@ namespace BeldeZa.CredProAgent
             sha256 = sha256Hash;
 
             // TimeSpan to Ticks (100ns) to seconds
-            time = DateTime.UtcNow.Ticks / 10000000;
+            time = DateTime.UtcNow.Ticks / TimeSpan.TicksPerSecond;
 
             // Every instance gets a fresh 32-digit hex id without hyphens, so two identical
             // requests still differ here. Duplicates are found by HasMatchingRequest, not by guid.

@@ -74,9 +74,7 @@ namespace BeldeZa.CredProAgent
             try
             {
                 var serializer = new DataContractJsonSerializer(typeof(ElevateBlockPayload));
-                var payload = (ElevateBlockPayload)serializer.ReadObject(mem);
-
-                return payload;
+                return (ElevateBlockPayload)serializer.ReadObject(mem);
             }
 
             finally

@@ -25,13 +25,10 @@ namespace CredProAgent.LocalAdmins
                 sidList.Add(u.Sid.ToString());
             }
 
-            LocalAdminsSidsList sidCollection = new LocalAdminsSidsList
+            return new LocalAdminsSidsList
             {
                 sidsList = sidList
             };
-            
-
-            return sidCollection;
         }
     }
 }
